@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 
-    /// <summary>Only Collide is used; the other values (UseGlobal, Ignore) keep their numbers free.</summary>
+    /// <summary>Only Collide is used (the engine's value).</summary>
     public enum QueryTriggerInteraction { Collide = 2 }
 
     public struct RaycastHit
@@ -66,17 +66,7 @@ namespace UnityEngine
             return true;
         }
 
-        internal void LocalBoxBounds(Vector3 c, Vector3 half, out Vector3 min, out Vector3 max)
-        {
-            min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue); max = -min;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 p = transform.TransformPoint(c + new Vector3((i & 1) == 0 ? -half.x : half.x,
-                    (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z));
-                min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
-                max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
-            }
-        }
+        internal void LocalBoxBounds(Vector3 c, Vector3 half, out Vector3 min, out Vector3 max) => Physics.Aabb(transform.TransformPoint, c, half, out min, out max);
     }
 
     public class BoxCollider : Collider
@@ -226,6 +216,18 @@ namespace UnityEngine
             return found;
         }
 
+        /// <summary>World box around the local box center ± half, through toWorld.</summary>
+        internal static void Aabb(Func<Vector3, Vector3> toWorld, Vector3 center, Vector3 half, out Vector3 min, out Vector3 max)
+        {
+            min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue); max = -min;
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 p = toWorld(center + new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z));
+                min = new Vector3(Math.Min(min.x, p.x), Math.Min(min.y, p.y), Math.Min(min.z, p.z));
+                max = new Vector3(Math.Max(max.x, p.x), Math.Max(max.y, p.y), Math.Max(max.z, p.z));
+            }
+        }
+
         /// <summary>Nearest hit; layers other than Ignore Raycast, triggers included.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -368,6 +370,7 @@ namespace UnityEngine
     public class Terrain : Behaviour
     {
         public TerrainData terrainData;
+        public Material materialTemplate;
 
         /// <summary>Ground height under a world point, relative to the terrain's own y.</summary>
         public float SampleHeight(Vector3 worldPosition)

@@ -511,10 +511,11 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Keeps its settings and a simple play state: plays when enabled if playOnAwake; Emit adds to
-    /// particleCount; a non-looping system stops emitting after duration; once emission has stopped
-    /// and the last particle's lifetime is over it stops playing (and destroys its GameObject when
-    /// stopAction is Destroy). The module handles write through to the system, as the engine's do.
+    /// Keeps its settings and a simple play state: plays from its first frame in an active scene
+    /// object if playOnAwake and no Play/Stop came first; Emit adds to particleCount; a non-looping
+    /// system stops emitting after duration; once emission has stopped and the last particle's
+    /// lifetime is over it stops playing (and destroys its GameObject when stopAction is Destroy).
+    /// The module handles write through to the system, as the engine's do.
     /// </summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component, IStandInTick
@@ -553,7 +554,7 @@ namespace UnityEngine
         internal (bool enabled, MinMaxCurve size) zd = (false, 1f);
         internal (bool enabled, MinMaxCurve z) rd;
 
-        bool playing, emitting;
+        bool woke, playing, emitting;   // woke: playOnAwake was applied, or Play/Stop decided
         float started, until;   // when emission began; when the last particle dies
         int count;
 
@@ -572,14 +573,13 @@ namespace UnityEngine
         public bool isEmitting => emitting;
         public int particleCount => count;
 
-        void OnEnable() { if (md.playOnAwake) Begin(); }
-        void Begin() { if (!emitting) started = Time.time; playing = emitting = true; }
+        void Begin() { woke = true; if (!emitting) started = Time.time; playing = emitting = true; }
 
         public void Play(bool withChildren = true) => Each(withChildren, p => p.Begin());
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) =>
             Each(withChildren, p =>
             {
-                p.emitting = false;
+                p.woke = true; p.emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.playing = false; p.count = 0; p.until = Time.time; }
             });
         public void Clear(bool withChildren = true) => Each(withChildren, p => { p.count = 0; if (!p.emitting) p.until = Time.time; });
@@ -598,6 +598,7 @@ namespace UnityEngine
 
         void IStandInTick.Tick()
         {
+            if (!woke) { woke = true; if (md.playOnAwake) Begin(); }
             float now = Time.time;
             if (emitting)
             {
@@ -857,7 +858,7 @@ namespace UnityEngine.Rendering
     public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0 }
     public enum GraphicsDeviceType { Null = 4 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum IndexFormat { UInt32 = 1 }
     public enum RenderQueue { Transparent = 3000 }
     public enum ShadowCastingMode { Off = 0, On = 1 }
 }
