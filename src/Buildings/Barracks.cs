@@ -113,16 +113,6 @@ namespace TAKSuccessor.Buildings
 
         static BuildingRegistry Registry => BuildingRegistry.Instance;
 
-        /// Faction factory: instantiate the row's own prefab at the spot.
-        public static T Place<T>(T prefab, Vector3 position, Quaternion rotation, int faction) where T : Barracks
-        {
-            if (prefab == null) return null;
-            var b = Instantiate(prefab, position, rotation);
-            b.name = prefab.name;
-            b.faction = faction;
-            return b;
-        }
-
         protected override void OnEnable()
         {
             base.OnEnable();

@@ -20,6 +20,16 @@ namespace TAKSuccessor.Buildings
         public static readonly List<Building> AllBuildings = new List<Building>();
         public int faction;
 
+        /// Faction factory: instantiate the row's own prefab at the spot.
+        public static T Place<T>(T prefab, Vector3 position, Quaternion rotation, int faction) where T : Building
+        {
+            if (prefab == null) return null;
+            var b = Instantiate(prefab, position, rotation);
+            b.name = prefab.name;
+            b.faction = faction;
+            return b;
+        }
+
         /// <summary>Catalog id when this is a copy (BuildingCatalog) - else empty and the built-in stats apply.</summary>
         [Header("Copy (made in the Unit Editor)")]
         [Tooltip("Catalog id of a building made in the Unit Editor by copying another one (BuildingCatalog); empty for the built-in buildings.")]

@@ -2172,8 +2172,8 @@ namespace TAKSuccessor.RTS
                     join = "Page the selected player";
                     foreach (var q in Online.People())
                         rows.Add((q.id, q.name, TakHud.Tex("nonmetarankicons", "NonMetaRankIcons", 1),
-                            q.mine ? TakScreens.Gold : TakScreens.Pale,
-                            q.mine ? "That's you" : "Click, then the action button (or double-click) to page " + q.name));
+                            q.me ? TakScreens.Gold : TakScreens.Pale,
+                            q.me ? "That's you" : "Click, then the action button (or double-click) to page " + q.name));
                     // An empty list gets a placeholder row with no id, which can't be selected or
                     // acted on.
                     if (rows.Count == 0) rows.Add(("", Online.ChatReady ? "(nobody here)" : "(chat unavailable)",

@@ -11,8 +11,6 @@ namespace TAKSuccessor.RTS
 {
     public partial class SelectionManager : MonoBehaviour
     {
-        enum PlaceKind { None, Barracks, SiegeWorkshop, Stable, Extractor, Unit, Custom }
-
         void LeaveSelected()
         {
             var leave = new List<Component>();
@@ -324,7 +322,7 @@ namespace TAKSuccessor.RTS
             {
                 var basePrefab = kind == PlaceKind.SiegeWorkshop ? config.SiegeWorkshopPrefab(localFaction)
                                : kind == PlaceKind.Stable ? config.StablePrefab(localFaction)
-                               : kind == PlaceKind.Extractor ? config.ExtractorPrefab(localFaction)
+                               : kind == PlaceKind.Extractor ? (Building)config.ExtractorPrefab(localFaction)
                                : config.BarracksPrefab(localFaction);
                 // A missing base prefab skips this check; the ghost code below then cancels
                 // placement.

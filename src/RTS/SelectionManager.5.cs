@@ -355,7 +355,7 @@ namespace TAKSuccessor.RTS
                 var r = SlotRect(col++, y);
                 GUI.enabled = SelectedCanBuild(s.proto) > 0;
                 bool on = s.kind == PlaceKind.Custom ? (placing == PlaceKind.Custom && placingBuilding == s.id) : placing == s.kind;
-                if (IconButton(r, BuildPics.Picture(s.proto), s.key, modeOn: on)) BeginPlacing(s.kind, s.id);
+                if (IconButton(r, BuildPics.Picture(s.proto), s.key, "", gold: on)) BeginPlacing(s.kind, s.id);
                 GUI.enabled = true;
                 if (r.Contains(mp)) ManaGlobe.ShowInfo(s.proto.DisplayName, $"{reg.CostOf(s.proto):0} mana{(s.proto.Tier > 1 ? $" · tier {s.proto.Tier}" : "")}");
             }
@@ -383,7 +383,7 @@ namespace TAKSuccessor.RTS
                 bool on = placing == PlaceKind.Unit && placingUnit == id;
                 // A constructor training this unit shows "∞" in place of the pending count, and
                 // the button stays lit as though placing were on.
-                if (IconButton(r, reg.UnitPrefab(localFaction, id) is { } up && up ? BuildPics.Picture(up) : null, i < TowerKeys.Length ? TowerKeys[i] : "", training ? "∞" : (pending.Count > 0 ? pending.Count.ToString() : ""), modeOn: on || training)) BeginPlacing(PlaceKind.Unit, id, CtrlHeld); // Ctrl ties the selected constructors' production to "repeat until cancelled"
+                if (IconButton(r, reg.UnitPrefab(localFaction, id) is { } up && up ? BuildPics.Picture(up) : null, i < TowerKeys.Length ? TowerKeys[i] : "", training ? "∞" : (pending.Count > 0 ? pending.Count.ToString() : ""), gold: on || training)) BeginPlacing(PlaceKind.Unit, id, CtrlHeld); // Ctrl ties the selected constructors' production to "repeat until cancelled"
                 GUI.enabled = true;
                 if (r.Contains(mp))
                 {

@@ -339,7 +339,7 @@ namespace TAKSuccessor.RTS
                     if (Pressed(unitKeys[i]))
                     {
                         List<UnitCatalog.Entry> builders = BuilderUnits();
-                        if (i < builders.Count) BeginPlacing(PlaceKind.Unit, builders[i].id, ctrl: kb.ctrlKey.isPressed);
+                        if (i < builders.Count) BeginPlacing(PlaceKind.Unit, builders[i].id, repeat: kb.ctrlKey.isPressed);
                     }
 
                 if (kb.escapeKey.wasPressedThisFrame) CancelOrClear();

@@ -47,7 +47,7 @@ namespace TAKSuccessor.RTS
             }
         }
 
-        public static Texture2D Tex(string gaf, string entry, int frame)
+        public static Texture2D Tex(string gaf, string entry, int frame = 0)
         {
             string name = gaf + "/" + entry + "_" + frame;
             if (!cache.TryGetValue(name, out var t))
@@ -74,6 +74,14 @@ namespace TAKSuccessor.RTS
 
         public static Texture2D Button(string entry, int frame)
             => Tex("igcommonbuttons", entry, frame);
+
+        /// <summary>A button's look, as its frame: idle, pressed and disabled as on the menu pages,
+        /// then the lit one.</summary>
+        public enum ButtonState { Normal = 0, Pressed = 1, Disabled = 2, Selected = 3 }
+
+        /// <summary>A button in a state; a frame that was not extracted shows the idle one.</summary>
+        public static Texture2D Button(string entry, ButtonState state)
+            => Button(entry, (int)state) ?? Button(entry, 0);
 
         /// <summary>A panel rect at panel-frame coordinates (px at S); x may be negative to run off the left edge.</summary>
         public static Rect P(float x, float y, float w, float h) => new Rect(Left + x * S, PanelTop + y * S, w * S, h * S);

@@ -67,7 +67,7 @@ namespace TAKSuccessor.RTS
         }
 
         // Layout units, un-stretched: the art is drawn at its own size from its corner.
-        public static Texture2D Image(string gaf, string entry, int frame, float x, float y)
+        public static Texture2D Image(string gaf, string entry, int frame = 0, float x = 0, float y = 0)
         {
             var pic = TakHud.Tex(gaf, entry, frame) ?? TakHud.Tex(gaf, entry, 0);
             if (pic != null) GUI.DrawTexture(R(x, y, pic.width, pic.height), pic);

@@ -180,7 +180,7 @@ namespace TAKSuccessor.RTS {
             if (tinted.TryGetValue((src, color), out var existing) && existing != null)
                 return existing;
             var m = new Material(src) { name = src.name + " (" + Players.Palette[color].name + ")" };
-            var tint = Players.Palette[color].tint;
+            var tint = Players.Palette[color].color;
             if (m.HasProperty(BaseColorId)) m.SetColor(BaseColorId, tint);
             if (m.HasProperty(ColorId)) m.SetColor(ColorId, tint);
             tinted[(src, color)] = m;

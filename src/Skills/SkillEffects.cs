@@ -148,7 +148,7 @@ namespace TAKSuccessor.Skills
                             break;
                     }
                 }
-                if (u != null && u.IsAlive && s.look != LookSlot.None)
+                if (u != null && u.IsAlive && s.look != SkillLook.None)
                 {
                     float longest = s.LongestEffect;
                     // The look is shown only when some effect has a duration.

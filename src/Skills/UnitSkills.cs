@@ -230,9 +230,9 @@ namespace TAKSuccessor.Skills
                 // Slot 0 is never switched away from, even when it is unaffordable too.
                 if (unit.ActiveAttack > 0 && !CanAfford(pick.skill))
                 {   // can't pay for the selected slot: fall back to the first one
-                    // allowIdle lets the unit fall back even though this is not a player
+                    // auto lets the unit fall back even though this is not a player
                     // selection; the refusal reason is discarded.
-                    unit.SelectAttack(0, out _, allowIdle: true);
+                    unit.SelectAttack(0, out _, auto: true);
                     pick = unit.CurrentAttack;
                 }
                 return pick.IsSkill ? pick.skill : null;
@@ -260,8 +260,8 @@ namespace TAKSuccessor.Skills
         {
             why = null;
             if (unit == null) { why = "no unit"; return false; }
-            // Unlike the automatic fallback, a player selection passes allowIdle false.
-            return unit.SelectAttack(i, out why, allowIdle: false);
+            // Unlike the automatic fallback, a player selection passes auto false.
+            return unit.SelectAttack(i, out why, auto: false);
         }
 
         /// <summary>True when the skill could be cast on this thing right now.</summary>
@@ -938,13 +938,13 @@ namespace TAKSuccessor.Skills
             if (owner == null || p == null) return;
             var w = p.Weapon;                    // a weapon with its own look keeps it
             // Weapons with their own look or arrows with a custom look are left alone.
-            if (w != null && (w.vfx != SkillVfx.Kind.None || p.CustomLook)) return;
+            if (w != null && (w.vfx != VfxPreset.None || p.CustomLook)) return;
             var us = owner.GetComponent<UnitSkills>();
             if (us == null) return;
             // Only the first passive with a look trails the arrow.
             foreach (var s in us.Passives)
             {
-                if (s.vfx == SkillVfx.Kind.None) continue;
+                if (s.vfx == VfxPreset.None) continue;
                 SkillVfx.Trail(s.vfx, p.transform, s.tint, Mathf.Max(0.4f, s.size * 0.6f));
                 return;
             }

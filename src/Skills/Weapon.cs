@@ -230,7 +230,7 @@ namespace TAKSuccessor.Skills
             // The effects bring their own looks, so the lasting look is applied directly only when
             // there are no effects.
             if (w.effects.Count > 0) SkillEffects.Apply(skill, owner, faction, victim, centre);
-            else if (w.looks != null && w.looks.lasting.IsSet && victim is Unit lu) SkillLooks.OnUnit(w.looks.lasting, w.tint, lu);
+            else if (w.looks != null && w.looks.lasting.IsSet && victim is Unit lu) SkillLooks.OnUnit(w.looks.lasting, w.tint, lu, 1f);
             // Counts hits that passed the checks above, not all the hits that did damage.
             Hits++;
         }

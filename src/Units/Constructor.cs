@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TAKSuccessor.AI;
 using TAKSuccessor.Buildings;
 using TAKSuccessor.Economy;
 using TAKSuccessor.Networking;

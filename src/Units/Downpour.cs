@@ -102,7 +102,7 @@ namespace TAKSuccessor.Units
             {
                 // A burst effect is used only when the weapon's impact look could not be played.
                 if (!SkillLooks.At(weapon.looks?.impact, weapon.tint, at, null, 1f))
-                    if (weapon.vfx != VfxKind.None)
+                    if (weapon.vfx != VfxPreset.None)
                         SkillVfx.Burst(weapon.vfx, at, DropRadius, weapon.tint, weapon.size);
             }
 
