@@ -1216,7 +1216,13 @@ namespace UnityEngine
         internal static Object Load(string path, Type t)
         {
             path = Norm(path);
-            if (registered.TryGetValue(path, out var l)) foreach (var o in l) if (o && t.IsInstanceOfType(o)) return o;
+            if (registered.TryGetValue(path, out var l))
+                foreach (var o in l)
+                {
+                    if (o && t.IsInstanceOfType(o)) return o;
+                    // A component type asked of a prefab answers with the prefab's component.
+                    if (o is GameObject g && g) foreach (var c in g.comps) if (t.IsInstanceOfType(c)) return c;
+                }
             string b = Path.Combine(Root, path);
             if (typeof(ScriptableObject).IsAssignableFrom(t) && !t.IsAbstract && File.Exists(b + ".json"))
                 return Cached(b + ".json", t, f =>
