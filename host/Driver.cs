@@ -21,7 +21,7 @@ namespace TAKHost
     /// screen                   the controls drawn in the last frame, with their rects
     /// world [NAME]             active root objects (or all whose name holds NAME): position
     ///                          and, where the main camera sees them, screen point
-    /// quit
+    /// quit                     close the window (Application.Quit: the program may ask first)
     /// </code>
     /// </summary>
     public class Driver
@@ -58,7 +58,7 @@ namespace TAKHost
                 case "type": InputFeed.Type(rest); Frames(1); break;
                 case "screen": Screen(); break;
                 case "world": World(w.Length > 1 ? rest : null); break;
-                case "quit": return false;
+                case "quit": Application.Quit(); break;
                 default: output.WriteLine("unknown command: " + w[0]); break;
             }
             output.Flush();
@@ -100,8 +100,12 @@ namespace TAKHost
 
         static void Modifiers(string[] words, bool down)
         {
-            foreach (var m in words.Where(x => x == "ctrl" || x == "shift" || x == "alt"))
+            var mods = words.Where(x => x == "ctrl" || x == "shift" || x == "alt").ToArray();
+            foreach (var m in mods)
                 if (down) InputFeed.KeyDown(ParseKey(m)); else InputFeed.KeyUp(ParseKey(m));
+            // The release gets a frame of its own, as Key's does, so the next command's press
+            // does not land in the frame that still reads the modifier as just let go.
+            if (!down && mods.Length > 0) Frames(1);
         }
 
         public static void Click(Vector2 at, int button = 0, params string[] modifiers)

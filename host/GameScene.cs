@@ -31,7 +31,7 @@ namespace TAKHost
             var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
             ground.name = "Ground";
             ground.transform.SetParent(env.transform, false);
-            ground.transform.localScale = new Vector3(160f, 1f, 160f);
+            ground.transform.localScale = new Vector3(128f, 1f, 128f);   // the fog grid's default span
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             foreach (var p in new[] { new Vector3(-7, 0, -24), new Vector3(7, 0, -24), new Vector3(-7, 0, 24), new Vector3(7, 0, 24) })
             {
@@ -39,6 +39,8 @@ namespace TAKHost
                 well.transform.position = p;
             }
 
+            // MapLoader's Awake (first in the scene) sizes the fog grid: the fog must exist by then.
+            new GameObject("FogOfWar").AddComponent<FogOfWar>();
             new GameObject("MapLoader").AddComponent<MapLoader>();
 
             var registry = new GameObject("BuildingRegistry");
@@ -60,9 +62,10 @@ namespace TAKHost
             new GameObject("SelectionManager").AddComponent<SelectionManager>();
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("GameOutcome").AddComponent<GameOutcome>();
-            new GameObject("FogOfWar").AddComponent<FogOfWar>();
-            // The settings template the match copies into each computer player.
-            new GameObject("EnemyAI").AddComponent<EnemyAI>();
+            // The settings template the match copies into each computer player: disabled, so it
+            // drives no side itself (an enabled one would count as faction 1's brain, homed at
+            // the origin before any unit exists).
+            new GameObject("EnemyAI").AddComponent<EnemyAI>().enabled = false;
         }
     }
 
@@ -95,12 +98,15 @@ namespace TAKHost
                 MakeUnit(UnitType.Catapult, "Boulder", 150, 2.2f, 40, new Color(0.45f, 0.3f, 0.2f), animated: false),
             };
             Units[(int)UnitType.Builder].gameObject.AddComponent<Constructor>();
+            // A rank the Unit Editor would give: two kills make a swordsman a Veteran.
+            Units[(int)UnitType.Swordsman].ranks = new[] { new RankDef { name = "Veteran", kills = 2, healthPct = 25, damagePct = 25 } };
             var monarch = Units[(int)UnitType.Monarch];
             monarch.gameObject.AddComponent<Monarch>();
             monarch.gameObject.AddComponent<Constructor>().canBuildAdvanced = false;
             monarch.gameObject.AddComponent<EarthShatter>();
             monarch.maxMana = monarch.mana = 200f;
             monarch.manaRegen = 2f;
+            monarch.providesMana = true;   // his share of the pool: the class's 100 storage, 1/s
             foreach (var u in Units) Finish(u.gameObject, "Prefabs/Units/" + u.unitType);
 
             var tower = MakeUnit(UnitType.Archer, "TowerBolt", 300, 0f, 30, new Color(0.6f, 0.6f, 0.6f), animated: false, id: "WatchTower");

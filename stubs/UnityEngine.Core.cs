@@ -189,7 +189,7 @@ namespace UnityEngine
     {
         internal Msgs ti;
         internal bool awoken, live, started, queued, wasActive;
-        internal int coGen;
+        internal int coGen, guiDepth;
         /// <summary>Runs the routine to its first yield now; it dies with the object or when the object goes inactive.</summary>
         public Coroutine StartCoroutine(IEnumerator routine) => Player.StartCo(this, routine);
     }
@@ -605,9 +605,15 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// Each script keeps the GUI.depth it set; lower depth is on top, so it is offered events
+        /// first (equal depths keep execution order). Every pass, Repaint too, runs in that one
+        /// order, because control ids (focus, pressed buttons) count the controls of a pass.
+        /// </summary>
         static void CallOnGui()
         {
-            for (int i = 0, n = guis.Count; i < n; i++) { var m = guis[i]; if (m.live && m.started) Call(m.ti.gui, m); }
+            foreach (var m in guis.Where(x => x.live && x.started).OrderBy(x => x.guiDepth).ToList())
+                if (m.live) { GUI.depth = m.guiDepth; Call(m.ti.gui, m); m.guiDepth = GUI.depth; }
         }
 
         internal static Coroutine StartCo(MonoBehaviour m, IEnumerator e)
@@ -1148,16 +1154,18 @@ namespace UnityEngine
         internal static void Reset() => wantsToQuit = null;
     }
 
-    /// <summary>Small settings kept in persistentDataPath/PlayerPrefs.json.</summary>
+    /// <summary>Small settings kept in persistentDataPath/PlayerPrefs.json (read again when that path changes).</summary>
     public static class PlayerPrefs
     {
         static Dictionary<string, int> ints;
         static Dictionary<string, string> strings;
+        static string from;
         static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
 
         static void Load()
         {
-            if (ints != null) return;
+            if (ints != null && from == FilePath) return;
+            from = FilePath;
             ints = new Dictionary<string, int>(); strings = new Dictionary<string, string>();
             try
             {
@@ -1177,6 +1185,7 @@ namespace UnityEngine
         public static void Save()
         {
             if (ints == null) return;
+            Load();
             using var ms = new MemoryStream();
             using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = true }))
             {

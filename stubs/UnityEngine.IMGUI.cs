@@ -29,7 +29,8 @@ namespace UnityEngine
     /// <summary>Runs the GUI passes of one frame (host-facing).</summary>
     public static class GuiFrame
     {
-        /// <summary>Labels, buttons, boxes, toggles, text fields/areas, sliders and textures of the last Repaint.</summary>
+        /// <summary>Labels, buttons, boxes, toggles, text fields/areas, sliders and textures of the last Repaint
+        /// (the topmost script's, by GUI.depth, first).</summary>
         public static IReadOnlyList<DrawnControl> LastDrawn { get; private set; } = Array.Empty<DrawnControl>();
 
         /// <summary>Called by the loop: one pass per queued event, then Layout, then Repaint.</summary>
@@ -87,6 +88,7 @@ namespace UnityEngine
     {
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
+        /// <summary>The running script's sorting depth; the loop keeps it per script (lower is on top, offered events first).</summary>
         public static int depth { get; set; }
         /// <summary>Disabled controls are recorded but don't react.</summary>
         public static bool enabled { get; set; } = true;
@@ -223,7 +225,8 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
 
-        /// <summary>A click focuses the field; typed characters append, backspace removes the last one.</summary>
+        /// <summary>A click focuses the field; typed characters append, backspace removes the last one;
+        /// a one-line field leaves Return to the code after it.</summary>
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Edit(position, text, maxLength, style, false);
 
         internal static string Edit(Rect r, string text, int max, GUIStyle style, bool multiline)
@@ -234,7 +237,7 @@ namespace UnityEngine
             {
                 char c = e.character; bool room = max < 0 || text.Length < max;
                 if (e.keyCode == KeyCode.Backspace || c == '\b') { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
-                else if (c == '\n' || e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) { if (multiline && room) text += "\n"; e.Use(); }
+                else if (c == '\n' || e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) { if (multiline) { if (room) text += "\n"; e.Use(); } }
                 else if (c >= ' ' && c != '\x7f') { if (room) text += c; e.Use(); }
             }
             Record(multiline ? "TextArea" : "TextField", text, r, null);

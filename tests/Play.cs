@@ -8,13 +8,14 @@ namespace TAKSuccessor.Tests
     /// and plays them through the start's input.</summary>
     public static class Play
     {
-        /// <summary>A fresh data folder (PlayerPrefs, maps) for the next boot.</summary>
+        /// <summary>A fresh data folder (PlayerPrefs, maps) for the next boot, which opens on the
+        /// main page as a new start does (the menus keep their page in a static).</summary>
         public static string Fresh()
         {
+            RTS.MatchSettings.ShowSetupPage("Main");
             string dir = Path.Combine(Path.GetTempPath(), "tak-test-" + Path.GetRandomFileName());
-            Application.persistentDataPath = Path.Combine(dir, "persistent");
-            Application.streamingAssetsPath = Path.Combine(dir, "StreamingAssets");
-            Application.dataPath = Path.Combine(dir, "Data");
+            System.Environment.SetEnvironmentVariable("STANDIN_DATA", dir);
+            Scenes.Paths(false);
             return dir;
         }
 
@@ -25,6 +26,14 @@ namespace TAKSuccessor.Tests
             foreach (var p in prefs) PlayerPrefs.SetInt(p.key, p.value);
             PlayerPrefs.Save();
             Scenes.Boot(false);
+            Frames(2);
+        }
+
+        /// <summary>Boots the map editor's scene in a fresh data folder.</summary>
+        public static void Editor()
+        {
+            Fresh();
+            Scenes.Boot(true);
             Frames(2);
         }
 

@@ -391,8 +391,9 @@ namespace TAKSuccessor.MapEditor
             bool overUi = PointerOverUI(guiPos);
             cameraRig.pointerOverUI = overUi;
             // A focused text field wants the typed characters - WASD mustn't also
-            // fly the camera.
-            cameraRig.typing = GUIUtility.keyboardControl != 0;
+            // fly the camera. The fields are all in dialogs, and the focus stays set after
+            // a dialog closes, so it counts only while one is open.
+            cameraRig.typing = dialog != Dialog.None && GUIUtility.keyboardControl != 0;
 
             Hotkeys(kb);
 
@@ -435,7 +436,7 @@ namespace TAKSuccessor.MapEditor
         void Hotkeys(Keyboard kb)
         {
             // While a text field has focus, typed characters must not trigger shortcuts.
-            if (kb == null || GUIUtility.keyboardControl != 0) return;
+            if (kb == null || (dialog != Dialog.None && GUIUtility.keyboardControl != 0)) return;
             bool ctrl = kb.ctrlKey.isPressed;
 
             if (ctrl && kb.zKey.wasPressedThisFrame) { if (kb.shiftKey.isPressed) Redo(); else Undo(); }

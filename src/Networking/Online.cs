@@ -69,7 +69,7 @@ namespace TAKSuccessor.Networking
             // Unwraps aggregate exceptions, then maps known service messages to short wording;
             // anything else is cut at the first newline and at 160 characters.
             string msg = e.Message ?? e.GetType().Name;
-            if (msg.Contains("cloud project") || msg.Contains("projectId") || msg.Contains("Project ID")) return NotLinked;
+            if (msg == NotLinked || msg.Contains("cloud project") || msg.Contains("projectId") || msg.Contains("Project ID")) return NotLinked;
             if (msg.Contains("WRONG_USERNAME_PASSWORD") || msg.Contains("Invalid username or password")) return "Wrong name or password.";
             if (msg.Contains("USERNAME_ALREADY_EXISTS") || msg.Contains("already exists")) return "That name is taken - pick another.";
             if (msg.Contains("Too Many Requests") || msg.Contains("429")) return "The service is busy - try again in a moment.";

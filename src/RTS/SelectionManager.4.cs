@@ -407,6 +407,9 @@ namespace TAKSuccessor.RTS
             placingBuilding = null;
             placingRepeat = false;
             queuedPlacement = false;
+            // Every other armed order, a placement and a new selection come through here, so an
+            // armed Load or Unload ends too and cannot take the click meant for them.
+            loadArmed = unloadArmed = false;
             // The chosen stone is dropped, so a later placement cannot use an old snap.
             ghostStone = null;
             foreach (var g in ghosts.Values)

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using TAKSuccessor.Networking;
+using TAKSuccessor.Units;
+using UnityEngine;
+using Xunit;
+
+namespace TAKSuccessor.Tests
+{
+    /// <summary>LAN play: starts of the game in processes of their own, over TCP on 127.0.0.1:7777.</summary>
+    public class NetTests
+    {
+        /// <summary>A start program in a child process with a fresh data folder, fed on stdin.</summary>
+        sealed class Proc : IDisposable
+        {
+            readonly Process p;
+            readonly string data = Path.Combine(Path.GetTempPath(), "tak-net-" + Path.GetRandomFileName());
+            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+            public readonly List<string> Log = new List<string>();
+            int mark;
+
+            public Proc(params string[] args)
+            {
+                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TAKHost.dll"));
+                foreach (var a in args) psi.ArgumentList.Add(a);
+                psi.Environment["STANDIN_DATA"] = data;
+                p = Process.Start(psi);
+                p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
+                p.BeginOutputReadLine();
+            }
+
+            /// <summary>Runs the commands; returns what they printed, up to the start's answer to
+            /// an unknown word sent after them.</summary>
+            public List<string> Do(params string[] commands)
+            {
+                string end = "unknown command: mark" + ++mark;
+                foreach (var c in commands) p.StandardInput.WriteLine(c);
+                p.StandardInput.WriteLine("mark" + mark);
+                var got = new List<string>();
+                while (lines.TryTake(out var l, 60000)) { Log.Add(l); if (l == end) return got; got.Add(l); }
+                throw new TimeoutException("the start stopped answering:\n" + string.Join("\n", Log));
+            }
+
+            public bool Said(string s) => Log.Any(l => l.Contains(s));
+            public void Dispose()
+            {
+                try { p.Kill(true); p.WaitForExit(5000); } catch (InvalidOperationException) { }
+                p.Dispose();
+                try { Directory.Delete(data, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>A click in the middle of a box of the 640x480 menu layout.</summary>
+        static string At(float x, float y, float w, float h) =>
+            string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", 160 + 1.5f * (x + w / 2), 1.5f * (y + h / 2));
+
+        /// <summary>Both sides run frames in turns until the condition holds (at most 60 s of play each).</summary>
+        static void Until(Func<bool> done, Proc a, Proc b = null)
+        {
+            for (int i = 0; i < 360 && !done(); i++)
+            {
+                a.Do("wait 5");
+                if (b != null) b.Do("wait 5"); else Play.Frames(5);
+            }
+            Assert.True(done(), "timed out:\n" + string.Join("\n", a.Log.Where(l => l.StartsWith("["))));
+        }
+
+        /// <summary>The point the test hook of a joined start sent its units to.</summary>
+        static Vector3 Ordered(Proc c)
+        {
+            var m = Regex.Match(c.Log.Last(l => l.Contains("[NetTest] ordered")), @"\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+            return new Vector3(F(1), F(2), F(3));
+        }
+
+        /// <summary>The texts of the labels drawn in the start's last frame, each between "|".</summary>
+        static string Labels(Proc c) => "|" + string.Join("|", c.Do("screen").Where(l => l.StartsWith("Label")).Select(l => l.Split('"')[1])) + "|";
+
+        static bool Near(float x, float z, Vector3 p) => Mathf.Abs(x - p.x) < 0.6f && Mathf.Abs(z - p.z) < 0.6f;
+
+        /// <summary>Where "world NAME" puts an object: x and z.</summary>
+        static Vector3 Seen(Proc c, string name)
+        {
+            var m = Regex.Match(c.Do("world " + name).FirstOrDefault() ?? "", @"\(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
+            return m.Success ? new Vector3(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), 0,
+                                           float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)) : new Vector3(999, 0, 999);
+        }
+
+        [Fact]
+        public void AHostAndAJoinerMeetInTheRoomStartAndTheJoinersOrderRunsOnTheHost()
+        {
+            using var host = new Proc();
+            using var joiner = new Proc("-takjoin", "127.0.0.1");
+            // Play an Opponent, Host a Game, and the dialog's OK with its defaults.
+            host.Do("wait 5", At(419, 136, 161, 243), "wait 110", At(467, 406, 57, 57), "wait 2", At(381, 315, 39, 51), "wait 2");
+            Assert.True(host.Said("[Net] Hosting"));
+            Until(() => joiner.Said("[NetTest] in seat 2, ready"), joiner, host);
+            host.Do(At(544, 407, 39, 51).Replace("click", "move"));   // over Start Game: its tip tells when all are ready
+            Until(() => Labels(host).Contains("|2. Tester|") && Labels(host).Contains("|Start Game|"), host, joiner);
+            host.Do(At(544, 407, 39, 51));
+            Until(() => host.Said("[Net] Battle started") && joiner.Said("[Net] Battle started"), host, joiner);
+            Until(() => joiner.Said("[NetTest] ordered 1 units"), joiner, host);
+            Vector3 to = Ordered(joiner);
+            Until(() => { var p = Seen(host, "Player 2 Monarch"); return Near(p.x, p.z, to); }, host, joiner);
+        }
+
+        [Fact]
+        public void EveryMessageReadsBackAsTheOtherSideWroteIt()
+        {
+            Play.Game();
+            try
+            {
+                Assert.True(NetSession.Instance.Host("Hôst", "Wire ✓", "pw"));
+                NetLobby.HostSetOptions(monarchExpendable: false, startWithArmy: false);
+                NetLobby.Request("race", 1);
+                NetLobby.Say("héllo ✓");
+                using var c = new Proc("-takjoin", "127.0.0.1");
+
+                // The hook joins without the password: refused, and the reason shows on the game list.
+                c.Do("wait 5", At(419, 136, 161, 243));
+                Until(() => Labels(c).Contains("|Wrong password.|"), c);
+                Assert.Equal(1, NetLobby.HumanCount);
+
+                // Without a password it joins by address, and its "ready" request reaches the host.
+                NetLobby.Password = "";
+                c.Do(At(113, 406, 57, 57), "wait 2", At(242, 199, 153, 20), "type 127.0.0.1", At(378, 242, 39, 51));
+                Until(() => NetLobby.Seats[1].Human && NetLobby.Seats[1].ready, c);
+                var rows = new[] { "|Wire ✓|1. Hôst|Taros|Team 1|2. ", "|Aramon|Team 2|3. Open|", "|Hôst: héllo ✓|", " joined.|" };
+                Until(() => { string room = Labels(c); return rows.All(room.Contains); }, c);
+
+                // Start; the hook's move order runs on the host.
+                NetLobby.HostStart();
+                Until(() => c.Said("[NetTest] ordered 1 units"), c);
+                Vector3 to = Ordered(c);
+                var monarch = Monarch.For(1).GetComponent<Unit>();
+                Until(() => Near(monarch.transform.position.x, monarch.transform.position.z, to), c);
+
+                // A new unit of the joiner's side appears there (spawn) and follows the host's (snapshot).
+                var wired = UnityEngine.Object.Instantiate(UnitCatalog.Get("Swordsman").Prefab(1), new Vector3(-5, 0, 10), Quaternion.identity);
+                wired.faction = 1;
+                wired.name = "Wired";
+                Until(() => Near(-5, 10, Seen(c, "Wired")) && Labels(c).Contains("Units: 2 "), c);
+                wired.transform.position = new Vector3(-9, 0, 14);
+                wired.health = 77;
+                Until(() => Near(-9, 14, Seen(c, "Wired")), c);
+                var at = Regex.Match(c.Do("world Wired")[0], @"screen (\d+) (\d+)");
+                c.Do($"click {at.Groups[1].Value} {int.Parse(at.Groups[2].Value) - 8}");
+                Until(() => Labels(c).Contains("|Health 77 / 120|"), c);
+
+                // The Monarch falls on the host: the death reaches the joiner (event), then the result (outcome).
+                monarch.TakeDamage(100000);
+                Until(() => c.Said("[Net] Result from the host: out 1, over, winner 0.") && Labels(c).Contains("Units: 1 "), c);
+            }
+            finally { NetSession.Instance.Leave(); }
+        }
+    }
+}
