@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using TAKSuccessor.Networking;
 using UnityEngine;
 
 namespace TAKHost
@@ -11,6 +13,9 @@ namespace TAKHost
         public static void Boot(bool editor)
         {
             Paths(editor);
+            // LAN games announce themselves to this machine's loopback broadcast unless the
+            // setting names the network's.
+            NetSession.Discovery.AnnounceTo = IPAddress.Parse(Environment.GetEnvironmentVariable("STANDIN_LAN_BROADCAST") ?? "127.255.255.255");
             Player.Boot(editor ? EditorScene.Build : GameScene.Build, typeof(TAKSuccessor.Maps.MapLibrary).Assembly);
         }
 

@@ -355,6 +355,10 @@ namespace TAKSuccessor.Networking
             public readonly System.Collections.Generic.List<Game> Games =
                 new System.Collections.Generic.List<Game>();
 
+            /// <summary>Where a hosted game announces itself: every machine on the local network,
+            /// unless a setting points it elsewhere (the start points it at this machine).</summary>
+            public static System.Net.IPAddress AnnounceTo = System.Net.IPAddress.Broadcast;
+
             System.Net.Sockets.UdpClient listener;
             System.Net.Sockets.UdpClient sender;
             float nextBroadcast;
@@ -417,8 +421,7 @@ namespace TAKSuccessor.Networking
                         sender ??= new System.Net.Sockets.UdpClient { EnableBroadcast = true };
                         byte[] bytes = System.Text.Encoding.UTF8.GetBytes(NetLobby.Announcement());
                         sender.Send(bytes, bytes.Length,
-                                    new System.Net.IPEndPoint(
-                                        System.Net.IPAddress.Broadcast, DiscoveryPort));
+                                    new System.Net.IPEndPoint(AnnounceTo, DiscoveryPort));
                     }
                     catch (System.Exception e)
                     {
