@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -10,59 +8,15 @@ using TAKSuccessor.Networking;
 using TAKSuccessor.Units;
 using UnityEngine;
 using Xunit;
+using static TAKSuccessor.Tests.StartProcess;
 
 namespace TAKSuccessor.Tests
 {
     /// <summary>LAN play: starts of the game in processes of their own, over TCP on 127.0.0.1:7777.</summary>
     public class NetTests
     {
-        /// <summary>A start program in a child process with a fresh data folder, fed on stdin.</summary>
-        sealed class Proc : IDisposable
-        {
-            readonly Process p;
-            readonly string data = Path.Combine(Path.GetTempPath(), "tak-net-" + Path.GetRandomFileName());
-            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-            public readonly List<string> Log = new List<string>();
-            int mark;
-
-            public Proc(params string[] args)
-            {
-                var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-                psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TAKHost.dll"));
-                foreach (var a in args) psi.ArgumentList.Add(a);
-                psi.Environment["STANDIN_DATA"] = data;
-                p = Process.Start(psi);
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
-                p.BeginOutputReadLine();
-            }
-
-            /// <summary>Runs the commands; returns what they printed, up to the start's answer to
-            /// an unknown word sent after them.</summary>
-            public List<string> Do(params string[] commands)
-            {
-                string end = "unknown command: mark" + ++mark;
-                foreach (var c in commands) p.StandardInput.WriteLine(c);
-                p.StandardInput.WriteLine("mark" + mark);
-                var got = new List<string>();
-                while (lines.TryTake(out var l, 60000)) { Log.Add(l); if (l == end) return got; got.Add(l); }
-                throw new TimeoutException("the start stopped answering:\n" + string.Join("\n", Log));
-            }
-
-            public bool Said(string s) => Log.Any(l => l.Contains(s));
-            public void Dispose()
-            {
-                try { p.Kill(true); p.WaitForExit(5000); } catch (InvalidOperationException) { }
-                p.Dispose();
-                try { Directory.Delete(data, true); } catch (IOException) { }
-            }
-        }
-
-        /// <summary>A click in the middle of a box of the 640x480 menu layout.</summary>
-        static string At(float x, float y, float w, float h) =>
-            string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", 160 + 1.5f * (x + w / 2), 1.5f * (y + h / 2));
-
         /// <summary>Both sides run frames in turns until the condition holds (at most 60 s of play each).</summary>
-        static void Until(Func<bool> done, Proc a, Proc b = null)
+        static void Until(Func<bool> done, StartProcess a, StartProcess b = null)
         {
             for (int i = 0; i < 360 && !done(); i++)
             {
@@ -73,7 +27,7 @@ namespace TAKSuccessor.Tests
         }
 
         /// <summary>The point the test hook of a joined start sent its units to.</summary>
-        static Vector3 Ordered(Proc c)
+        static Vector3 Ordered(StartProcess c)
         {
             var m = Regex.Match(c.Log.Last(l => l.Contains("[NetTest] ordered")), @"\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
             float F(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
@@ -81,12 +35,12 @@ namespace TAKSuccessor.Tests
         }
 
         /// <summary>The texts of the labels drawn in the start's last frame, each between "|".</summary>
-        static string Labels(Proc c) => "|" + string.Join("|", c.Do("screen").Where(l => l.StartsWith("Label")).Select(l => l.Split('"')[1])) + "|";
+        static string Labels(StartProcess c) => "|" + string.Join("|", c.Do("screen").Where(l => l.StartsWith("Label")).Select(l => l.Split('"')[1])) + "|";
 
         static bool Near(float x, float z, Vector3 p) => Mathf.Abs(x - p.x) < 0.6f && Mathf.Abs(z - p.z) < 0.6f;
 
         /// <summary>Where "world NAME" puts an object: x and z.</summary>
-        static Vector3 Seen(Proc c, string name)
+        static Vector3 Seen(StartProcess c, string name)
         {
             var m = Regex.Match(c.Do("world " + name).FirstOrDefault() ?? "", @"\(([-\d.]+), [-\d.]+, ([-\d.]+)\)");
             return m.Success ? new Vector3(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), 0,
@@ -96,8 +50,8 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void AHostAndAJoinerMeetInTheRoomStartAndTheJoinersOrderRunsOnTheHost()
         {
-            using var host = new Proc();
-            using var joiner = new Proc("-takjoin", "127.0.0.1");
+            using var host = new StartProcess(null);
+            using var joiner = new StartProcess(null, "-takjoin", "127.0.0.1");
             // Play an Opponent, Host a Game, and the dialog's OK with its defaults.
             host.Do("wait 5", At(419, 136, 161, 243), "wait 110", At(467, 406, 57, 57), "wait 2", At(381, 315, 39, 51), "wait 2");
             Assert.True(host.Said("[Net] Hosting"));
@@ -121,7 +75,7 @@ namespace TAKSuccessor.Tests
                 NetLobby.HostSetOptions(monarchExpendable: false, startWithArmy: false);
                 NetLobby.Request("race", 1);
                 NetLobby.Say("héllo ✓");
-                using var c = new Proc("-takjoin", "127.0.0.1");
+                using var c = new StartProcess(null, "-takjoin", "127.0.0.1");
 
                 // The hook joins without the password: refused, and the reason shows on the game list.
                 c.Do("wait 5", At(419, 136, 161, 243));

@@ -1,10 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static TAKSuccessor.Tests.StartProcess;
 
 namespace TAKSuccessor.Tests
 {
@@ -13,18 +12,17 @@ namespace TAKSuccessor.Tests
     public sealed class OnlineTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "tak-online-" + Path.GetRandomFileName());
-        readonly List<Game> games = new List<Game>();
+        readonly List<StartProcess> games = new List<StartProcess>();
 
-        /// <summary>A click on the middle of a rect of the 640x480 art pages.</summary>
-        static string At(float x, float y, float w, float h) => FormattableString.Invariant($"click {160 + 1.5f * (x + w / 2)} {1.5f * (y + h / 2)}");
         static readonly string Clear = string.Join("\n", Enumerable.Repeat("key Backspace", 20));
         /// <summary>Main menu, Play an Opponent, wait out the network search, the Boneyards button.</summary>
         const string ToLogin = "wait 5\nclick 910 386\nwait 110\nclick 841 86\nwait 3";
         static string Guest(string name) => $"{ToLogin}\n{At(134, 130, 131, 20)}\n{Clear}\ntype {name}\nkey Enter\nwait 5";
 
-        Game Start(bool linked = true)
+        StartProcess Start(bool linked = true)
         {
-            var g = new Game(Path.Combine(dir, "p" + games.Count), Path.Combine(dir, "services"), linked);
+            var g = new StartProcess(new Dictionary<string, string> {
+                ["STANDIN_SERVICES_DIR"] = Path.Combine(dir, "services"), ["STANDIN_CLOUD_PROJECT_ID"] = linked ? "tak-test" : "" });
             games.Add(g);
             return g;
         }
@@ -60,7 +58,7 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void AHostedBattleIsListedElsewhereAndJoinedThroughItsRelayCode()
         {
-            Game a = Start(), b = Start();
+            StartProcess a = Start(), b = Start();
             a.Do(Guest("Ann"), At(535, 404, 60, 57), "wait 2", "key Enter", "wait 5");
             b.Do(Guest("Bob"), "key F5", "wait 2");
             Assert.Contains(b.Do("screen"), l => l.StartsWith("Label \"Ann's battle\""));
@@ -73,7 +71,7 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void ARoomMessageAndAPageReachTheOtherPlayer()
         {
-            Game a = Start(), b = Start();
+            StartProcess a = Start(), b = Start();
             a.Do(Guest("Ann"));
             b.Do(Guest("Bob"));
             a.Do(At(50, 360, 322, 20), "type hello Bob", "key Enter", "wait 2");
@@ -81,43 +79,6 @@ namespace TAKSuccessor.Tests
             // People tab: Bob first, then Ann; select her, the action button pages.
             b.Do(At(472, 93, 42, 40), "wait 2", At(432, 160, 142, 15), At(488, 351, 51, 37), "wait 2", "type rematch?", "key Enter", "wait 2");
             Assert.Contains(a.Do("wait 2", "screen"), l => l.StartsWith("Label \"[Page from Bob] rematch?\""));
-        }
-
-        /// <summary>One start program: commands to its input, its output back up to a marker.</summary>
-        sealed class Game : IDisposable
-        {
-            readonly Process p;
-            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-            int marks;
-
-            public Game(string data, string services, bool linked)
-            {
-                var si = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "TAKHost.dll") + "\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
-                si.Environment["STANDIN_DATA"] = data;
-                si.Environment["STANDIN_SERVICES_DIR"] = services;
-                si.Environment["STANDIN_CLOUD_PROJECT_ID"] = linked ? "tak-test" : "";
-                p = Process.Start(si);
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-                p.BeginOutputReadLine();
-            }
-
-            /// <summary>Runs the commands (lines); an unknown command ends the batch, as the start echoes it.</summary>
-            public List<string> Do(params string[] commands)
-            {
-                string mark = "mark" + ++marks;
-                p.StandardInput.WriteLine(string.Join("\n", commands) + "\n" + mark);
-                p.StandardInput.Flush();
-                var got = new List<string>();
-                for (string l; lines.TryTake(out l, TimeSpan.FromSeconds(60)) && l != "unknown command: " + mark;) got.Add(l);
-                return got;
-            }
-
-            public void Dispose()
-            {
-                try { p.Kill(true); p.WaitForExit(5000); } catch (InvalidOperationException) { }
-                p.Dispose();
-            }
         }
     }
 }
