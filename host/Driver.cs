@@ -31,11 +31,23 @@ namespace TAKHost
 
         public Driver(TextWriter output) { this.output = output; }
 
-        /// <summary>Carries out one command; false when the run should end.</summary>
+        /// <summary>Carries out one command (a line it can't read gets one line saying so); false
+        /// when the run should end.</summary>
         public bool Do(string line)
         {
+            try { Command(line); }
+            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or OverflowException or ArgumentException)
+            {
+                output.WriteLine("can't read: " + line.Trim());
+            }
+            output.Flush();
+            return !Player.QuitRequested;
+        }
+
+        void Command(string line)
+        {
             string[] w = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            if (w.Length == 0 || w[0].StartsWith("#")) return true;
+            if (w.Length == 0 || w[0].StartsWith("#")) return;
             string rest = line.Trim().Substring(w[0].Length).Trim();
             switch (w[0].ToLowerInvariant())
             {
@@ -61,8 +73,6 @@ namespace TAKHost
                 case "quit": Application.Quit(); break;
                 default: output.WriteLine("unknown command: " + w[0]); break;
             }
-            output.Flush();
-            return !Player.QuitRequested;
         }
 
         /// <summary>Runs frames; stops early when the game quits.</summary>
