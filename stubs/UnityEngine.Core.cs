@@ -197,9 +197,6 @@ namespace UnityEngine
     /// <summary>A data asset; lives outside the scene.</summary>
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        /// <summary>A new instance; Awake and OnEnable run if the type declares them.</summary>
-        public static ScriptableObject CreateInstance(Type type) { var s = (ScriptableObject)Cloner.New(type); Wake(s); return s; }
         internal static void Wake(ScriptableObject s) { var m = Msgs.For(s.GetType()); Player.Call(m.awake, s); Player.Call(m.onEnable, s); }
     }
 
@@ -1280,15 +1277,13 @@ namespace UnityEngine
         internal static void Reset() => loaded.Clear();
     }
 
-    /// <summary>The window: 1280 x 720 unless the host says otherwise.</summary>
+    /// <summary>The window: 1280 x 720.</summary>
     public static class Screen
     {
         static int w = 1280, h = 720;
         public static int width => w;
         public static int height => h;
         public static float dpi => 96f;
-        /// <summary>Host-facing.</summary>
-        public static void SetSize(int width, int height) { w = width; h = height; }
     }
 
     public static class Cursor { public static CursorLockMode lockState { get; set; } }

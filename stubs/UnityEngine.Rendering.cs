@@ -821,7 +821,6 @@ namespace UnityEngine
         readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly HashSet<int> triggers = new HashSet<int>();
-        readonly Dictionary<HumanBodyBones, Transform> boneMap = new Dictionary<HumanBodyBones, Transform>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters =>
@@ -830,9 +829,7 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         /// <summary>False unless the host sets it.</summary>
         public bool isHuman { get; set; }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => boneMap.TryGetValue(humanBoneId, out Transform t) ? t : null;
-        /// <summary>Host-facing: names a humanoid bone for GetBoneTransform.</summary>
-        public void SetBoneTransform(HumanBodyBones humanBoneId, Transform bone) => boneMap[humanBoneId] = bone;
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
 
         /// <summary>A stable 32-bit FNV-1a hash of the name.</summary>
         public static int StringToHash(string name)
