@@ -1124,15 +1124,14 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Console.WriteLine("Error: " + exception);
     }
 
-    /// <summary>Paths and settings of the running player; the paths have setters for the host.</summary>
+    /// <summary>Paths and settings of the running player; the host sets the paths.</summary>
     public static class Application
     {
-        static string pdp, sap, dp, cpi;
-        static string Root => Environment.GetEnvironmentVariable("STANDIN_DATA") is { Length: > 0 } r ? r : Path.Combine(AppContext.BaseDirectory, "player");
-        /// <summary>root/persistent (created on use).</summary>
-        public static string persistentDataPath { get { var p = pdp ?? Path.Combine(Root, "persistent"); Directory.CreateDirectory(p); return p; } set => pdp = value; }
-        public static string streamingAssetsPath { get => sap ?? Path.Combine(Root, "StreamingAssets"); set => sap = value; }
-        public static string dataPath { get => dp ?? Path.Combine(Root, "Data"); set => dp = value; }
+        static string pdp, cpi;
+        /// <summary>Created on use.</summary>
+        public static string persistentDataPath { get { Directory.CreateDirectory(pdp); return pdp; } set => pdp = value; }
+        public static string streamingAssetsPath { get; set; }
+        public static string dataPath { get; set; }
         public static string cloudProjectId { get => cpi ?? Environment.GetEnvironmentVariable("STANDIN_CLOUD_PROJECT_ID") ?? ""; set => cpi = value; }
         public static string version { get; set; } = "1.0";
         public static bool isEditor { get; set; }

@@ -10,6 +10,7 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void FileNamesAndTheMapListFollowTheFolder()
         {
+            Play.Fresh();
             Assert.Equal("Map.takmap", MapLibrary.FileNameFor("  "));
             Assert.Equal("a_b.takmap", MapLibrary.FileNameFor("a/b"));
 
