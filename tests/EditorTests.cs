@@ -290,6 +290,7 @@ namespace TAKSuccessor.Tests
             Assert.True(Driver.ClickText("New Map  (192 x 192 m, 2p)"));
             Driver.Frames(2);
             Assert.Equal(saved, MapTests.Whole(MapLoader.Current));
+            Assert.Contains(GuiFrame.LastDrawn, c => c.Text == "New Map");   // the Battle page again, on the new map
             Driver.Click(new Vector2(1005, 649));
             Driver.Frames(2);
             var monarch = Unit.All.First(u => u.faction == 0 && u.unitType == UnitType.Monarch);

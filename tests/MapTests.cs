@@ -24,19 +24,6 @@ namespace TAKSuccessor.Tests
             string.Join(",", m.splat.Cast<float>().Select(h => h.ToString("R"))));
 
         [Fact]
-        public void SaveThenLoadGivesTheSameMap()
-        {
-            var m = MapGenerator.Create("Two fords", 128, MapGenerator.Preset.River, 3, true);
-            m.author = "Tester";
-            m.description = "Über the river, 2 fords";
-            m.playArea = new Vector4(-50f, -55f, 50f, 55f);
-            m.preview = Convert.ToBase64String(MapBuilder.PreviewPng(m, 32));
-            string path = Temp("a.takmap");
-            m.Save(path);
-            Assert.Equal(Whole(m), Whole(MapData.Load(path)));
-        }
-
-        [Fact]
         public void TheHeaderReadsWithoutTheBody()
         {
             var m = MapGenerator.Create("Lake", 128, MapGenerator.Preset.Lake, 4, true);

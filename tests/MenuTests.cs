@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using TAKHost;
-using TAKSuccessor.Maps;
 using TAKSuccessor.RTS;
 using TAKSuccessor.Units;
 using UnityEngine;
@@ -12,15 +11,14 @@ using Xunit;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 11: the menu pages, battle setup, camera, F1/F2 menus, shader warm-up and
-    /// the outcome screens, played through the start's input. The TAK pages are 640x480 art
+    /// <summary>Issue 11: the menu pages, battle setup, camera, F1/F2 menus and shader warm-up,
+    /// played through the start's input (the outcome screen is OutcomeTests'). The TAK pages are 640x480 art
     /// scaled x1.5 and offset 160 px in x; Px turns a layout point into a screen point.</summary>
     public class MenuTests
     {
         static Vector2 Px(float x, float y, float dx = 0, float dy = 0) => new Vector2(160 + (x + dx) * 1.5f, (y + dy) * 1.5f);
         static void Click(Vector2 p, int button = 0) => Driver.Click(p, button);
         static bool Drawn(string text) => GuiFrame.LastDrawn.Any(c => c.Text == text);
-        static string[] Labels => GuiFrame.LastDrawn.Where(c => c.Kind == "Label").Select(c => c.Text).ToArray();
 
         /// <summary>Boots in a fresh data folder after `before` has put files or prefs there.</summary>
         static void Boot(Action before = null)
@@ -89,23 +87,6 @@ namespace TAKSuccessor.Tests
             Assert.True(Players.IsAI(2));
             Assert.False(MatchSettings.MonarchExpendable);
             for (int f = 0; f < 3; f++) Assert.Equal(14, Unit.All.Count(u => u.faction == f));
-        }
-
-        [Fact]
-        public void AMapPickedOnTheBattlePageIsPlayed()
-        {
-            Boot(() =>
-            {
-                Directory.CreateDirectory(MapLibrary.GameFolder);
-                MapData.CreateFlat("Duel", 128, "grass").Save(Path.Combine(MapLibrary.GameFolder, "Duel.takmap"));
-            });
-            Driver.Key("Enter");
-            Click(Px(380, 309));                                   // the second row: the map file
-            Play.Frames(2);
-            Assert.Equal("Duel", MapLoader.Current?.name);
-            Assert.True(Drawn("Duel"));                            // the Battle page again, on the new map
-            Click(Px(563, 432));
-            Assert.False(MatchSettings.InSetup);
         }
 
         [Fact]
@@ -262,23 +243,6 @@ namespace TAKSuccessor.Tests
             Assert.DoesNotContain("Label", output);
             string file = Path.Combine(data, "persistent", ShaderWarmup.Folder, "Null.graphicsstate");
             Assert.True(File.ReadAllLines(file).Length > 1);
-        }
-
-        [Fact]
-        public void TheVictoryScreenShowsTheMatchStats()
-        {
-            Play.Game();
-            Play.StartMatch();
-            Monarch.For(1).Unit.TakeDamage(100000, Monarch.For(0).Unit);
-            Play.Frames(30);
-            var row = Labels.SkipWhile(t => t != "You  *").Take(6).ToArray();
-            Assert.Equal(new[] { "You  *", "0", "1", "0" }, row.Take(4));   // built, kills, losses
-            Assert.Equal("10", row[5]);                            // score: 10 a kill
-            Assert.Equal("1", Labels.SkipWhile(t => t != "Computer 1").ElementAt(3));   // its loss
-            Assert.True(TakMenus.Open);
-            Click(Px(553, 432));                                   // keep watching
-            Assert.False(Drawn("Score"));
-            Assert.False(TakMenus.Open);
         }
     }
 }

@@ -8,7 +8,8 @@ using Xunit;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 7: who wins (GameOutcome) and group orders (Formation), in the start's scene.</summary>
+    /// <summary>Issue 7: who wins (GameOutcome) and the outcome screen, and group orders
+    /// (Formation), in the start's scene.</summary>
     public class OutcomeTests
     {
         static void Kill(int faction) => Monarch.For(faction).Unit.TakeDamage(100000);
@@ -24,13 +25,22 @@ namespace TAKSuccessor.Tests
             Play.Game();
             Play.StartMatch();
             var go = GameOutcome.Instance;
-            Kill(1);
+            Monarch.For(1).Unit.TakeDamage(100000, Monarch.For(0).Unit);
             Play.Frames(30);
             Assert.True(go.IsOver);
             Assert.Equal(new[] { 1 }, go.Defeated);
             Assert.Equal(0, go.Winner);
             Assert.True(go.LocalWon);
             Assert.True(Outcome("Victory"));
+            var labels = GuiFrame.LastDrawn.Where(c => c.Kind == "Label").Select(c => c.Text).ToArray();
+            var row = labels.SkipWhile(t => t != "You  *").Take(6).ToArray();
+            Assert.Equal(new[] { "You  *", "0", "1", "0" }, row.Take(4));   // built, kills, losses
+            Assert.Equal("10", row[5]);                            // score: 10 a kill
+            Assert.Equal("1", labels.SkipWhile(t => t != "Computer 1").ElementAt(3));   // its loss
+            Assert.True(TakMenus.Open);
+            Driver.Click(new Vector2(990, 648));                   // keep watching the battle
+            Assert.DoesNotContain(GuiFrame.LastDrawn, c => c.Text == "Score");
+            Assert.False(TakMenus.Open);
         }
 
         [Fact]
