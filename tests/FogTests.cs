@@ -1,23 +1,16 @@
 using System.Linq;
-using TAKSuccessor.Buildings;
 using TAKSuccessor.RTS;
 using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
 using Xunit;
+using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
     /// <summary>Issue 6: the fog of war, in the start's scene (the armies face each other 20 m apart).</summary>
     public class FogTests
     {
-        static Unit Spawn(UnitType type, int faction, Vector3 at)
-        {
-            var u = Object.Instantiate(BuildingRegistry.Instance.UnitPrefab(faction, type), at, Quaternion.identity);
-            u.faction = faction;
-            return u;
-        }
-
         /// <summary>The swordsman of this side nearest to the middle of the field.</summary>
         static Unit Front(int faction) => Unit.All.Where(u => u.faction == faction && u.unitType == UnitType.Swordsman)
                                                   .OrderBy(u => Mathf.Abs(u.transform.position.x)).First();
@@ -29,7 +22,7 @@ namespace TAKSuccessor.Tests
             Play.StartMatch();
             var fog = FogOfWar.Instance;
             // It reaches 20 m but sees 9: it fires only where its side sees.
-            var catapult = Spawn(UnitType.Catapult, 0, new Vector3(0f, 0f, -4f));
+            var catapult = Spawn("Catapult", 0, new Vector3(0f, 0f, -4f));
             catapult.autoFireOnSpotted = true;
             Unit enemy = Front(1), scout = Front(0);
             Vector3 there = enemy.transform.position;
@@ -57,7 +50,7 @@ namespace TAKSuccessor.Tests
                 Play.Game(("TAK.Slot2.Type", (int)SlotType.AI), ("TAK.Slot2.Team", team));
                 Play.StartMatch();
                 Vector3 p = Monarch.For(2).transform.position + new Vector3(0f, 0f, 5f);
-                var enemy = Spawn(UnitType.Swordsman, 1, p);
+                var enemy = Spawn("Swordsman", 1, p);
                 Play.Frames(10);
                 Assert.Equal(team == 1, FogOfWar.Instance.IsVisible(0, p));
                 Assert.Equal(team == 1, FogOfWar.Instance.IsExplored(p));
@@ -71,7 +64,7 @@ namespace TAKSuccessor.Tests
             Play.Game(("TAK.StartWithArmy", 1));
             Play.StartMatch();
             // Cloaked 7 m in front of the local army; passive, so it does not break its cover by fighting.
-            var enemy = Spawn(UnitType.Swordsman, 1, new Vector3(0f, 0f, -3f));
+            var enemy = Spawn("Swordsman", 1, new Vector3(0f, 0f, -3f));
             enemy.stance = UnitStance.Passive;
             var fx = StatusEffects.On(enemy);
             fx.Cloak(60f);

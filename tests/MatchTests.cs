@@ -7,6 +7,7 @@ using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
 using Xunit;
+using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
@@ -23,7 +24,6 @@ namespace TAKSuccessor.Tests
             foreach (var brain in UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)) brain.enabled &= ai;
         }
 
-        static Unit[] Mine(int f, UnitType t) => Unit.All.Where(u => u.faction == f && u.unitType == t && u.IsAlive).ToArray();
         static T Own<T>(int f) where T : Building => Building.AllBuildings.OfType<T>().FirstOrDefault(b => b.faction == f && b.GetType() == typeof(T));
         static BuildingRegistry Reg => BuildingRegistry.Instance;
 
@@ -48,7 +48,7 @@ namespace TAKSuccessor.Tests
         public void BuildersRaiseAnExtractorOnAWellTheThreeTrainingHallsAndAUnitSite()
         {
             Match();
-            var b = Mine(0, UnitType.Builder).Select(u => u.GetComponent<Constructor>()).ToArray();
+            var b = Mine(UnitType.Builder).Select(u => u.GetComponent<Constructor>()).ToArray();
             var well = SacredStone.FindNearestFree(b[0].transform.position, 30f);
             Cmd.BuildPlan(b[0], new BuildPlan { prefab = Reg.ExtractorPrefab(0), stone = well, position = well.transform.position, faction = 0 }, false);
             Assert.True(Until(() => well.occupant != null && well.occupant.IsComplete, 900));
@@ -58,7 +58,7 @@ namespace TAKSuccessor.Tests
             Cmd.BuildPlan(b[0], Plan(Reg.BarracksPrefab(0), -13f, -14f), false);
             Cmd.BuildPlan(b[0], Plan(Reg.SiegeWorkshopPrefab(0), -13f, -4f), true);
             Cmd.BuildPlan(b[1], Plan(Reg.StablePrefab(0), 13f, -14f), false);
-            Cmd.BuildPlan(Mine(0, UnitType.Monarch)[0].GetComponent<Constructor>(),
+            Cmd.BuildPlan(Mine(UnitType.Monarch)[0].GetComponent<Constructor>(),
                 new BuildPlan { unitId = "WatchTower", position = new Vector3(-4f, 0f, -20f), faction = 0 }, false);
             Assert.True(Until(() => Building.AllBuildings.Count(x => x.faction == 0 && x.IsComplete) == 5
                 && Unit.All.Any(u => u.faction == 0 && u.Id == "WatchTower"), 4000));
@@ -81,7 +81,7 @@ namespace TAKSuccessor.Tests
             float p0 = bk.TrainProgress01;
             Play.Frames(30);
             Assert.Equal(0.2f / 8f, bk.TrainProgress01 - p0, 3);
-            Assert.Equal(3, Mine(0, UnitType.Swordsman).Length - 6);
+            Assert.Equal(3, Mine(UnitType.Swordsman).Length - 6);
         }
 
         [Fact]
@@ -111,18 +111,17 @@ namespace TAKSuccessor.Tests
         {
             Match();
             Crystal(0);
-            var cat = UnityEngine.Object.Instantiate(Reg.UnitPrefab(0, UnitType.Catapult), new Vector3(0f, 0f, -16f), Quaternion.identity);
-            cat.faction = 0;
+            var cat = Spawn("Catapult", 0, new Vector3(0f, 0f, -16f));
             var hits = new System.Collections.Generic.HashSet<string>();
             Action<Unit, Unit> hit = (v, a) => { if (a != null && a.faction == 0) hits.Add(a.Weapon?.id); };
             Unit.AnyDamaged += hit;
             try
             {
-                var monarch = Mine(0, UnitType.Monarch)[0];
+                var monarch = Mine(UnitType.Monarch)[0];
                 var army = Unit.All.Where(u => u.faction == 0 && (u.unitType == UnitType.Swordsman || u.unitType == UnitType.Archer)).ToList();
                 army.Add(cat);
                 Cmd.Order(army, new Vector3(0f, 0f, 12f), true, 1.6f, false);
-                var foe = Mine(1, UnitType.Swordsman)[0];
+                var foe = Mine(UnitType.Swordsman, 1)[0];
                 var skills = monarch.GetComponent<UnitSkills>();
                 int casts = UnitSkills.Casts;
                 Assert.True(Cmd.Skill(skills, skills.Get("Fireball"), foe.transform.position, foe));
@@ -139,9 +138,9 @@ namespace TAKSuccessor.Tests
             Play.Frames(250);                           // bodies lie down (8 s) before they can be worked
             var bodies = Remains.All.Where(r => r.faction == 1 && r.kind == RemainsKind.Body && r.Ready).ToList();
             Assert.True(bodies.Count >= 2);
-            var builder = Mine(0, UnitType.Builder)[0];
+            var builder = Mine(UnitType.Builder)[0];
             Assert.True(Cmd.Remains(builder, bodies[0]));
-            var king = Mine(0, UnitType.Monarch)[0];
+            var king = Mine(UnitType.Monarch)[0];
             int before = Unit.All.Count(u => u.faction == 0 && u.IsAlive && u.Id == bodies[1].unitId);
             Assert.True(Cmd.Remains(king, bodies[1]));
             Assert.True(Until(() => !bodies[0] && !bodies[1], 900));
@@ -153,7 +152,7 @@ namespace TAKSuccessor.Tests
         {
             Match();
             Crystal(0);
-            Mine(0, UnitType.Monarch)[0].TakeDamage(100000);
+            Mine(UnitType.Monarch)[0].TakeDamage(100000);
             Assert.Null(Monarch.For(0));
             var bk = Own<Barracks>(0);
             Assert.True(Cmd.Train(bk, bk.MonarchId));
@@ -166,11 +165,10 @@ namespace TAKSuccessor.Tests
         public void ATransportTakesOnlyWhoMayRideAndTheyGoDownWithIt()
         {
             Match();
-            var ship = UnityEngine.Object.Instantiate(Reg.UnitPrefab(0, "ARAAIRSHIP"), new Vector3(6f, 0f, -12f), Quaternion.identity);
-            ship.faction = 0;
+            var ship = Spawn("ARAAIRSHIP", 0, new Vector3(6f, 0f, -12f));
             Play.Frames(1);
-            var riders = Mine(0, UnitType.Swordsman).Take(3).ToList();
-            Assert.Equal(3, Cmd.Board(riders.Append(Mine(0, UnitType.Monarch)[0]).ToList(), ship));   // never the Monarch
+            var riders = Mine(UnitType.Swordsman).Take(3).ToList();
+            Assert.Equal(3, Cmd.Board(riders.Append(Mine(UnitType.Monarch)[0]).ToList(), ship));   // never the Monarch
             var t = Transport.Of(ship);
             Assert.Equal(15, t.Room);                   // 18 seats, three promised while they walk over
             Assert.True(Until(() => t.Count == 3, 600));
@@ -207,7 +205,7 @@ namespace TAKSuccessor.Tests
             Cmd.Train(bk, "Swordsman");                 // 5/s against an income of 1/s
             Play.Frames(10);
             Assert.Equal(1f, pool.Efficiency);          // a drain above income is served while mana lasts
-            Mine(0, UnitType.Monarch)[0].TakeDamage(100000);
+            Mine(UnitType.Monarch)[0].TakeDamage(100000);
             Play.Frames(3);
             Assert.True(pool.mana <= 1f);               // his 100 storage went with him
             Assert.Equal(0f, pool.Efficiency);          // empty, no income: nothing is served
@@ -262,7 +260,7 @@ namespace TAKSuccessor.Tests
             Crystal(0);
             var bk = Own<Barracks>(0);
             Assert.False(Cmd.Train(bk, bk.MonarchId));  // he lives
-            Mine(0, UnitType.Monarch)[0].TakeDamage(100000);
+            Mine(UnitType.Monarch)[0].TakeDamage(100000);
             Assert.Equal("Barracks", Monarch.RevivePlaces(0));
             var stable = Building.Place(Reg.StablePrefab(0), new Vector3(14f, 0f, -14f), Quaternion.identity, 0);
             stable.CompleteInstantly();
@@ -277,8 +275,8 @@ namespace TAKSuccessor.Tests
         public void VeteranLevelsRanksAndTheirDamageFollowTheThresholds()
         {
             Match();
-            var sw = Mine(0, UnitType.Swordsman);
-            var foes = Mine(1, UnitType.Archer);
+            var sw = Mine(UnitType.Swordsman);
+            var foes = Mine(UnitType.Archer, 1);
             sw[0].AddExperience(39);                    // 20 xp a level for a swordsman
             Assert.Equal(1, sw[0].VeteranLevel);
             Assert.Equal(1, sw[0].ExperienceToNext);
@@ -301,10 +299,10 @@ namespace TAKSuccessor.Tests
         public void SkillsAreRefusedOnTheWrongTargetOnCooldownAndShortOfManaAndCastInRange()
         {
             Match();
-            var king = Mine(0, UnitType.Monarch)[0];
+            var king = Mine(UnitType.Monarch)[0];
             var us = king.GetComponent<UnitSkills>();
             var fire = us.Get("Fireball");
-            var foe = Mine(1, UnitType.Swordsman)[0];
+            var foe = Mine(UnitType.Swordsman, 1)[0];
             Assert.False(Cmd.Skill(us, us.Get("Heal"), foe.transform.position, foe));   // heals friends only
             Assert.False(us.InRange(fire, foe.transform.position, foe));
             float castFrom = -1f;

@@ -193,8 +193,7 @@ namespace TAKSuccessor.Tests
             Play.Game();
             Play.StartMatch();
             var monarch = Monarch.For(0).Unit;
-            Vector3 s = Camera.main.WorldToScreenPoint(monarch.transform.position + Vector3.up);
-            Click(new Vector2(s.x, Screen.height - s.y));
+            Click(Play.At(monarch));
             Driver.Key("F2");
             Assert.True(Drawn("400 / 400"));
             Assert.True(Drawn("Royal Sword"));

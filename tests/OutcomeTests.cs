@@ -113,9 +113,8 @@ namespace TAKSuccessor.Tests
             Play.Game(("TAK.StartWithArmy", 1));
             Play.StartMatch();
             Vector3 p = new Vector3(-12f, 0f, -14f);
-            Vector3 s = Camera.main.WorldToScreenPoint(p);
             Driver.Key("ctrl+a");
-            Driver.Click(new Vector2(s.x, Screen.height - s.y));
+            Driver.Click(Play.At(p, 0f));
             var us = Own();
             var goals = us.Select(Goal).ToList();
             Assert.Equal(14, us.Count);

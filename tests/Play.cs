@@ -1,5 +1,8 @@
 using System.IO;
+using System.Linq;
 using TAKHost;
+using TAKSuccessor.Buildings;
+using TAKSuccessor.Units;
 using UnityEngine;
 
 namespace TAKSuccessor.Tests
@@ -46,5 +49,24 @@ namespace TAKSuccessor.Tests
         }
 
         public static void Frames(int n) => Driver.Frames(n);
+
+        /// <summary>A unit made from the registry's prefab, as the match makes its armies.</summary>
+        public static Unit Spawn(string id, int faction, Vector3 at)
+        {
+            Unit u = Object.Instantiate(BuildingRegistry.Instance.UnitPrefab(faction, id), at, Quaternion.identity);
+            u.faction = faction;
+            return u;
+        }
+
+        /// <summary>The living units of this type of a side (the local player's unless named).</summary>
+        public static Unit[] Mine(UnitType t, int f = 0) => Unit.All.Where(u => u.faction == f && u.unitType == t && u.IsAlive).ToArray();
+
+        /// <summary>A world point as the GUI point the start clicks.</summary>
+        public static Vector2 At(Vector3 w, float up = 0.9f)
+        {
+            Vector3 p = Camera.main.WorldToScreenPoint(w + Vector3.up * up);
+            return new Vector2(p.x, Screen.height - p.y);
+        }
+        public static Vector2 At(Component c) => At(c.transform.position);
     }
 }

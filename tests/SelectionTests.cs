@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using TAKHost;
 using TAKSuccessor.Buildings;
@@ -6,6 +5,7 @@ using TAKSuccessor.RTS;
 using TAKSuccessor.Units;
 using UnityEngine;
 using Xunit;
+using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
@@ -15,24 +15,7 @@ namespace TAKSuccessor.Tests
     public class SelectionTests
     {
         static SelectionManager Sel => Object.FindFirstObjectByType<SelectionManager>();
-        static List<Unit> Mine(UnitType t) => Unit.All.Where(u => u.faction == 0 && u.unitType == t).ToList();
         static Barracks OwnBarracks => Barracks.All.First(b => b.faction == 0);
-        /// <summary>A unit made from the registry's prefab, as the match makes its armies.</summary>
-        static Unit Spawn(string id, int faction, Vector3 at)
-        {
-            Unit u = Object.Instantiate(BuildingRegistry.Instance.UnitPrefab(faction, id), at, Quaternion.identity);
-            u.faction = faction;
-            Play.Frames(5);                                                      // the fog shows it
-            return u;
-        }
-
-        /// <summary>A world point as the GUI point the start clicks.</summary>
-        static Vector2 At(Vector3 w, float up = 0.9f)
-        {
-            Vector3 p = Camera.main.WorldToScreenPoint(w + Vector3.up * up);
-            return new Vector2(p.x, UnityEngine.Screen.height - p.y);
-        }
-        static Vector2 At(Component c) => At(c.transform.position);
         /// <summary>A TAK plate socket's centre (panel-frame units, 29 px sockets).</summary>
         static Vector2 Socket(float x, float y) => TakHud.P(x, y, 29f, 29f).center;
 
@@ -91,6 +74,7 @@ namespace TAKSuccessor.Tests
             Assert.Equal(UnitOrder.Kind.Move, kind);
             Assert.True(Vector3.Distance(goal, new Vector3(-20f, 0f, -12f)) < 1.5f);
             Unit enemy = Spawn("Swordsman", 1, new Vector3(-7f, 0f, -6f));
+            Play.Frames(5);                                                      // the fog shows it
             Driver.Click(At(enemy));
             Assert.True(sword.TryGetCurrentGoal(out _, out kind));
             Assert.Equal(UnitOrder.Kind.Attack, kind);
@@ -145,6 +129,7 @@ namespace TAKSuccessor.Tests
             Unit monarch = Mine(UnitType.Monarch)[0], sword = Mine(UnitType.Swordsman)[0];
             Driver.Click(At(monarch));
             Unit enemy = Spawn("Swordsman", 1, new Vector3(-2f, 0f, -17f));
+            Play.Frames(5);                                                      // the fog shows it
             Driver.Key("D");                                                     // Fireball
             Driver.Click(At(enemy));
             Assert.Equal("Fireball", monarch.SkillSet.Current?.id);
