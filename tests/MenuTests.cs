@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using TAKHost;
@@ -20,15 +19,6 @@ namespace TAKSuccessor.Tests
         static void Click(Vector2 p, int button = 0) => Driver.Click(p, button);
         static bool Drawn(string text) => GuiFrame.LastDrawn.Any(c => c.Text == text);
 
-        /// <summary>Boots in a fresh data folder after `before` has put files or prefs there.</summary>
-        static void Boot(Action before = null)
-        {
-            Play.Fresh();
-            before?.Invoke();
-            Scenes.Boot(false);
-            Play.Frames(2);
-        }
-
         static void Hold(Key k, int frames)
         {
             InputFeed.KeyDown(k);
@@ -40,7 +30,7 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void MainMenuPagesAndOptionsApplyAndPersist()
         {
-            Boot(() => { PlayerPrefs.SetInt("TAK.Gfx.Shadows", 2); PlayerPrefs.Save(); });
+            Play.Game(("TAK.Gfx.Shadows", 2));
             Assert.Equal(150f, QualitySettings.shadowDistance);   // a kept choice applies at start
             Click(Px(114, 286));                                   // the Machine: the Battle page
             Assert.True(Drawn("Game Information"));
@@ -70,7 +60,7 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void BattleSetupChoicesMakeTheMatch()
         {
-            Boot();
+            Play.Game();
             Driver.Key("Enter");
             Click(Px(100, 105));                                   // seat 3: open -> computer
             Click(Px(230, 83));                                    // seat 2's race: Taros
@@ -204,13 +194,12 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void ShaderWarmupHoldsTheMenuUntilItIsDone()
         {
-            Boot(() =>
-            {
-                string dir = Path.Combine(Application.streamingAssetsPath, ShaderWarmup.Folder);
-                Directory.CreateDirectory(dir);
-                File.WriteAllLines(Path.Combine(dir, "Null.graphicsstate"), Enumerable.Range(0, 1000).Select(i => "S" + i + "||2000"));
-            });
-            Play.Frames(14);
+            Play.Fresh();
+            string dir = Path.Combine(Application.streamingAssetsPath, ShaderWarmup.Folder);
+            Directory.CreateDirectory(dir);
+            File.WriteAllLines(Path.Combine(dir, "Null.graphicsstate"), Enumerable.Range(0, 1000).Select(i => "S" + i + "||2000"));
+            Scenes.Boot(false);
+            Play.Frames(16);
             Assert.True(ShaderWarmup.Busy);
             Assert.True(Drawn("Preparing the battlefield"));
             Driver.Key("Enter");                                   // swallowed by the warm-up screen
@@ -225,22 +214,11 @@ namespace TAKSuccessor.Tests
         [Fact]
         public void GscTraceWritesItsFileAndQuits()
         {
-            string data = Path.Combine(Path.GetTempPath(), "tak-trace-" + Path.GetRandomFileName());
-            var run = new ProcessStartInfo("dotnet", "TAKHost.dll -gsctrace")
-            {
-                WorkingDirectory = AppContext.BaseDirectory,
-                RedirectStandardInput = true, RedirectStandardOutput = true,
-            };
-            run.Environment["STANDIN_DATA"] = data;
-            using var p = Process.Start(run);
-            p.StandardInput.WriteLine("wait 3000");
-            p.StandardInput.WriteLine("screen");                   // never reached: the game quit
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(60000));
-            Assert.Contains("[Warmup] Recording:", output);
-            Assert.DoesNotContain("Label", output);
-            string file = Path.Combine(data, "persistent", ShaderWarmup.Folder, "Null.graphicsstate");
+            using var p = new StartProcess(null, "-gsctrace");
+            Assert.Throws<TimeoutException>(() => p.Do("wait 3000", "screen"));   // the game quit: no answer
+            Assert.True(p.Said("[Warmup] Recording:"));
+            Assert.False(p.Said("Label"));
+            string file = Path.Combine(p.Data, "persistent", ShaderWarmup.Folder, "Null.graphicsstate");
             Assert.True(File.ReadAllLines(file).Length > 1);
         }
     }

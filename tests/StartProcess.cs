@@ -13,7 +13,7 @@ namespace TAKSuccessor.Tests
     sealed class StartProcess : IDisposable
     {
         readonly Process p;
-        readonly string data = Path.Combine(Path.GetTempPath(), "tak-proc-" + Path.GetRandomFileName());
+        public readonly string Data = Path.Combine(Path.GetTempPath(), "tak-proc-" + Path.GetRandomFileName());
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         public readonly List<string> Log = new List<string>();
         int mark;
@@ -23,7 +23,7 @@ namespace TAKSuccessor.Tests
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TAKHost.dll"));
             foreach (var a in args) psi.ArgumentList.Add(a);
-            psi.Environment["STANDIN_DATA"] = data;
+            psi.Environment["STANDIN_DATA"] = Data;
             foreach (var s in settings ?? new Dictionary<string, string>()) psi.Environment[s.Key] = s.Value;
             p = Process.Start(psi);
             p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
@@ -52,7 +52,7 @@ namespace TAKSuccessor.Tests
         {
             try { p.Kill(true); p.WaitForExit(5000); } catch (InvalidOperationException) { }
             p.Dispose();
-            try { Directory.Delete(data, true); } catch (IOException) { }
+            try { Directory.Delete(Data, true); } catch (IOException) { }
         }
     }
 }
