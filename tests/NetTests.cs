@@ -71,7 +71,7 @@ namespace TAKSuccessor.Tests
             Play.Game();
             try
             {
-                Assert.True(NetSession.Instance.Host("Hôst", "Wire ✓", "pw"));
+                Assert.True(NetSession.Instance.Host("Hôst", "Wire ✓", "pw1"));
                 NetLobby.HostSetOptions(monarchExpendable: false, startWithArmy: false);
                 NetLobby.Request("race", 1);
                 NetLobby.Say("héllo ✓");
@@ -82,10 +82,19 @@ namespace TAKSuccessor.Tests
                 Until(() => Labels(c).Contains("|Wrong password.|"), c);
                 Assert.Equal(1, NetLobby.HumanCount);
 
-                // Without a password it joins by address, and its "ready" request reaches the host.
-                NetLobby.Password = "";
-                c.Do(At(113, 406, 57, 57), "wait 2", At(242, 199, 153, 20), "type 127.0.0.1", At(378, 242, 39, 51));
+                // With the password typed on the IP dialog it joins by address, and its "ready" request reaches the host.
+                c.Do(At(113, 406, 57, 57), "wait 2", At(242, 199, 153, 20), "type 127.0.0.1", At(242, 150, 153, 20), "type pw1", At(378, 242, 39, 51));
                 Until(() => NetLobby.Seats[1].Human && NetLobby.Seats[1].ready, c);
+
+                // It leaves; on the game list "PW1" is refused and "pw1" lets it in again.
+                c.Do(At(59, 407, 39, 51), "wait 2");
+                Until(() => NetLobby.HumanCount == 1 && Labels(c).Contains("|Wire ✓|"), c);
+                void JoinFromList(string pw) => c.Do(At(65, 126, 288, 22), At(415, 302, 164, 22), "key Backspace", "key Backspace", "key Backspace", "type " + pw, At(541, 407, 39, 54), "wait 2");
+                JoinFromList("PW1");
+                Until(() => Labels(c).Contains("|Wrong password.|") && Labels(c).Contains("|Wire ✓|"), c);
+                Assert.Equal(1, NetLobby.HumanCount);
+                JoinFromList("pw1");
+                Until(() => NetLobby.Seats[1].Human, c);
                 var rows = new[] { "|Wire ✓|1. Hôst|Taros|Team 1|2. ", "|Aramon|Team 2|3. Open|", "|Hôst: héllo ✓|", " joined.|" };
                 Until(() => { string room = Labels(c); return rows.All(room.Contains); }, c);
 

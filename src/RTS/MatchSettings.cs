@@ -1673,6 +1673,7 @@ namespace TAKSuccessor.RTS
             ConnectionUnderlay();
             TakScreens.Image("ipdialogue", "IPDialogue", 0, 185, 126);
             TakScreens.Text(213, 174, 207, 17, "Enter IP Address", TakScreens.Gold, TextAnchor.MiddleCenter, true, false, 1f);
+            fieldPassword = TakScreens.Field("join_pw", 242, 150, 153, 20, fieldPassword, 16, "Password, if the game has one");
             fieldIP = TakScreens.Field("join_ip", 242, 199, 153, 20, fieldIP, 40, null);
             TakScreens.Text(259, 236, 115, 31, "Leave blank to search the network", TakScreens.Pale, TextAnchor.MiddleCenter, false, true, 1f);
             bool ok = TakScreens.Button("ipdialogue", "OKButton", 378, 242, 39, 51, "Join", true, 0, 1, 2);
@@ -1760,7 +1761,8 @@ namespace TAKSuccessor.RTS
                 InfoRow(3, "Monarch", g.monarchExpendable ? "Revivable" : "Fatal");
                 InfoRow(4, "Players", g.players + " of " + g.seats);
                 InfoRow(5, "Status", g.status); InfoRow(6, "Password", g.password ? "Yes" : "No");
-                InfoRow(7, "Address", g.address); }
+                InfoRow(7, "Address", g.address);
+                if (g.password) fieldPassword = TakScreens.Field("join_pw", 415, 302, 164, 22, fieldPassword, 16, "Type the password"); }
             if (!string.IsNullOrEmpty(NetSession.LastError))
                 TakScreens.Text(400, 330, 184, 40, NetSession.LastError, new Color(1f, 0.55f, 0.45f), TextAnchor.UpperCenter, false, true, 1f);
 
