@@ -119,7 +119,7 @@ namespace TAKSuccessor.Tests
 
                 // The Monarch falls on the host: the death reaches the joiner (event), then the result (outcome).
                 monarch.TakeDamage(100000);
-                Until(() => c.Said("[Net] Result from the host: out 1, over, winner 0.") && Labels(c).Contains("Units: 1 "), c);
+                Until(() => c.Said("[Net] Result from the host: out 1, over, winner 0.") && Labels(c).Contains("Units: 1 ") && Labels(c).Contains("|You|"), c);
             }
             finally { NetSession.Instance.Leave(); }
         }

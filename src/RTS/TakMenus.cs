@@ -329,8 +329,8 @@ namespace TAKSuccessor.RTS
 
         static string Name(int f)
         {
-            // Slot 0 is always the local player.
-            if (f == 0) return "You";
+            // The side this PC plays.
+            if (f == GameOutcome.Instance.localFaction) return "You";
             return Players.IsAI(f) ? $"Computer {f}" : Players.NameOf(f);
         }
 
