@@ -230,6 +230,7 @@ namespace TAKSuccessor.Tests
             Transport t = Transport.Of(ship);
             Assert.Equal(2, t.Count);
             Assert.Contains(swords[4], t.Cargo);
+            Assert.Empty(Sel.Selected);                                          // aboard, they leave the selection
             Driver.Click(At(ship));
             Driver.Click(Socket(87f, 95f));                                      // Unload
             Vector3 drop = new Vector3(16f, 0f, -14f);

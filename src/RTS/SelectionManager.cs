@@ -247,9 +247,10 @@ namespace TAKSuccessor.RTS
             // Input must not act while the match is being set up or a menu is open.
             if (MatchSettings.InSetup || TakMenus.Open) return;
 
-            // Dead or destroyed units are pruned every frame before any command reads the
-            // selection, so later code can treat each entry as a live unit.
-            selected.RemoveAll(u => u == null || !u.IsAlive);
+            // Dead or destroyed units, and units aboard a transport (inactive), are pruned every
+            // frame before any command reads the selection, so later code can treat each entry as
+            // a live unit on the field.
+            selected.RemoveAll(u => u == null || !u.IsAlive || !u.gameObject.activeSelf);
             SelectionSounds();
             // The loop walks backwards so RemoveAt does not shift entries that are still to be
             // checked.
