@@ -175,6 +175,7 @@ namespace TAKHost
             u.experiencePoints = xp;
             u.corpseTime = animated ? 8f : 0f;
             u.GetComponent<NavMeshAgent>().speed = speed;
+            if (animated) go.AddComponent<UnitAnimator>();
             return u;
         }
 

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using TAKHost;
 using TAKSuccessor.Buildings;
 using TAKSuccessor.RTS;
@@ -18,6 +20,10 @@ namespace TAKSuccessor.Tests
         static Barracks OwnBarracks => Barracks.All.First(b => b.faction == 0);
         /// <summary>A TAK plate socket's centre (panel-frame units, 29 px sockets).</summary>
         static Vector2 Socket(float x, float y) => TakHud.P(x, y, 29f, 29f).center;
+
+        /// <summary>What the unit's Animator was given, as the stand-in keeps it.</summary>
+        static T Animated<T>(Unit u, string values) => (T)typeof(Animator).GetField(values, BindingFlags.NonPublic | BindingFlags.Instance)
+                                                                .GetValue(u.GetComponentInChildren<Animator>());
 
         static void Army()
         {
@@ -73,12 +79,16 @@ namespace TAKSuccessor.Tests
             Assert.True(sword.TryGetCurrentGoal(out Vector3 goal, out var kind));
             Assert.Equal(UnitOrder.Kind.Move, kind);
             Assert.True(Vector3.Distance(goal, new Vector3(-20f, 0f, -12f)) < 1.5f);
+            Play.Frames(5);                                                      // it walks: its Animator is told
+            Assert.True(Animated<Dictionary<int, float>>(sword, "floats")[Animator.StringToHash("Speed")] > 0f);
             Unit enemy = Spawn("Swordsman", 1, new Vector3(-7f, 0f, -6f));
             Play.Frames(5);                                                      // the fog shows it
             Driver.Click(At(enemy));
             Assert.True(sword.TryGetCurrentGoal(out _, out kind));
             Assert.Equal(UnitOrder.Kind.Attack, kind);
             Assert.Same(enemy, sword.Target);
+            Play.Frames(60);                                                     // it strikes: its Animator is told
+            Assert.Contains(Animator.StringToHash("Attack"), Animated<HashSet<int>>(sword, "triggers"));
             Driver.Key("F");
             Driver.Click(At(new Vector3(-20f, 0f, -16f), 0f));
             Assert.True(sword.TryGetCurrentGoal(out _, out kind));
