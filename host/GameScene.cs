@@ -2,6 +2,7 @@ using TAKSuccessor.Buildings;
 using TAKSuccessor.Economy;
 using TAKSuccessor.Maps;
 using TAKSuccessor.RTS;
+using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
 using UnityEngine.AI;
@@ -176,6 +177,8 @@ namespace TAKHost
             u.corpseTime = animated ? 8f : 0f;
             u.GetComponent<NavMeshAgent>().speed = speed;
             if (animated) go.AddComponent<UnitAnimator>();
+            // Personal mana to cast the skills that its weapon carries.
+            if (SkillCatalog.GetWeapon(weapon)?.skills?.Count > 0) { u.maxMana = u.mana = 100f; u.manaRegen = 1f; }
             return u;
         }
 

@@ -27,13 +27,6 @@ namespace TAKSuccessor.Tests
         static T Own<T>(int f) where T : Building => Building.AllBuildings.OfType<T>().FirstOrDefault(b => b.faction == f && b.GetType() == typeof(T));
         static BuildingRegistry Reg => BuildingRegistry.Instance;
 
-        /// <summary>Runs frames until done (at most max); true when it came.</summary>
-        static bool Until(Func<bool> done, int max)
-        {
-            for (int i = 0; i < max && !done(); i++) Play.Frames(1);
-            return done();
-        }
-
         /// <summary>A finished Mana Crystal of side f on its nearest free well.</summary>
         static void Crystal(int f)
         {

@@ -115,7 +115,7 @@ namespace TAKSuccessor.Tests
                 Until(() => Near(-9, 14, Seen(c, "Wired")), c);
                 var at = Regex.Match(c.Do("world Wired")[0], @"screen (\d+) (\d+)");
                 c.Do($"click {at.Groups[1].Value} {int.Parse(at.Groups[2].Value) - 8}");
-                Until(() => Labels(c).Contains("|Health 77 / 120|"), c);
+                Until(() => Labels(c).Contains("|Health 77 / 120 "), c);
 
                 // The Monarch falls on the host: the death reaches the joiner (event), then the result (outcome).
                 monarch.TakeDamage(100000);

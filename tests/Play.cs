@@ -50,6 +50,13 @@ namespace TAKSuccessor.Tests
 
         public static void Frames(int n) => Driver.Frames(n);
 
+        /// <summary>Runs frames until done (at most max); true when it came.</summary>
+        public static bool Until(System.Func<bool> done, int max)
+        {
+            for (int i = 0; i < max && !done(); i++) Frames(1);
+            return done();
+        }
+
         /// <summary>A unit made from the registry's prefab, as the match makes its armies.</summary>
         public static Unit Spawn(string id, int faction, Vector3 at)
         {

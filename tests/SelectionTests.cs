@@ -4,6 +4,7 @@ using System.Reflection;
 using TAKHost;
 using TAKSuccessor.Buildings;
 using TAKSuccessor.RTS;
+using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
 using Xunit;
@@ -131,23 +132,109 @@ namespace TAKSuccessor.Tests
             Driver.Click(Socket(17f + 35f * 1, 221f));                           // Defensive
             Assert.All(Unit.All.Where(u => u.faction == 0), u => Assert.Equal(UnitStance.Defensive, u.stance));
         }
-    
+
+        /// <summary>Selects the caster alone, presses the skill's key and clicks its target, if any.</summary>
+        static void Cast(Unit caster, string key, Component target = null)
+        {
+            Driver.Key("Escape");                                                // a click on a hurt unit would send selected builders to heal it
+            Driver.Click(At(caster));
+            Driver.Key(key);
+            if (target != null) Driver.Click(At(target));
+        }
+
         [Fact]
         public void SkillKeysAndButtonsCastTheSelectedUnitsSkills()
         {
             Army();
-            Unit monarch = Mine(UnitType.Monarch)[0], sword = Mine(UnitType.Swordsman)[0];
-            Driver.Click(At(monarch));
-            Unit enemy = Spawn("Swordsman", 1, new Vector3(-2f, 0f, -17f));
-            Play.Frames(5);                                                      // the fog shows it
-            Driver.Key("D");                                                     // Fireball
-            Driver.Click(At(enemy));
-            Assert.Equal("Fireball", monarch.SkillSet.Current?.id);
-            Play.Frames(30);                                                     // the cast is over
-            sword.TakeDamage(50);
-            Assert.True(Driver.ClickText("Heal [W]"));
-            Driver.Click(At(sword));
-            Assert.Equal("Heal", monarch.SkillSet.Current?.id);
+            foreach (var brain in Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None)) brain.enabled = false;   // it would put the spawned foes to work
+            var hits = new List<(string, IDamageable)>();
+            System.Action<SkillDef, Unit, IDamageable> applied = (s, c, v) => hits.Add((s.id, v));
+            SkillEffects.Applied += applied;
+            bool Landed(string id, Component on) => Until(() => hits.Contains((id, (IDamageable)on)), 300);   // a seeking bolt may circle up to 9 s
+            // The foes stand still (passive), so each skill finds its foe where it was aimed.
+            Unit Foe(string id, float x, float z) { Unit u = Spawn(id, 1, new Vector3(x, 0f, z)); u.stance = UnitStance.Passive; return u; }
+            Unit Own(string id, float x, float z) => Spawn(id, 0, new Vector3(x, 0f, z));
+            var had = new List<Unit>();
+            bool NewSwordsman() => Unit.All.Any(u => u.faction == 0 && u.unitType == UnitType.Swordsman && !had.Contains(u));
+            try
+            {
+                Unit monarch = Mine(UnitType.Monarch)[0], guard = Mine(UnitType.Swordsman)[0];
+                Cast(monarch, "D", Foe("Swordsman", -2f, -17f));                 // Fireball
+                Assert.Equal("Fireball", monarch.SkillSet.Current?.id);
+                Play.Frames(30);                                                 // the cast is over
+                guard.TakeDamage(50);
+                Assert.True(Driver.ClickText("Heal [W]"));
+                Driver.Click(At(guard));
+                Assert.Equal("Heal", monarch.SkillSet.Current?.id);
+
+                // Away from both armies: each caster beside its foes.
+                Unit sword = Own("Swordsman", -26f, -10f), foe = Foe("Swordsman", -26f, -4f);
+                Cast(sword, "X", foe);                                           // Whirlwind
+                Assert.True(Landed("Whirlwind", foe));
+                Cast(sword, "C");                                                // War Cry
+                Assert.True(Landed("WarCry", sword));
+                Play.Frames(1);
+                Assert.True(sword.attackSpeedMul > 1f);
+                Unit archer = Own("Archer", -26f, -16f);
+                Unit far = Foe("Swordsman", -38f, -16f);                         // out of sight, 12 m off
+                Cast(archer, "V", far);                                          // Hailstorm
+                Assert.True(Landed("Hailstorm", far));
+                Assert.True(StatusEffects.On(far).Slowed);
+
+                // A cloaked enemy is hidden until Far Sight reveals it; Stone Circle turns it to stone.
+                Unit sneak = Foe("Builder", -20f, -4f);
+                Assert.True(Cmd.Skill(sneak.SkillSet, sneak.SkillSet.Get("Cloak"), sneak.transform.position, sneak));
+                Assert.True(Until(() => sneak.Cloaked, 30));
+                Play.Frames(10);
+                Assert.False(sneak.IsShown);
+                Cast(archer, "Z", sneak);                                        // Far Sight
+                Play.Frames(30);
+                Assert.True(sneak.IsShown);
+                Unit builder = Own("Builder", -18f, -4f);
+                Cast(builder, "X");                                              // Stone Circle
+                Assert.True(Landed("StoneCircle", sneak));
+                Assert.True(StatusEffects.On(sneak).Petrified);
+                Cast(builder, "C");                                              // Cloak
+                Play.Frames(20);
+                Assert.True(builder.Cloaked);
+
+                Unit rider = Own("Horseman", -20f, -16f);
+                Unit a1 = Foe("Archer", -16f, -20f), a2 = Foe("Archer", -14f, -20f);
+                Cast(rider, "X", a1);                                            // Chain Lightning
+                Assert.True(Landed("ChainLightning", a2));
+                Unit a3 = Foe("Archer", -20f, -9f);                              // beyond the fight, not behind it
+                Cast(rider, "C", a3);                                            // Drain Beam
+                Assert.True(Until(() => rider.SkillSet.Channeling, 150));
+                Assert.True(Landed("DrainBeam", a3));
+                Unit convert = Foe("Swordsman", -34f, -20f);
+                had = Unit.All.ToList();
+                Cast(Own("Horseman", -34f, -24f), "V", convert);                 // Convert
+                Assert.True(Until(NewSwordsman, 150));
+                Assert.True(!convert);
+
+                Unit cat = Own("Catapult", 26f, -16f), near = Foe("Swordsman", 26f, -12f);
+                Cast(cat, "X", near);                                            // Frost Cone
+                Assert.True(Landed("FrostCone", near));
+                Assert.True(StatusEffects.On(near).Frozen);
+                int pulses = UnitSkills.StreamPulses;
+                Cast(cat, "C", near);                                            // Fire Stream
+                Play.Frames(60);
+                Assert.True(cat.SkillSet.Channeling && UnitSkills.StreamPulses > pulses);
+                Assert.True(Landed("FireStream", near));
+
+                // Raise Skeleton: a swordsman sent to an archer's body raises a swordsman from it.
+                Unit fallen = Foe("Archer", 16f, -20f);
+                fallen.TakeDamage(1000);
+                Remains body = null;
+                Assert.True(Until(() => (body = fallen.GetComponent<Remains>()) && body.Ready, 300));
+                Unit raiser = Own("Swordsman", 20f, -24f);
+                had = Unit.All.ToList();
+                Driver.Key("Escape");
+                Driver.Click(At(raiser));
+                Driver.Click(At(body.transform.position, 0.2f));
+                Assert.True(Until(NewSwordsman, 300));
+            }
+            finally { SkillEffects.Applied -= applied; }
         }
 
         [Fact]
