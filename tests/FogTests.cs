@@ -1,4 +1,5 @@
 using System.Linq;
+using TAKSuccessor.Buildings;
 using TAKSuccessor.RTS;
 using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
@@ -39,6 +40,13 @@ namespace TAKSuccessor.Tests
             Play.Frames(120);
             Assert.False(fog.IsVisible(0, there));
             Assert.True(fog.IsExplored(there));
+
+            // A building that burns down out of sight shows no fire light.
+            var barracks = Barracks.All.First(b => b.faction == 1);
+            Assert.False(fog.IsVisible(0, barracks.transform.position));
+            barracks.TakeDamage(100000);
+            Play.Frames(5);
+            Assert.False(barracks.GetComponentInChildren<Light>(true).enabled);
         }
 
         [Fact]

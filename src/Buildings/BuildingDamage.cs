@@ -195,7 +195,7 @@ namespace TAKSuccessor.Buildings
             if (stage > 0 && fireLight == null) CreateLight();
             if (fireLight)
             {
-                fireLight.enabled = stage > 0;
+                fireLight.enabled = stage > 0 && fxShown;
                 fireLight.range = 4f + 1.6f * stage;
                 PlaceLight();
             }
@@ -414,6 +414,7 @@ namespace TAKSuccessor.Buildings
             r.sharedMaterial = fireMaterial;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.receiveShadows = false;
+            r.enabled = fxShown;
             go.SetActive(true);
             return ps;
         }
@@ -474,6 +475,7 @@ namespace TAKSuccessor.Buildings
             r.sharedMaterial = smokeMaterial;
             r.sortMode = ParticleSystemSortMode.Distance;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            r.enabled = fxShown;
             go.SetActive(true);
             return ps;
         }
@@ -557,6 +559,7 @@ namespace TAKSuccessor.Buildings
             ParticleSystemRenderer r = go.GetComponent<ParticleSystemRenderer>();
             r.sharedMaterial = fireMaterial;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            r.enabled = fxShown;
             go.SetActive(true);
             return ps;
         }
@@ -635,7 +638,7 @@ namespace TAKSuccessor.Buildings
                 go.transform.localRotation = Quaternion.Euler((float)rng.NextDouble() * 25f, (float)rng.NextDouble() * 360f, (float)rng.NextDouble() * 25f);
                 Renderer r = go.GetComponent<Renderer>();
                 if (debrisMaterials != null && debrisMaterials.Length > 0) r.sharedMaterial = debrisMaterials[rng.Next(debrisMaterials.Length)];
-                // New rubble takes on the current visibility. Existing rubble is not toggled by
+                // New rubble takes on the current visibility. Existing rubble is toggled by
                 // SetFxShown.
                 r.enabled = fxShown;
                 debris.Add(go);
@@ -676,6 +679,7 @@ namespace TAKSuccessor.Buildings
             foreach (ParticleSystem ps in fires) if (ps) ps.GetComponent<Renderer>().enabled = show;
             foreach (ParticleSystem ps in smokes) if (ps) ps.GetComponent<Renderer>().enabled = show;
             if (embers) embers.GetComponent<Renderer>().enabled = show;
+            foreach (GameObject d in debris) if (d) d.GetComponent<Renderer>().enabled = show;
             if (fireLight) fireLight.enabled = show && Stage > 0;
         }
     }
