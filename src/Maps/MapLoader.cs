@@ -192,11 +192,13 @@ namespace TAKSuccessor.Maps
         static void PlaceUnits(MapData m, Units.Unit[] units)
         {
             Dictionary<int, Vector3> monarch = new Dictionary<int, Vector3>();
+            Dictionary<int, Quaternion> monarchRot = new Dictionary<int, Quaternion>();
             foreach (Units.Unit u in units)
             {
                 if (u.GetComponent<Units.Monarch>() != null && !monarch.ContainsKey(u.faction))
                 {
                     monarch[u.faction] = u.transform.position;
+                    monarchRot[u.faction] = u.transform.rotation;
                 }
             }
             foreach (Units.Unit u in units)
@@ -213,11 +215,11 @@ namespace TAKSuccessor.Maps
                 // ground instead.
                 Vector3 off = u.transform.position - oldHome;
                 off.y = 0;
-                // The offset is first undone by the unit's own rotation and then turned by the
+                // The offset is first undone by the Monarch's rotation and then turned by the
                 // start rotation. A unit 3 m behind a Monarch facing 0° ends up 3 m behind it when
                 // the start faces 180°, which is 3 m toward +z.
                 Vector3 pos = MapGround.Snap(new Vector3(s.x, 0, s.z)
-                    + rot * (Quaternion.Inverse(u.transform.rotation) * off));
+                    + rot * (Quaternion.Inverse(monarchRot.TryGetValue(u.faction, out Quaternion hr) ? hr : Quaternion.identity) * off));
 
                 u.transform.SetPositionAndRotation(pos, rot);
             }
