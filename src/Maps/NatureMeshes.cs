@@ -355,9 +355,9 @@ namespace TAKSuccessor.Maps
                 float dist = i == 0 ? 0f : R(r, 0.8f, 1.4f);
                 float w = R(r, 1f, 1.6f) * (i == 0 ? 1.2f : 0.85f);
                 float h = R(r, 2.2f, 3.2f) * (i == 0 ? 1f : 0.75f);
-                // Centres are raised to 0.8 of the height because the rock base flattens near
-                // -0.35 of local height, which puts it roughly at ground level.
-                var at = new Vector3(Mathf.Cos(ang) * dist, h * 0.8f,
+                // Centres are raised to 0.45 of the height because the rock base flattens near
+                // -0.35 of local height and ends a little below, which puts it roughly at ground level.
+                var at = new Vector3(Mathf.Cos(ang) * dist, h * 0.45f,
                     Mathf.Sin(ang) * dist);
                 var depth = R(r, 0.7f, 1f);
                 b.Rock(i % 2 == 0 ? stoneA : stoneB, at,
