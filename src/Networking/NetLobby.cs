@@ -455,7 +455,7 @@ namespace TAKSuccessor.Networking
 
         public static void RegisterHandlers()
         {
-            Net.On(Net.Msg.Lobby, (_, r) => { Read(ref r); Received = true; Changed?.Invoke(); });
+            Net.On(Net.Msg.Lobby, (_, r) => { if (Net.IsHost) return; Read(ref r); Received = true; Changed?.Invoke(); });
 
             // Host side: a guest asking for a change. The host applies it and tells everyone -
             // that is the entire authority model.
