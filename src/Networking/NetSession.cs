@@ -145,9 +145,15 @@ namespace TAKSuccessor.Networking
             // computer does.
             if (!System.Net.IPAddress.TryParse(address, out _))
             {
-                // Only the first resolved address is used. A name with no addresses throws on [0],
+                // The first IPv4 address is used, since the host listens on IPv4; otherwise the first
+                // resolved address. A name with no addresses throws on [0],
                 // which the catch reports the same way as a failed lookup.
-                try { address = System.Net.Dns.GetHostAddresses(address)[0].ToString(); }
+                try
+                {
+                    var all = System.Net.Dns.GetHostAddresses(address);
+                    address = (System.Array.Find(all, a => a.AddressFamily ==
+                        System.Net.Sockets.AddressFamily.InterNetwork) ?? all[0]).ToString();
+                }
                 catch { LastError = $"Can't find '{address}'."; return false; }
             }
 
