@@ -110,6 +110,8 @@ namespace Unity.Services.Authentication
         Task SignInWithUsernamePasswordAsync(string username, string password);
         Task SignInAnonymouslyAsync();
         void SignOut(bool clearCredentials = false);
+        bool SessionTokenExists { get; }
+        void ClearSessionToken();
     }
 
     public static class AuthenticationService
@@ -125,6 +127,9 @@ namespace Unity.Services.Authentication
 
         public bool IsSignedIn => PlayerId != null;
         public string PlayerId { get; private set; }
+        /// <summary>The session token: the last signed-in player, whom an anonymous sign in resumes.</summary>
+        string SessionToken;
+        public bool SessionTokenExists => SessionToken != null;
 
         /// <summary>The signed-in player's id; the other services refuse anyone else.</summary>
         internal static string Me => AuthenticationService.Instance.PlayerId ?? throw new Exception("The player is not signed in.");
@@ -133,7 +138,7 @@ namespace Unity.Services.Authentication
         {
             Ready();
             if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password)) throw new Exception("Invalid username or password.");
-            PlayerId = Shared.Locked(() =>
+            SessionToken = PlayerId = Shared.Locked(() =>
             {
                 var users = Shared.Load<Dictionary<string, User>>(UsersFile) ?? new Dictionary<string, User>();
                 string key = username.ToLowerInvariant();
@@ -153,14 +158,19 @@ namespace Unity.Services.Authentication
                 || !CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(u.Hash),
                                                             Convert.FromBase64String(Hash(password ?? "", Convert.FromBase64String(u.Salt)))))
                 throw new Exception("WRONG_USERNAME_PASSWORD: Invalid username or password.");
-            PlayerId = u.Id;
+            SessionToken = PlayerId = u.Id;
         }
 
-        /// <summary>A guest: a fresh player id on every anonymous sign in.</summary>
-        public async Task SignInAnonymouslyAsync() { Ready(); PlayerId = Shared.NewId(); }
+        /// <summary>A guest: the player of the cached session token, else a fresh player id.</summary>
+        public async Task SignInAnonymouslyAsync() { Ready(); SessionToken = PlayerId = SessionToken ?? Shared.NewId(); }
 
-        /// <summary>No session token is cached here, so clearCredentials changes nothing more.</summary>
-        public void SignOut(bool clearCredentials = false) => PlayerId = null;
+        public void SignOut(bool clearCredentials = false) { PlayerId = null; if (clearCredentials) SessionToken = null; }
+
+        public void ClearSessionToken()
+        {
+            if (IsSignedIn) throw new Exception("The player is signed in.");
+            SessionToken = null;
+        }
 
         void Ready()
         {

@@ -136,9 +136,10 @@ namespace TAKSuccessor.Networking
                 Say("Connecting to the Boneyards...");
                 await InitServices();
                 var auth = AuthenticationService.Instance;
-                // Signs out any previous player first; the credentials are cleared only when the
-                // next sign in is by name and password.
-                if (auth.IsSignedIn) auth.SignOut(!guest);
+                // Signs out any previous player first and clears the cached credentials, so a guest
+                // never resumes an earlier player.
+                if (auth.IsSignedIn) auth.SignOut(true);
+                if (guest && auth.SessionTokenExists) auth.ClearSessionToken();
                 if (guest) await auth.SignInAnonymouslyAsync();
                 else await auth.SignInWithUsernamePasswordAsync(user, password ?? "");
                 await SignedInAs(user, guest);
@@ -262,7 +263,8 @@ namespace TAKSuccessor.Networking
                     v.ParticipantRemovedFromChannel += (p) => { if (!p.IsSelf && p.ChannelName == Channel(Room)) Log(p.DisplayName + " has left the room."); };
                     v.ConnectionFailedToRecover += () => { ChatReady = false; ChatProblem = "The chat connection was lost."; Log(ChatProblem); };
                 }
-                if (!v.IsLoggedIn) await v.LoginAsync(new LoginOptions { DisplayName = ChatName(Name) });
+                if (v.IsLoggedIn) { ChatReady = false; await v.LogoutAsync(); Room = ""; }
+                await v.LoginAsync(new LoginOptions { DisplayName = ChatName(Name) });
                 ChatReady = true;
                 // Every sign in lands in the first room.
                 await JoinRoomAsync(Rooms[0]);
