@@ -100,6 +100,11 @@ namespace TAKSuccessor.Tests
             var archer = Mine(UnitType.Archer)[0];
             Driver.Click(At(archer));
             Driver.Key("A");
+            Driver.Key("S");                                                     // Stop disarms Attack Ground: the click moves
+            Driver.Click(At(new Vector3(3f, 0f, -6f), 0f));
+            Assert.True(archer.TryGetCurrentGoal(out _, out kind));
+            Assert.Equal(UnitOrder.Kind.Move, kind);
+            Driver.Key("A");
             Driver.Click(At(new Vector3(3f, 0f, -6f), 0f));
             Assert.IsType<GroundTarget>(archer.Target);
         }

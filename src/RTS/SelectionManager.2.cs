@@ -312,6 +312,7 @@ namespace TAKSuccessor.RTS
             patrolArmed = false;
             castArmed = false;
             armedSkill = null;
+            groundAttackArmed = false;
         }
 
         void TryMove(Vector2 mp, bool shift)
