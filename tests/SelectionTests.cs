@@ -274,6 +274,11 @@ namespace TAKSuccessor.Tests
             Driver.Key("T");                                                     // a Watch Tower
             Driver.Click(At(new Vector3(-14f, 0f, -10f), 0f));
             Assert.Equal("WatchTower", c.Plan.unitId);
+            Driver.Key("M");                                                     // a Stable needs its own footprint clear of the well
+            Driver.Click(At(new Vector3(7f, 0f, -19.75f), 0f));                  // room for a Barracks, not for a Stable
+            Assert.Equal("WatchTower", c.Plan.unitId);
+            Driver.Click(At(new Vector3(7f, 0f, -19.4f), 0f));
+            Assert.IsType<Stable>(c.Plan.prefab);
         }
 
         [Fact]

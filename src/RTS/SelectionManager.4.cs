@@ -390,6 +390,7 @@ namespace TAKSuccessor.RTS
                 ghostMatState = !ghostMatState;
                 SetGhostMaterial(ghost, true, true);
             }
+            SetGhostMaterial(ghost, ghostMatState, true);
             ghost.SetActive(true);
         }
 
@@ -454,7 +455,7 @@ namespace TAKSuccessor.RTS
                 ghostValid = placing == PlaceKind.Unit
                     ? IsClearFor(placingUnit, p, radius, false)
                     : placing == PlaceKind.Custom ? IsClear(p, radius)
-                    : IsClearForBarracks(p);
+                    : IsClear(p, radius);
             }
             SetGhostMaterial(ghost, ghostValid);
         }
