@@ -7,6 +7,7 @@ using TAKSuccessor.RTS;
 using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 using static TAKSuccessor.Tests.Play;
 
@@ -180,6 +181,7 @@ namespace TAKSuccessor.Tests
                 Assert.True(Landed("WarCry", sword));
                 Play.Frames(1);
                 Assert.True(sword.attackSpeedMul > 1f);
+                Assert.True(sword.GetComponent<NavMeshAgent>().speed > guard.GetComponent<NavMeshAgent>().speed);   // and it moves faster
                 Unit archer = Own("Archer", -26f, -16f);
                 Unit far = Foe("Swordsman", -38f, -16f);                         // out of sight, 12 m off
                 Cast(archer, "V", far);                                          // Hailstorm

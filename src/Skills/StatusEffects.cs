@@ -270,11 +270,11 @@ namespace TAKSuccessor.Skills
             // Movement speed.
             if (agent && baseSpeed > 0f)
             {
-                // Writes once more on the frame a slow ends, putting baseSpeed back, and otherwise
+                // Writes once more on the frame a slow or buff ends, putting baseSpeed back, and otherwise
                 // leaves agent.speed to other code.
-                if (slow > 0f || wasSlowed) agent.speed = baseSpeed * (1f - slow);
+                if (slow > 0f || buff > 0f || wasSlowed) agent.speed = baseSpeed * (1f - slow) * (1f + buff);
             }
-            wasSlowed = slow > 0f;
+            wasSlowed = slow > 0f || buff > 0f;
 
             // Freeze the animation/construction machinery for the duration.
             if (disabled != wasDisabled)
