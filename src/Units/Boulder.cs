@@ -37,6 +37,7 @@ namespace TAKSuccessor.Units
         float vFlat, vUp;         // horizontal speed + launch vertical speed
         TrailRenderer trail;
         static Material trailMat;
+        Material ownMat;          // this shot's own tinted material copy, if any
 
         // The weapon that fired this shot, if any; its look and on-hit effects apply on landing.
         public WeaponDef Weapon { get; private set; }
@@ -110,6 +111,7 @@ namespace TAKSuccessor.Units
                         m.SetColor("_EmissionColor", weapon.tint * 0.8f);
                     }
                     launch.rend.material = m;
+                    launch.ownMat = m;
                     SkillVfx.Trail(weapon.vfx, launch.transform, weapon.tint,
                         Mathf.Max(0.5f, weapon.size));
                 }
@@ -465,6 +467,11 @@ namespace TAKSuccessor.Units
             }
             r.sharedMaterial = dustMat;
             ps.Play();
+        }
+
+        void OnDestroy()
+        {
+            if (ownMat != null) Destroy(ownMat);
         }
 
         void UpdateVisibility()
