@@ -130,7 +130,7 @@ namespace TAKSuccessor.Tests
 
             Play.Frames(250);                           // bodies lie down (8 s) before they can be worked
             var bodies = Remains.All.Where(r => r.faction == 1 && r.kind == RemainsKind.Body && r.Ready).ToList();
-            Assert.True(bodies.Count >= 2);
+            Assert.True(bodies.Count >= 3);
             var builder = Mine(UnitType.Builder)[0];
             Assert.True(Cmd.Remains(builder, bodies[0]));
             var king = Mine(UnitType.Monarch)[0];
@@ -138,6 +138,13 @@ namespace TAKSuccessor.Tests
             Assert.True(Cmd.Remains(king, bodies[1]));
             Assert.True(Until(() => !bodies[0] && !bodies[1], 900));
             Assert.Equal(before + 1, Unit.All.Count(u => u.faction == 0 && u.IsAlive && u.Id == bodies[1].unitId));
+            // Three raisers on one body: when one finishes, the others stop working too.
+            var raisers = Enumerable.Range(0, 3).Select(i => Spawn("Swordsman", 0, bodies[2].transform.position + new Vector3(i - 1, 0f, 3f))).ToList();
+            foreach (var r in raisers) Assert.True(Cmd.Remains(r, bodies[2]));
+            Assert.True(Until(() => raisers.All(r => r.IsWorking), 900));
+            Assert.True(Until(() => !bodies[2], 900));
+            Play.Frames(1);
+            Assert.DoesNotContain(raisers, r => r.IsWorking);
         }
 
         [Fact]

@@ -262,7 +262,8 @@ namespace TAKSuccessor.Units
             if (!WhatCanDo(u, r, out var a, out var id, out var t, out var _)) return false;
             // Reuses an existing job component so only one is ever attached, and a new Begin
             // replaces the old target.
-            var job = u.GetComponent<RemainsJob>() ?? u.gameObject.AddComponent<RemainsJob>();
+            var job = u.GetComponent<RemainsJob>();
+            if (job == null) job = u.gameObject.AddComponent<RemainsJob>();
             job.Begin(r, a, id, t);
             return true;
         }
@@ -308,7 +309,7 @@ namespace TAKSuccessor.Units
         {
             // Only the host runs jobs, which matches Raise doing nothing on puppets.
             if (Net.Puppet) return;
-            if (Target == null) return;
+            if ((object)Target == null) return;
             var r = Target;
             // Destroyed remains (Unity null), remains that have started fading, and a dead worker
             // all end the job.
