@@ -962,7 +962,8 @@ namespace TAKSuccessor.Units
             Cloaked = (flags & 4) != 0; Disabled = (flags & 8) != 0;
             stance = st;
             // An attack index that is out of range or names an empty slot is ignored.
-            if (attack >= 0 && attack <= 2 && (attack == 0 || attacks[attack].IsSet)) activeAttack = attack;
+            if (attack >= 0 && attack <= 2 && (attack == 0 || attacks[attack].IsSet) && attack != activeAttack)
+            { activeAttack = attack; ApplyAttackValues(); }
         }
 
         /// <summary>One blow was struck on the host: play the swing here, while health
