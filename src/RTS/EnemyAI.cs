@@ -299,7 +299,7 @@ namespace TAKSuccessor.RTS
             foreach (Vector3 offset in offsets)
             {
                 Vector3 pos = MapGround.Snap(origin + offset);
-                if (!SelectionManager.IsClearForBarracks(pos)) continue;
+                if (!SelectionManager.IsClear(pos, prefab.footprintRadius)) continue;
 
                 T site = Barracks.Place(prefab, pos, rot, aiFaction);
                 // One failed placement ends the attempt for this cycle; later offsets are not
