@@ -9,7 +9,7 @@ using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 6: the fog of war, in the start's scene (the armies face each other 20 m apart).</summary>
+    /// <summary>The fog of war, in the start's scene (the armies face each other 20 m apart).</summary>
     public class FogTests
     {
         /// <summary>The swordsman of this side nearest to the middle of the field.</summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 11: the menu pages, battle setup, camera, F1/F2 menus and shader warm-up,
+    /// <summary>The menu pages, battle setup, camera, F1/F2 menus and shader warm-up,
     /// played through the start's input (the outcome screen is OutcomeTests'). The TAK pages are 640x480 art
     /// scaled x1.5 and offset 160 px in x; Px turns a layout point into a screen point.</summary>
     public class MenuTests

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 7: who wins (GameOutcome) and the outcome screen, and group orders
+    /// <summary>Who wins (GameOutcome) and the outcome screen, and group orders
     /// (Formation), in the start's scene.</summary>
     public class OutcomeTests
     {

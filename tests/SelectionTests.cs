@@ -13,7 +13,7 @@ using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>The player's controls (issue 8), played through the start's input on a match
+    /// <summary>The player's controls, played through the start's input on a match
     /// with a starting army: faction 0 has a Barracks, 6 swordsmen, 5 archers, 2 builders and
     /// the Monarch.</summary>
     public class SelectionTests

@@ -6,7 +6,7 @@ namespace TAKSuccessor.Units
 {
     // What a footman does at a queued spot — raise a building, or train a unit. Described, not started,
     // until the builder walks it there: a queued building starts its site (and spends its mana) with the
-    // hammer swinging, like everything else a builder does (issue #352). A unit start puts down a
+    // hammer swinging, like everything else a builder does. A unit start puts down a
     // construction site and drips in its cost on the way.
     public class BuildPlan
     {
@@ -21,7 +21,7 @@ namespace TAKSuccessor.Units
         public bool Started => site != null;
         // The half-built thing already raised for this spot and job (same faction, same building — or unit —
         // at that spot), if any. A second footman walking here joins it instead of raising a duplicate —
-        // several builders can help on one site (#424.002).
+        // several builders can help on one site.
         private Building SameBuildHere()
         {
             // A stone plan only ever matches the extractor on that stone; a unit plan (null

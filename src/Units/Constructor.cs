@@ -50,7 +50,7 @@ namespace TAKSuccessor.Units
         public BuildPlan Plan { get; private set; }               // walk here, then build/repair (buildings or units)
         public bool IsPlanned => Plan != null;
 
-        // Raised when a plan can't be carried out where the builder stood — the spot's blocked (#260) —
+        // Raised when a plan can't be carried out where the builder stood — the spot's blocked —
         // so the UI can tell the player; fires with (this constructor, the plan, the reason).
         public static event Action<Constructor, BuildPlan, string> PlanBlocked;
 
@@ -60,7 +60,7 @@ namespace TAKSuccessor.Units
                        : p.Tier <= MaxTier && (p.prefab != null ? p.prefab.BuildableBy(UnitId) : CanMakeUnit(p.unitId)));
 
         // Walk to a plan and (if it's still there) build it. `fromQueue` — started by a completed waypoint
-        // rather than issued fresh — leaves the orders that follow in the queue (issue #368).
+        // rather than issued fresh — leaves the orders that follow in the queue.
         public void BuildPlanned(BuildPlan p, bool fromQueue = false)
         {
             // A fresh order drops the queue before the check, so a refused plan still clears
@@ -76,7 +76,7 @@ namespace TAKSuccessor.Units
             Plan = p;
         }
 
-        // Queue a plan to do after the current orders (issue #368) — it'll start the building / unit site
+        // Queue a plan to do after the current orders — it'll start the building / unit site
         // when the builder gets there.
         public void QueueBuild(BuildPlan p)
         {
@@ -84,8 +84,8 @@ namespace TAKSuccessor.Units
             unit.QueueOrder(new UnitOrder { kind = UnitOrder.Kind.Build, plan = p });
         }
 
-        // Is some plan matching this off this builder — its current job, or waypoints it hasn't reached
-        // (issue #361)? A queued plan that has already been started isn't counted.
+        // Is some plan matching this off this builder — its current job, or waypoints it hasn't reached?
+        // A queued plan that has already been started isn't counted.
         public bool HasPlan(Predicate<BuildPlan> match)
         {
             if (Plan != null && !Plan.Done && match(Plan)) return true;
@@ -106,7 +106,7 @@ namespace TAKSuccessor.Units
         }
 
         // True when this must start before a ground unit walks off a shore — a water unit's build site
-        // is open water, and the builder builds it from the shore (#285).
+        // is open water, and the builder builds it from the shore.
         private bool FromShore(BuildPlan p) =>
             p.prefab == null && MoveClass.NeedsWater(p.unitId) && MoveClass.Of(unit) == MoveKind.Ground;
 
