@@ -52,7 +52,7 @@ namespace TAKSuccessor.Buildings
                 float length = alongX ? size.x : size.z;
                 // Two posts of 0.3 of the length each leave the middle 0.4 free; for a 10 m wall
                 // that is two 3 m posts and a 4 m gap.
-                float opening = length * 0.3f;   // each post's length along the wall
+                float postLength = length * 0.3f;   // each post's length along the wall
                 posts = new NavMeshObstacle[2];
                 for (int i = 0; i < 2; i++)
                 {
@@ -64,9 +64,9 @@ namespace TAKSuccessor.Buildings
                     // Carving only while stationary keeps the posts from re-carving the NavMesh
                     // every frame.
                     obs.carveOnlyStationary = true;
-                    float offset = (length - opening) * 0.5f * (i == 0 ? -1f : 1f);
+                    float offset = (length - postLength) * 0.5f * (i == 0 ? -1f : 1f);
                     obs.center = center + (alongX ? new Vector3(offset, 0, 0) : new Vector3(0, 0, offset));
-                    obs.size = alongX ? new Vector3(opening, size.y, size.z) : new Vector3(size.x, size.y, opening);
+                    obs.size = alongX ? new Vector3(postLength, size.y, size.z) : new Vector3(size.x, size.y, postLength);
                     obs.enabled = false;
                     posts[i] = obs;
                 }

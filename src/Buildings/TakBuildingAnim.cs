@@ -55,11 +55,11 @@ namespace TAKSuccessor.Buildings {
             foreach (var row in campfires) {
                 if (!string.Equals(row[0], skin, System.StringComparison.OrdinalIgnoreCase)) continue;
                 // Counts flames lit so far, across all matching rows.
-                int first = 0;
+                int lit = 0;
                 foreach (var t in GetComponentsInChildren<Transform>(true)) {
                     if (!t.name.StartsWith(row[1]) || t.GetComponent<Renderer>() != null) continue;
-                    SkillVfx.Flame(t, flameTint, first == 0 ? 1.6f : 1.05f);
-                    first++;
+                    SkillVfx.Flame(t, flameTint, lit == 0 ? 1.6f : 1.05f);
+                    lit++;
                 }
             }
         }

@@ -765,18 +765,18 @@ namespace TAKSuccessor.MapEditor
             int oldCount = map.layers.Length;
             // The new layer starts at 0 everywhere, so the weights of every sample still add up as
             // before.
-            var newMap = new float[res, res, oldCount + 1];
+            var newSplat = new float[res, res, oldCount + 1];
             for (int z = 0; z < res; z++)
                 for (int x = 0; x < res; x++)
                 {
                     for (int l = 0; l < oldCount; l++)
-                        newMap[z, x, l] = map.splat[z, x, l];
+                        newSplat[z, x, l] = map.splat[z, x, l];
                 }
             var newLayers = new string[oldCount + 1];
             Array.Copy(map.layers, newLayers, oldCount);
             newLayers[oldCount] = id;
             map.layers = newLayers;
-            map.splat = newMap;
+            map.splat = newSplat;
             ApplyAllTextures();
             return oldCount;
         }
@@ -1434,15 +1434,15 @@ namespace TAKSuccessor.MapEditor
                 {
                     // With unsaved changes, New or Open first goes through the discard prompt,
                     // which runs this afterwards.
-                    afterDiscard = () => OpenDialog2(d);
+                    afterDiscard = () => ShowDialog(d);
                     dialog = Dialog.ConfirmDiscard;
                     return;
                 }
             }
-            OpenDialog2(d);
+            ShowDialog(d);
         }
 
-        void OpenDialog2(Dialog d)
+        void ShowDialog(Dialog d)
         {
             dialog = d;
             if (d == Dialog.Open)

@@ -53,8 +53,8 @@ namespace TAKSuccessor.MapEditor
                     // Pan speed grows with distance so a drag covers about the same screen share
                     // at any zoom: at distance 70, k is 0.112 world units per pixel.
                     float k = distance * 0.0016f;
-                    Quaternion pf = Quaternion.Euler(0f, yaw, 0f);
-                    pivot -= pf * new Vector3(delta.x * k, 0f, delta.y * k);
+                    Quaternion yawRotation = Quaternion.Euler(0f, yaw, 0f);
+                    pivot -= yawRotation * new Vector3(delta.x * k, 0f, delta.y * k);
                 }
 
                 float scroll = m.scroll.ReadValue().y;
@@ -74,8 +74,8 @@ namespace TAKSuccessor.MapEditor
                 // Speed is at least 10 u/s close in and 0.9 × distance further out: at distance 70
                 // it is 63 u/s, or 157.5 with Shift.
                 float speed = Mathf.Max(10f, distance * 0.9f) * (kb.shiftKey.isPressed ? 2.5f : 1f);
-                Vector3 pf2 = Quaternion.Euler(0f, yaw, 0f) * new Vector3(mv.x, 0f, mv.y);
-                pivot += pf2 * speed * dt;
+                Vector3 move = Quaternion.Euler(0f, yaw, 0f) * new Vector3(mv.x, 0f, mv.y);
+                pivot += move * speed * dt;
 
                 if (kb.qKey.isPressed) yaw += 90f * dt;
                 if (kb.eKey.isPressed) yaw -= 90f * dt;

@@ -226,17 +226,17 @@ namespace TAKSuccessor.Maps
 
                     float canopy = trees[z, x] * flat;
                     // Noise patches on the open flat, away from the canopy...
-                    float grass = Mathf.Clamp01((Mathf.PerlinNoise(px * .05f + salt, pz * .05f) - .62f) * 4f) * flat * (1f - canopy);
+                    float dirt = Mathf.Clamp01((Mathf.PerlinNoise(px * .05f + salt, pz * .05f) - .62f) * 4f) * flat * (1f - canopy);
                     // ...and a second, coarser patchwork where the first is absent.
-                    float dirt = Mathf.Clamp01((Mathf.PerlinNoise(px * .03f, pz * .03f + salt) - .55f) * 3f)
-                                 * flat * (1f - canopy) * (1f - grass);
+                    float dryGrass = Mathf.Clamp01((Mathf.PerlinNoise(px * .03f, pz * .03f + salt) - .55f) * 3f)
+                                     * flat * (1f - canopy) * (1f - dirt);
                     // The leftover of flat goes to layer 0, so the weights for a cell sum to about
                     // flat plus the special layers.
-                    float under = Mathf.Max(0f, flat - canopy - grass - dirt);
+                    float under = Mathf.Max(0f, flat - canopy - dirt - dryGrass);
 
                     w[z, x, 0] = under;     // grass
-                    w[z, x, 1] = dirt;      // grass_dry
-                    w[z, x, 2] = grass;     // dirt
+                    w[z, x, 1] = dryGrass;  // grass_dry
+                    w[z, x, 2] = dirt;      // dirt
                     w[z, x, 3] = canopy;    // forest_floor
                     w[z, x, 4] = shore;     // sand
                     w[z, x, 5] = rock;      // rock

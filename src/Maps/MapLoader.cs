@@ -107,8 +107,8 @@ namespace TAKSuccessor.Maps
             {
                 if (stone == null)
                 {
-                    Buildings.SacredStone cc = staticEnv.GetComponentInChildren<Buildings.SacredStone>(true);
-                    if (cc != null) stone = cc.gameObject;
+                    Buildings.SacredStone sacredStone = staticEnv.GetComponentInChildren<Buildings.SacredStone>(true);
+                    if (sacredStone != null) stone = sacredStone.gameObject;
                 }
                 // The built-in test scenery is hidden so it does not overlap the loaded map. Any
                 // SacredStone reused as a template stays as a disabled source object.
@@ -241,7 +241,7 @@ namespace TAKSuccessor.Maps
             float b = m.HalfSize + 1f, c = m.HalfLength + 1f;  // safely beyond the world for the outer wall
             // In playArea, x and z are the west and east edges and y and w are the south and north
             // edges; the four boxes together frame that rectangle.
-            float L = m.playArea.x, R = m.playArea.z, T = m.playArea.y, Bo = m.playArea.w;
+            float west = m.playArea.x, east = m.playArea.z, south = m.playArea.y, north = m.playArea.w;
             float bottom = -m.groundLevel - 2f, top = m.maxHeight - m.groundLevel + 2f;
 
             void Box(string name, float x0, float z0, float x1, float z1)
@@ -261,10 +261,10 @@ namespace TAKSuccessor.Maps
                 v.area = notWalkable;
             }
 
-            Box("West", -b, -c, L, c);
-            Box("East", R, -c, b, c);
-            Box("South", L, -c, R, T);
-            Box("North", L, Bo, R, c);
+            Box("West", -b, -c, west, c);
+            Box("East", east, -c, b, c);
+            Box("South", west, -c, east, south);
+            Box("North", west, north, east, c);
         }
 
         static void AddWaterBlockers(MapData m, Transform root)

@@ -32,11 +32,11 @@ namespace TAKSuccessor.Maps
             w.mr = go.AddComponent<MeshRenderer>();
             w.mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             w.mr.receiveShadows = false;
-            var shader = Resources.Load<Material>("MapMaterials/Water");
+            var template = Resources.Load<Material>("MapMaterials/Water");
             // The resource loaded here is a Material and is copied, so each surface gets its own
             // instance for per-map textures.
-            w.mat = shader != null
-                ? new Material(shader)
+            w.mat = template != null
+                ? new Material(template)
                 : new Material(Shader.Find("TAK/Water"));
             w.mr.sharedMaterial = w.mat;
             w.Refresh(m);
