@@ -79,7 +79,7 @@ namespace TAKSuccessor.Buildings
                 Vector3 away = sp - transform.position; away.y = 0f;
                 // If the spawn point is at the building's centre there is no direction to use, so
                 // it falls back to the building's forward; the rally sits 3 u past the spawn.
-                return sp + (away.sqrMagnitude > 0.01f ? away.normalized : (Vector3)transform.forward) * 3f;
+                return sp + (away.sqrMagnitude > 0.01f ? away.normalized : transform.forward) * 3f;
             }
         }
 
@@ -360,7 +360,7 @@ namespace TAKSuccessor.Buildings
             if (MoveClass.IsWaterUnit(id) && !hasRally)
             {
                 Vector3 away = at - transform.position; away.y = 0f;
-                inst.MoveTo(at + (away.sqrMagnitude > 0.01f ? away.normalized : (Vector3)transform.forward) * 4f);
+                inst.MoveTo(at + (away.sqrMagnitude > 0.01f ? away.normalized : transform.forward) * 4f);
             }
             else
             {
