@@ -43,7 +43,7 @@ namespace TAKSuccessor.MapEditor
         Transform startsRoot;
         WaterSurface water;
         readonly Dictionary<MapObject, GameObject> views = new Dictionary<MapObject, GameObject>();
-        readonly GameObject[] startMarkers = new GameObject[8];
+        readonly GameObject[] startMarkers = new GameObject[RTS.Players.MaxPlayers];
         GameObject wellPrefab;
 
         // The cursor is found by raycasting this collider.
@@ -275,7 +275,7 @@ namespace TAKSuccessor.MapEditor
 
         void RebuildStarts()
         {
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < RTS.Players.MaxPlayers; f++)
             {
                 var s = map.StartOf(f);
                 if (s == null)

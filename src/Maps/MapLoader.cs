@@ -29,7 +29,7 @@ namespace TAKSuccessor.Maps
         {
             // A faction counts only in the range 0–7; on a loaded map it also needs a start
             // defined for it.
-            return faction >= 0 && faction < 8
+            return faction >= 0 && faction < RTS.Players.MaxPlayers
                 && (Current != null ? Current.StartOf(faction) != null : faction < TestStarts.Length);
         }
 
@@ -38,7 +38,7 @@ namespace TAKSuccessor.Maps
         {
             // This is the highest faction index with a start plus one, not a count. Starts for 0
             // and 2 alone still give 3.
-            get { int n = 0; for (int f = 0; f < 8; f++) if (HasStart(f)) n = f + 1; return n; }
+            get { int n = 0; for (int f = 0; f < RTS.Players.MaxPlayers; f++) if (HasStart(f)) n = f + 1; return n; }
         }
 
         public static Vector3 StartPosition(int faction)
@@ -288,7 +288,7 @@ namespace TAKSuccessor.Maps
                     float wz = -m.HalfLength + (cz + 0.5f) * step;
                     // A cell counts as deep only when the ground sits more than 0.6 m below the
                     // water surface, so shallow shore stays walkable.
-                    deep[cz, cx] = MapBuilder.HeightAt(m, wx, wz) < m.waterLevel - 0.6f;
+                    deep[cz, cx] = MapBuilder.HeightAt(m, wx, wz) < m.waterLevel - MapGround.WadeDepth;
                     any |= deep[cz, cx];
                 }
             }
