@@ -267,8 +267,8 @@ namespace TAKSuccessor.Networking
                     break;
 
                 case K.Spell:
-                    var fortress = OwnOne<EarthShatter>(c, seat);
-                    if (fortress) fortress.Order(c.point, NetSync.Find<Unit>(c.target));
+                    var shatter = OwnOne<EarthShatter>(c, seat);
+                    if (shatter) shatter.Order(c.point, NetSync.Find<Unit>(c.target));
                     break;
                 case K.Skill:
                     var cast = OwnOne<UnitSkills>(c, seat);

@@ -10,7 +10,7 @@ namespace TAKSuccessor.Networking
     ///   to the other computer, hosts a battle, and picks up a battle when we're sent to one.
     ///
     ///   Over a direct connection:   host → Host(),  joiner → Join().
-    ///   Over the internet:          host → HostRelay(),  joiner → JoinRelay()  (Relay.cs).
+    ///   Over the internet:          host → HostRelay(),  joiner → JoinRelay().
     /// </summary>
     public class NetSession : MonoBehaviour
     {

@@ -166,8 +166,8 @@ namespace TAKSuccessor.Networking
             var d = Monarch.For(Net.LocalFaction);
             if (d == null && Net.Watching)
                 for (int s = 0; s < 8 && d == null; s++) d = Monarch.For(s);
-            var hands = Object.FindFirstObjectByType<SelectionManager>();
-            if (d != null && hands != null) hands.FocusOn(d.transform.position);
+            var selection = Object.FindFirstObjectByType<SelectionManager>();
+            if (d != null && selection != null) selection.FocusOn(d.transform.position);
         }
 
         /// <summary>A key both sides work out the same way: kind, faction,
@@ -313,11 +313,11 @@ namespace TAKSuccessor.Networking
         {
             var us = new List<Unit>();
             foreach (var u in Unit.All) if (u != null && IdOf(u) != 0) us.Add(u);
-            var stories = new List<Building>();
-            foreach (var b in Building.AllBuildings) if (b != null && IdOf(b) != 0) stories.Add(b);
+            var buildings = new List<Building>();
+            foreach (var b in Building.AllBuildings) if (b != null && IdOf(b) != 0) buildings.Add(b);
 
             var w = Net.Begin(Net.Msg.Snapshot,
-                64 + us.Count * 44 + stories.Count * 48);
+                64 + us.Count * 44 + buildings.Count * 48);
             // The host's start count lets a joined PC notice that its level was numbered from a
             // different set of things.
             w.WriteValueSafe(in startCount);
@@ -344,29 +344,29 @@ namespace TAKSuccessor.Networking
                 w.WriteValueSafe((byte)u.stance);
                 w.WriteValueSafe((byte)u.ActiveAttack);
             }
-            n = (ushort)stories.Count; w.WriteValueSafe(in n);
-            foreach (var b in stories)
+            n = (ushort)buildings.Count; w.WriteValueSafe(in n);
+            foreach (var b in buildings)
             {
                 int id = IdOf(b); w.WriteValueSafe(in id);
                 w.WriteValueSafe(b.health);
                 w.WriteValueSafe(b.NetProgress);
                 bool done = b.IsComplete; w.WriteValueSafe(in done);
-                if (b is Barracks brewed)
+                if (b is Barracks barracks)
                 {
                     // The flag tells the reader whether the queue, rally and gate fields follow;
                     // the reader must check it in this same order.
-                    bool say = true; w.WriteValueSafe(in say);
-                    var qu = brewed.Queue;
+                    bool hasQueue = true; w.WriteValueSafe(in hasQueue);
+                    var qu = barracks.Queue;
                     // The queue length is a byte, so a queue over 255 entries would wrap.
                     byte qn = (byte)qu.Count; w.WriteValueSafe(in qn);
                     foreach (var q in qu) Net.Write(ref w, q);
-                    w.WriteValueSafe(brewed.NetTrainProgress);
+                    w.WriteValueSafe(barracks.NetTrainProgress);
                     // An empty string stands for no repeat, since a null cannot be written.
-                    Net.Write(ref w, brewed.RepeatId ?? "");
-                    bool hasRally = brewed.HasRally; w.WriteValueSafe(hasRally);
-                    Net.Write(ref w, brewed.RallyPoint);
-                    var oc = Gate.Of(brewed);
-                    bool open = oc != null && oc.IsOpen;
+                    Net.Write(ref w, barracks.RepeatId ?? "");
+                    bool hasRally = barracks.HasRally; w.WriteValueSafe(hasRally);
+                    Net.Write(ref w, barracks.RallyPoint);
+                    var gate = Gate.Of(barracks);
+                    bool open = gate != null && gate.IsOpen;
                     w.WriteValueSafe(open);     // whether its gate, if it has one, is open
                 }
                 else { bool no = false; w.WriteValueSafe(in no); }
@@ -585,10 +585,10 @@ namespace TAKSuccessor.Networking
                 var b = Find<Building>(id);
                 if (b == null) continue;
                 b.NetSetState(hp, prog, done);
-                if (hasQueue && b is Barracks brewed) brewed.NetSetQueue(queue, tp, rep, hasRally, rally);
+                if (hasQueue && b is Barracks barracks) barracks.NetSetQueue(queue, tp, rep, hasRally, rally);
                 // The gate state rides in the Barracks part of the message, so a gate is only set
                 // when that part was sent.
-                if (hasQueue) { var oc = Gate.Of(b); if (oc != null) oc.NetSetOpen(open); }
+                if (hasQueue) { var gate = Gate.Of(b); if (gate != null) gate.NetSetOpen(open); }
             }
             r.ReadValueSafe(out byte pn);
             for (int i = 0; i < pn; i++)

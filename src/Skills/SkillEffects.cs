@@ -134,10 +134,10 @@ namespace TAKSuccessor.Skills
                                 Vector2 rand = UnityEngine.Random.insideUnitCircle.normalized;
                                 v = new Vector3(rand.x, 0, rand.y);
                             }
-                            float why = e.amount * scale;
+                            float metres = e.amount * scale;
                             // a pull never drags a unit past the centre
-                            if (why < 0) { float d = v.magnitude; why = -Mathf.Min(-why, d); }
-                            On().Push(v, why);               
+                            if (metres < 0) { float d = v.magnitude; metres = -Mathf.Min(-metres, d); }
+                            On().Push(v, metres);               
                             break;
                         case EffectType.Convert:
                             // Conversion destroys this unit, so the remaining effects, the look

@@ -928,16 +928,16 @@ namespace TAKSuccessor.Skills
             if (soft == null)
             {
                 soft = new Texture2D(64, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, name = "SkillSoftDot" };
-                var ps = new Color[64 * 64];
+                var pixels = new Color[64 * 64];
                 for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
                     {
                         float dx = (x + 0.5f) / 64f * 2f - 1f, dy = (y + 0.5f) / 64f * 2f - 1f;
                         // The alpha falls from the centre of a radial dot to zero at the texel
                         // radius, then is raised to the power 1.5 to soften the rim.
                         float a = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy));
-                        ps[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(a, 1.5f));
+                        pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(a, 1.5f));
                     }
-                soft.SetPixels(ps);
+                soft.SetPixels(pixels);
                 soft.Apply();
             }
             // The shader is tried in order from URP particles down to built-in fallbacks. The

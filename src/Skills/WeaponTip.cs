@@ -115,8 +115,8 @@ namespace TAKSuccessor.Skills
             {
                 // A skinned vertex more than 0.45 m from the hand is taken as a held weapon;
                 // closer ones are only the hand's own mesh.
-                if (FarthestVertexOf(smrs, hand, out var handWGS, out float wDist) && wDist > 0.45f)
-                    return Store(u, hand, handWGS, string.Format("weapon in the right hand ({0:0.00} m from it)", wDist));
+                if (FarthestVertexOf(smrs, hand, out var weaponLocal, out float wDist) && wDist > 0.45f)
+                    return Store(u, hand, weaponLocal, string.Format("weapon in the right hand ({0:0.00} m from it)", wDist));
                 // The point is 0.3 m past the hand, along the line from its parent bone, which is
                 // roughly the forearm's direction.
                 Vector3 fwd = hand.parent != null ? (hand.position - hand.parent.position).normalized * 0.3f : root.transform.forward * 0.3f;
