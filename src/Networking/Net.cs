@@ -32,7 +32,7 @@ namespace TAKSuccessor.Networking
         public static string Version => version ??= "TAKS-1-" + Application.version;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-        static void ReadVersion() { version = null; var v = Version; }
+        static void ReadVersion() { version = null; _ = Version; }
 
         /// <summary>Host/Starter: the game sim is advancing. Client: a batch is being applied.</summary>
         public static bool InBattle;

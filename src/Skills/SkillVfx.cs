@@ -809,7 +809,7 @@ namespace TAKSuccessor.Skills
                 var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 Object.Destroy(go.GetComponent<Collider>()); go.name = "IceShard";
                 go.transform.SetParent(parent, true);
-                var o = onRing ? (Vector2)Random.insideUnitCircle.normalized * r : Random.insideUnitCircle * r;
+                var o = onRing ? Random.insideUnitCircle.normalized * r : Random.insideUnitCircle * r;
                 go.transform.position = c + new Vector3(o.x, 0f, o.y);
                 float h = Random.Range(0.6f, 1.5f) * size;
                 // Height is drawn again as h, and the whole cube is then scaled by max(0.5, size).

@@ -93,9 +93,9 @@ namespace TAKSuccessor.Skills
                 // vertex, then the farthest bone below it, then the part itself
                 if (tip.TryGetComponent<MeshFilter>(out var mf) && mf.sharedMesh != null)
                     return Store(u, tip, FarEndOfBounds(mf.sharedMesh.bounds, tip, root.transform), "part '" + tip.name + "'");
-                // dist is not needed here; any vertex weighted to the part is enough to use the
+                // The distance is not needed here; any vertex weighted to the part is enough to use the
                 // skinned mesh.
-                if (FarthestVertexOf(smrs, tip, out var vLocal, out float dist))
+                if (FarthestVertexOf(smrs, tip, out var vLocal, out _))
                     return Store(u, tip, vLocal, "bone '" + tip.name + "' (mesh)");
                 var deep = FarthestDescendant(tip);
                 // With no mesh, the bone farthest below the part stands in for the weapon's end.
