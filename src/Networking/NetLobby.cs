@@ -30,7 +30,7 @@ namespace TAKSuccessor.Networking
             public bool ready;
             public bool Human => type == SlotType.Human;
         }
-        public static readonly Seat[] Seats = new Seat[8];
+        public static readonly Seat[] Seats = new Seat[Players.MaxPlayers];
 
         public static string GameName = "";
         public static string Password = "";
@@ -218,7 +218,7 @@ namespace TAKSuccessor.Networking
             {
                 // A seat that was watching gets its own seat number as a team. Seat 2 becomes team
                 // 3. The clamp keeps the result within 1..8.
-                s.team = Mathf.Clamp(seat + 1, 1, 8);
+                s.team = Mathf.Clamp(seat + 1, 1, Players.MaxTeams);
             }
             // Their own name if they gave one, or an anonymous "Player 3" - but never silence,
             // because a blank name still took a room seat and an in-game faction.
@@ -312,21 +312,21 @@ namespace TAKSuccessor.Networking
             var s = Seats[from];
             Seats[to] = s;
             // The emptied seat keeps its place on the table; whoever sits there names a team then.
-            Seats[from] = new Seat { race = s.race, color = s.color, team = Mathf.Clamp(from + 1, 1, 8) };
+            Seats[from] = new Seat { race = s.race, color = s.color, team = Mathf.Clamp(from + 1, 1, Players.MaxTeams) };
         }
 
         static void Change(Seat s, int seat, string what, int d)
         {
             switch (what)
             {
-                case "race": s.race = (s.race + d + 5) % 5; break;
+                case "race": s.race = (s.race + d + Races.Count) % Races.Count; break;
 
                 case "team":
                     // A computer always has a team from 1 to 8; only a human can watch.
-                    if (!s.Human) { s.team = ((Mathf.Max(1, s.team) - 1 + d + 8) % 8) + 1; break; }
+                    if (!s.Human) { s.team = ((Mathf.Max(1, s.team) - 1 + d + Players.MaxTeams) % Players.MaxTeams) + 1; break; }
                     // 0..8, where 0 is watching. A seat on the map cycles through all of them;
                     // one off the map comes back at the first or the last team.
-                    int t = Usable(seat) ? (s.team + d + 8 + 1) % 9 : (d > 0 ? 1 : 8);
+                    int t = Usable(seat) ? (s.team + d + Players.MaxTeams + 1) % (Players.MaxTeams + 1) : (d > 0 ? 1 : Players.MaxTeams);
                     // Turning to watch moves the human to an open seat off the map, if there is
                     // one. Otherwise they stay where they are, on team 0.
                     if (t == WatchTeam && Usable(seat))
@@ -473,7 +473,7 @@ namespace TAKSuccessor.Networking
                     if (!Seats[i].Human || Seats[i].owner != sender) continue;
                     // A guest's step is clamped to -1..1, so a crafted request can only move one
                     // notch at a time. The modulo sums in Change also rely on that, for example
-                    // (race + d + 5) % 5 stays non-negative only while d >= -5.
+                    // (race + d + Races.Count) % Races.Count stays non-negative only while d >= -Races.Count.
                     Change(Seats[i], i, what, Mathf.Clamp(d, -1, 1));
                     Broadcast();
                     return;

@@ -16,7 +16,7 @@ namespace TAKSuccessor.Networking
     {
         static NetSession instance;
 
-        const int Port = 7777;
+        const int Port = Net.GamePort;
 
         public static NetSession Instance
         {
@@ -349,7 +349,7 @@ namespace TAKSuccessor.Networking
         /// </summary>
         public class Discovery : System.IDisposable
         {
-            const int DiscoveryPort = 47778;
+            const int DiscoveryPort = Net.DiscoveryPort;
 
             public class Game
             {

@@ -165,7 +165,7 @@ namespace TAKSuccessor.Networking
             // on the first monarch found
             var d = Monarch.For(Net.LocalFaction);
             if (d == null && Net.Watching)
-                for (int s = 0; s < 8 && d == null; s++) d = Monarch.For(s);
+                for (int s = 0; s < Players.MaxPlayers && d == null; s++) d = Monarch.For(s);
             var selection = Object.FindFirstObjectByType<SelectionManager>();
             if (d != null && selection != null) selection.FocusOn(d.transform.position);
         }

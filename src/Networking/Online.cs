@@ -421,7 +421,7 @@ namespace TAKSuccessor.Networking
                 if (Net.Active) NetSession.Instance.Leave();
                 // Clamped to 2 to 8; the relay allocation counts connections besides the host, so
                 // 8 players asks for 7.
-                maxPlayers = Mathf.Clamp(maxPlayers, 2, 8);
+                maxPlayers = Mathf.Clamp(maxPlayers, 2, Players.MaxPlayers);
                 Say("Reserving a relay for the battle...");
 
                 // Relay first: the join code has to exist before the listing mentions it.
@@ -532,7 +532,7 @@ namespace TAKSuccessor.Networking
             var sb = new StringBuilder();
             // A battle that ran 125 s with two players gives "125|Ann~3~4~1|Computer~5~0~2".
             sb.Append((long)(DateTime.UtcNow - battleStart).TotalSeconds);
-            for (int p = 0; p < 8; p++)
+            for (int p = 0; p < Players.MaxPlayers; p++)
                 if (Players.Active(p))
                 {
                     string nm = Players.IsAI(p) ? "Computer" : p < NetLobby.Seats.Length && NetLobby.Seats[p].Human ? NetLobby.Seats[p].name : Players.NameOf(p);

@@ -32,7 +32,7 @@ namespace TAKSuccessor.Skills
             // An authored cone is wider than it is long — width over range, which is what the
             // editor's Cone target previews. A skill with neither keeps the fixed 30 degrees.
             return s.radius > 0.05f && s.range > 0.5f
-                ? Mathf.Clamp(57.29578f * Mathf.Atan2(s.radius, s.range), 5f, 80f)
+                ? Mathf.Clamp(Mathf.Rad2Deg * Mathf.Atan2(s.radius, s.range), 5f, 80f)
                 : ConeHalfAngleDefault;
         }
 

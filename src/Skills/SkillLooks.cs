@@ -378,7 +378,7 @@ namespace TAKSuccessor.Skills
             if (additive) m.EnableKeyword("_BLENDMODE_ADD");
             // Queue 3000 is the start of the transparent range, so these draw after opaque
             // geometry.
-            m.renderQueue = 3000;
+            m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             mats[(tex, additive)] = m;
             return m;
         }

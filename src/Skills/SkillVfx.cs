@@ -963,7 +963,7 @@ namespace TAKSuccessor.Skills
             m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             if (additive) m.EnableKeyword("_BLENDMODE_ADD");
             // The transparent queue makes these draw after opaque geometry.
-            m.renderQueue = 3000;
+            m.renderQueue = (int)RenderQueue.Transparent;
             return m;
         }
 

@@ -381,8 +381,8 @@ namespace TAKSuccessor.Skills
                     // where the shader found actually has it.
                     if (cloakMat.HasProperty("_Surface")) { cloakMat.SetFloat("_Surface", 1f); cloakMat.SetOverrideTag("RenderType", "Transparent"); }
                     if (cloakMat.HasProperty("_Blend")) cloakMat.SetFloat("_Blend", 0f);
-                    if (cloakMat.HasProperty("_SrcBlend")) cloakMat.SetInt("_SrcBlend", 5);
-                    if (cloakMat.HasProperty("_DstBlend")) cloakMat.SetInt("_DstBlend", 10);
+                    if (cloakMat.HasProperty("_SrcBlend")) cloakMat.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+                    if (cloakMat.HasProperty("_DstBlend")) cloakMat.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                     if (cloakMat.HasProperty("_ZWrite")) cloakMat.SetInt("_ZWrite", 0);
                     cloakMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                     cloakMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
