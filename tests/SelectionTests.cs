@@ -24,7 +24,7 @@ namespace TAKSuccessor.Tests
         static Vector2 Socket(float x, float y) => TakHud.P(x, y, 29f, 29f).center;
 
         /// <summary>What the unit's Animator was given, as the stand-in keeps it.</summary>
-        static T Animated<T>(Unit u, string values) => (T)typeof(Animator).GetField(values, BindingFlags.NonPublic | BindingFlags.Instance)
+        static T Animated<T>(Unit u, string field) => (T)typeof(Animator).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
                                                                 .GetValue(u.GetComponentInChildren<Animator>());
 
         static void Army()

@@ -110,19 +110,19 @@ namespace TAKSuccessor.Units
             Unit src = owner != null && owner.IsAlive ? owner : null;
             // Copied to an array because damage can kill units and change the list while it is
             // walked.
-            foreach (Unit use in Unit.All.ToArray())
+            foreach (Unit u in Unit.All.ToArray())
             {
-                if (use == null || !use.IsAlive || !Players.AreEnemies(use.faction, faction)) continue;
-                if (!weapon.CanHit(use)) continue;
-                Vector3 dlt = use.transform.position - at;
+                if (u == null || !u.IsAlive || !Players.AreEnemies(u.faction, faction)) continue;
+                if (!weapon.CanHit(u)) continue;
+                Vector3 dlt = u.transform.position - at;
                 dlt.y = 0f;
                 // Distance is measured flat and to the edge of the body, so a big unit is hit even
                 // when its centre lies outside DropRadius.
-                if (dlt.magnitude - use.bodyRadius > DropRadius) continue;
+                if (dlt.magnitude - u.bodyRadius > DropRadius) continue;
                 // Scaled damage is floored at 1, so a hit that deals damage always takes at least
                 // one point.
-                if (damage > 0) use.TakeDamage(Mathf.Max(1, weapon.DamageTo(use, damage)), src);
-                Weapons.OnHit(src, faction, weapon, use, at, false);
+                if (damage > 0) u.TakeDamage(Mathf.Max(1, weapon.DamageTo(u, damage)), src);
+                Weapons.OnHit(src, faction, weapon, u, at, false);
             }
             if (!weapon.hitsBuildings) return;
             foreach (Building bld in Building.AllBuildings.ToArray())

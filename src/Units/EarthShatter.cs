@@ -195,17 +195,17 @@ namespace TAKSuccessor.Units
             int units = 0, buildings = 0, kills = 0;
 
             // Copied to arrays because killing units or buildings can change the lists mid-walk.
-            foreach (Unit use in Unit.All.ToArray())
+            foreach (Unit u in Unit.All.ToArray())
             {
                 // Every other unit is hit, friend or foe; only the caster is spared.
-                if (use == null || use == unit || !use.IsAlive) continue;
-                Vector3 d = use.transform.position - c; d.y = 0f;
+                if (u == null || u == unit || !u.IsAlive) continue;
+                Vector3 d = u.transform.position - c; d.y = 0f;
                 // Anything whose body reaches into the circle takes the full damage; there is no
                 // falloff with distance.
-                if (d.magnitude - use.bodyRadius > radius) continue;
-                use.TakeDamage(damage, unit);
+                if (d.magnitude - u.bodyRadius > radius) continue;
+                u.TakeDamage(damage, unit);
                 units++;
-                if (!use.IsAlive) kills++;
+                if (!u.IsAlive) kills++;
             }
             foreach (Building bld in Building.AllBuildings.ToArray())
             {

@@ -161,7 +161,7 @@ namespace TAKSuccessor.Units
         /// </summary>
         private void Apply(float y, Quaternion tilt)
         {
-            float officialOff = GroundOffset();
+            float groundOff = GroundOffset();
 
             // the selection ring follows the ground, not the flight height
             if (ring == null && unit.selectionRing)
@@ -174,14 +174,14 @@ namespace TAKSuccessor.Units
             if (ring != null)
             {
                 var p = ring.localPosition;
-                p.y = ringBaseY + officialOff;
+                p.y = ringBaseY + groundOff;
                 ring.localPosition = p;
             }
 
-            y += officialOff;
+            y += groundOff;
             if (!falling)
             {
-                MeasureRest(officialOff);
+                MeasureRest(groundOff);
                 if (!onGround) restGoal = 0f;     // never carried to a next landing from a stale reading
                 rest = Mathf.MoveTowards(rest, restGoal, 1.5f * Time.deltaTime);
                 y += rest;

@@ -55,22 +55,22 @@ namespace TAKSuccessor.Units
             // model returns null and leaves held unset.
             held = Instantiate(prefab, handT);
             held.name = "HeldWeapon";
-            void destroyHolder(Collider c)
+            void DestroyCollider(Collider c)
             {
                 // Destroy is not allowed outside play mode, so the editor path removes colliders
                 // immediately.
                 if (Application.isPlaying) Destroy(c);
                 else DestroyImmediate(c);
             }
-            foreach (var c in held.GetComponentsInChildren<Collider>()) destroyHolder(c);
+            foreach (var c in held.GetComponentsInChildren<Collider>()) DestroyCollider(c);
             held.transform.localPosition = localPosition;
             held.transform.localRotation = Quaternion.Euler(localEuler);
             // The floor keeps a zero-scale hand bone from dividing by zero.
-            float handLocalScale = Mathf.Max(0.0001f, handT.lossyScale.x);
-            float unitLocalScale = transform.lossyScale.x;
+            float handWorldScale = Mathf.Max(0.0001f, handT.lossyScale.x);
+            float unitWorldScale = transform.lossyScale.x;
             // The hand's own scale is divided out, so the prop's world size equals scale times the
             // unit's scale. For example, scale 1, unit 2 and hand 0.5 give local scale 4.
-            held.transform.localScale = Vector3.one * scale * unitLocalScale / handLocalScale;
+            held.transform.localScale = Vector3.one * scale * unitWorldScale / handWorldScale;
             return held;
         }
 

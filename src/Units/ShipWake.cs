@@ -86,11 +86,11 @@ namespace TAKSuccessor.Units
 
             // Trust explicit points only when they're spread along the hull; a tight cluster
             // just gets the synthesised fan instead.
-            float spread2 = 0f;
+            float spread = 0f;
             // Largest distance between any pair of points, in world units, compared with the hull
             // length.
-            foreach (var a in points) foreach (var c in points) spread2 = Mathf.Max(spread2, (a.position - c.position).magnitude);
-            if (points.Count > 0 && spread2 < len * 0.25f) points.Clear();
+            foreach (var a in points) foreach (var c in points) spread = Mathf.Max(spread, (a.position - c.position).magnitude);
+            if (points.Count > 0 && spread < len * 0.25f) points.Clear();
 
             if (points.Count == 0)
             {

@@ -12,7 +12,7 @@ namespace TAKSuccessor.Units
 public class TurretAim : MonoBehaviour
 {
     // Unit id -> the bones that turn (the first is the main one) and the barrel bone, if any
-    static readonly Dictionary<string, (string[] bones, string slingBlade)>
+    static readonly Dictionary<string, (string[] bones, string barrel)>
       TakAim = new Dictionary<string, (string[], string)>(System.StringComparer.OrdinalIgnoreCase)
     {
         { "ARAATWT", (new[] { "hip1", "hip2" }, null) },
@@ -113,7 +113,7 @@ public class TurretAim : MonoBehaviour
             // The first bone found becomes the main bone and any others become extra bones.
             // Duplicate names that resolve to the same transform are kept only once.
             bone = seen[0]; seen.RemoveAt(0); extra = seen.ToArray();
-            explicitBarrel = t.slingBlade != null ? FindDeepCI(model, t.slingBlade) : null;
+            explicitBarrel = t.barrel != null ? FindDeepCI(model, t.barrel) : null;
             hasExplicit = true;
         }
         if (bone == null) return null;
@@ -234,9 +234,9 @@ public class TurretAim : MonoBehaviour
         if (barrel != null && barrelIsBone)
         {
             pitch = Mathf.MoveTowards(pitch, targetPitch, pitchSpeed * Time.deltaTime);
-            var rot = Quaternion.AngleAxis(yaw, Vector3.up) * (transform.rotation * Vector3.right);
+            var pitchAxis = Quaternion.AngleAxis(yaw, Vector3.up) * (transform.rotation * Vector3.right);
             // The sign of the pitch flips for backward-facing models.
-            bone.rotation = Quaternion.AngleAxis(yawOffset != 0 ? pitch : -pitch, rot) * bone.rotation;
+            bone.rotation = Quaternion.AngleAxis(yawOffset != 0 ? pitch : -pitch, pitchAxis) * bone.rotation;
         }
         // This is recorded after the pitch, so next frame's comparison matches the combined
         // rotation.

@@ -1880,11 +1880,11 @@ namespace TAKSuccessor.Units
             // A flyer falls to the ground first.
             var flyer = GetComponent<FlyerMotion>();
             // A flyer's fall time delays the vanish or body removal so it lands first.
-            float stop = flyer ? flyer.Fall() : 0f;
+            float fallTime = flyer ? flyer.Fall() : 0f;
 
             if (vanish)
             {
-                DeathGlow.Vanish(this, stop);   // glow out, leave nothing
+                DeathGlow.Vanish(this, fallTime);   // glow out, leave nothing
                 return;
             }
             if (corpseTime > 0f)
@@ -1892,7 +1892,7 @@ namespace TAKSuccessor.Units
                 // Stationary: crumble downward into rubble.
                 if (stationary) StartCoroutine(Crumble());
                 // The body stays for the longer of the corpse time and the fall.
-                float wait = Mathf.Max(corpseTime, stop);   // let the body fall before it settles
+                float wait = Mathf.Max(corpseTime, fallTime);   // let the body fall before it settles
                 if (remainsTime > 0f) { Remains.ForUnit(this, wait, remainsTime); return; }
                 Destroy(gameObject, wait);
             }
@@ -1939,8 +1939,8 @@ namespace TAKSuccessor.Units
             if (!agent.enabled || !agent.isOnNavMesh) return;
             // Snap the point onto the mesh of the body's movement class (a wider search for
             // non-default agent types); a boat without such a point looks for nearby water.
-            bool walker = agent.agentTypeID != 0;
-            if (MoveClass.Sample(agent.agentTypeID, destination, walker ? 40f : 3f, out Vector3 rehomed))
+            bool nonGround = agent.agentTypeID != 0;
+            if (MoveClass.Sample(agent.agentTypeID, destination, nonGround ? 40f : 3f, out Vector3 rehomed))
                 destination = rehomed;
             else if (MoveClass.Of(this) == MoveKind.Water && MoveClass.WaterNear(destination, 150f, out Vector3 sea))
                 destination = sea;

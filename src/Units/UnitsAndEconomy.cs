@@ -477,8 +477,8 @@ public class BuildStream : MonoBehaviour
                 // length.
                 float arm = Mathf.Clamp01(1f - Mathf.Abs(u) * 14f) * Mathf.Clamp01(1f - Mathf.Abs(v))
                           + Mathf.Clamp01(1f - Mathf.Abs(v) * 14f) * Mathf.Clamp01(1f - Mathf.Abs(u));
-                float rgb = Mathf.Clamp01(core + body * 0.8f + arm * 0.7f);
-                px[y * 32 + x] = new Color(1f, 1f, 1f, rgb);
+                float alpha = Mathf.Clamp01(core + body * 0.8f + arm * 0.7f);
+                px[y * 32 + x] = new Color(1f, 1f, 1f, alpha);
             }
         // Apply with makeNoLongerReadable set frees the CPU copy, so the texture cannot be written
         // again after this.

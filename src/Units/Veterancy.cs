@@ -285,18 +285,18 @@ namespace TAKSuccessor.Units
                 }
             }
 
-            UnitSkills have = GetComponent<UnitSkills>();
+            UnitSkills unitSkills = GetComponent<UnitSkills>();
             // UnitSkills is added only when there are skills to hold; a unit with none stays
             // without it.
-            if (have == null && skills.Count > 0)
+            if (unitSkills == null && skills.Count > 0)
             {
-                have = gameObject.AddComponent<UnitSkills>();
+                unitSkills = gameObject.AddComponent<UnitSkills>();
             }
 
-            if (have != null)
+            if (unitSkills != null)
             {
-                have.skillIds = skills;
-                have.Refresh();
+                unitSkills.skillIds = skills;
+                unitSkills.Refresh();
             }
 
             // and the slots' weapons for the new attacks
@@ -392,15 +392,15 @@ namespace TAKSuccessor.Units
                     return true;
                 }
 
-                int clonedSpawn = remaining.LastIndexOf(" (", StringComparison.Ordinal);
+                int suffixStart = remaining.LastIndexOf(" (", StringComparison.Ordinal);
                 // Suffixes are removed one at a time from the end: "Cloth (Instance) (Instance)"
                 // matches "cloth". A name that starts with " (" is never cut down to nothing.
-                if (clonedSpawn <= 0 || !remaining.EndsWith(")", StringComparison.Ordinal))
+                if (suffixStart <= 0 || !remaining.EndsWith(")", StringComparison.Ordinal))
                 {
                     return false;
                 }
 
-                remaining = remaining.Substring(0, clonedSpawn).Trim();
+                remaining = remaining.Substring(0, suffixStart).Trim();
             }
         }
 
