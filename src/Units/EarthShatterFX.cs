@@ -29,7 +29,7 @@ namespace TAKSuccessor.Units
             // centre, so hidden strikes leave no objects behind.
             if (fow != null && fow.isActiveAndEnabled && !fow.IsVisible(fow.localFaction, centre)) return;
             var go = new GameObject("Earthshatter");
-            go.transform.position = new Vector3(centre.x, centre.y, centre.z);
+            go.transform.position = centre;
             go.AddComponent<EarthShatterFX>().Build(radius);
         }
 

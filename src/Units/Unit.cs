@@ -769,7 +769,7 @@ namespace TAKSuccessor.Units
         #endregion
 
         /// <summary>The unit's current attack target, or null when idle.</summary>
-        public IDamageable Target => HasTarget ? (IDamageable)target : null;
+        public IDamageable Target => HasTarget ? target : null;
 
         /// <summary>True when the unit currently has a valid attack target.</summary>
         private bool HasTarget => Targets.Valid(target);
@@ -1439,7 +1439,7 @@ namespace TAKSuccessor.Units
                 // A stationary unit can't walk after a target it lost sight of, so it just drops
                 // it.
                 if (targetWasOrdered && !stationary)
-                { Vector3 tp = target.transform.position; BeginMove(tp, true); return; }
+                { BeginMove(target.transform.position, true); return; }
                 target = null;
             }
             if (target != null && !CanHit(target)) { target = null; targetWasOrdered = false; }   // the weapon can't hit this one
