@@ -55,7 +55,7 @@ namespace TAKSuccessor.Units
             trailMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             trailMat.SetInt("_ZWrite", 0);
             trailMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            trailMat.renderQueue = 3000;
+            trailMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             return trailMat;
         }
 
@@ -440,7 +440,7 @@ namespace TAKSuccessor.Units
                 dustMat = new Material(Shader.Find("Universal Render Pipeline/Particles/Unlit")
                     ?? Shader.Find("Particles/Standard Unlit"));
                 if (dustMat.HasProperty("_Surface")) { dustMat.SetFloat("_Surface", 1); dustMat.SetOverrideTag("RenderType", "Transparent"); }
-                dustMat.renderQueue = 3000;
+                dustMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
                 dustMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 dustMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                 dustMat.SetInt("_ZWrite", 0);
@@ -600,7 +600,7 @@ namespace TAKSuccessor.Units
             if (g.HasProperty("_ZWrite")) g.SetInt("_ZWrite", 1);
             if (g.HasProperty("_Cull")) g.SetFloat("_Cull", 2);        // Back
             g.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            g.renderQueue = 3000;                                        // transparent, drawn like one
+            g.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;                                        // transparent, drawn like one
             ghostOf[src] = g;
             return g;
         }

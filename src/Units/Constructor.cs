@@ -193,7 +193,7 @@ namespace TAKSuccessor.Units
             if (Mathf.Max(1, e.tier) > MaxTier) return false;
             var u = unit != null ? unit : GetComponent<Unit>();
             // Builders can make what the catalog trains at "Builders" or at this unit's own ID.
-            return e.TrainedAt("Builders") || (u != null && e.TrainedAt(u.Id));
+            return e.TrainedAt(UnitCatalog.Builders) || (u != null && e.TrainedAt(u.Id));
         }
 
         // Train job: walk to the spot, then raise the unit there over time, drawing the faction's mana;
@@ -267,7 +267,7 @@ namespace TAKSuccessor.Units
             var at = transform.position + transform.forward * 1.6f;
             // LaunchPoint may move the spawn point up to 30 units to suit the unit's movement; if
             // none is found, training stops.
-            if (!MoveClass.LaunchPoint(TrainingId, at, 30f, out at)) { StopTraining(); return; }
+            if (!MoveClass.LaunchPoint(TrainingId, at, MoveClass.LaunchReach, out at)) { StopTraining(); return; }
             var spawned = Instantiate(prefab, at, transform.rotation);
             spawned.name = prefab.name;
             spawned.faction = unit.faction;

@@ -88,7 +88,7 @@ namespace TAKSuccessor.Units
             m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             m.EnableKeyword("_BLENDMODE_ADD");
             // Transparent queue, so the additive glow draws after the opaque scene.
-            m.renderQueue = 3000;
+            m.renderQueue = (int)RenderQueue.Transparent;
             return m;
         }
 

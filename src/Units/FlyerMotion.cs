@@ -232,7 +232,7 @@ namespace TAKSuccessor.Units
             float a = fallTotal > 0.01f ? 1f - fallY / fallTotal : 1f;
             model.localPosition = modelBase + Vector3.up * (fallY + GroundOffset());
             // The tip peaks at 25° halfway down and returns to zero on landing.
-            model.localRotation = Quaternion.AngleAxis(25f * Mathf.Sin(a * 3.1415927f), fallAxis) * Quaternion.Slerp(fallFrom, modelRot, a);
+            model.localRotation = Quaternion.AngleAxis(25f * Mathf.Sin(a * Mathf.PI), fallAxis) * Quaternion.Slerp(fallFrom, modelRot, a);
             if (fallY <= 0f)
             {
                 landed = true;

@@ -231,7 +231,7 @@ namespace TAKSuccessor.Units
             var tex = FoamTexture();
             if (foamMat.HasProperty("_BaseMap")) foamMat.SetTexture("_BaseMap", tex);
             if (foamMat.HasProperty("_MainTex")) foamMat.SetTexture("_MainTex", tex);
-            var c = new Color(1f, 1f, 1f, 1f);
+            var c = Color.white;
             if (foamMat.HasProperty("_BaseColor")) foamMat.SetColor("_BaseColor", c);
             if (foamMat.HasProperty("_Color")) foamMat.SetColor("_Color", c);
             return foamMat;
