@@ -1981,11 +1981,11 @@ namespace TAKSuccessor.Units
                 if (!autoFireOnSpotted || near != null || spotRange <= sightRange) return near;
                 return FindNearestEnemy(spotRange, requireFactionVision: true);
             }
-            var soon = FindNearestEnemy(sightRange);
+            var nearest = FindNearestEnemy(sightRange);
             // Ranged units only reach past their own sight with spotters when attack range exceeds
             // sight range.
-            if (soon != null || !autoFireOnSpotted || !IsRanged
-                || attackRange <= sightRange) return soon;
+            if (nearest != null || !autoFireOnSpotted || !IsRanged
+                || attackRange <= sightRange) return nearest;
             // Ranged units with autoFireOnSpotted also fire at enemies the side can see
             // within their attack range.
             return FindNearestEnemy(attackRange, requireFactionVision: true);
