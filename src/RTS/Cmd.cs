@@ -52,16 +52,16 @@ namespace TAKSuccessor.RTS
             if (t == null) return 0;
             // Locally the result counts only the riders whose Call succeeded.
             if (!Remote) { int n = 0; foreach (var r in riders) if (t.Call(r)) n++; return n; }
-            int tag = 0; var ids = new List<int>();
+            int taken = 0; var ids = new List<int>();
             foreach (var r in riders)
             {
                 // In remote mode the count is capped at the transport's Room before sending, so
                 // the returned number predicts how many riders the host can take. For example,
                 // with Room 3 and five eligible riders, three ids are sent and the method returns
                 // 3.
-                if (tag >= t.Room) break;
+                if (taken >= t.Room) break;
                 // Null riders and riders that cannot ride are skipped and do not use up room.
-                if (r && Transport.CanRide(r)) { ids.Add(NetSync.IdOf(r)); tag++; }
+                if (r && Transport.CanRide(r)) { ids.Add(NetSync.IdOf(r)); taken++; }
             }
             if (ids.Count > 0) NetOrders.Send(new NetOrders.C { kind = NetOrders.K.Board, ids = ids, target = NetSync.IdOf(transport) });
             return ids.Count;

@@ -254,10 +254,10 @@ namespace TAKSuccessor.RTS
 
             // Unlike the check above, this one needs the Stable to be complete before the Siege
             // Workshop is considered.
-            bool haveStable2 = Stable.AllStables.Any(s => s.faction == aiFaction && s.IsComplete);
+            bool haveFinishedStable = Stable.AllStables.Any(s => s.faction == aiFaction && s.IsComplete);
             bool haveSiege   = SiegeWorkshop.AllWorkshops.Any(s => s.faction == aiFaction);
 
-            if (buildSiegeWorkshop && haveStable2 && !haveSiege)
+            if (buildSiegeWorkshop && haveFinishedStable && !haveSiege)
             {
                 // Don't start a Siege Workshop the pool can't pay for.
                 var builder = builders.Where(b => b.canBuildAdvanced).ToList();
@@ -390,13 +390,13 @@ namespace TAKSuccessor.RTS
                                   && liveStable.Queue.Count == 0
                                   && horsemenOwned < horsemanShare * fighters + 1f;
 
-            int catapultyWorkshops = SiegeWorkshop.AllWorkshops.Where(s => s.faction == aiFaction).Sum(s => s.CountQueued(UnitType.Catapult));
-            int catapultyUnits     = mine.Count(u => u.unitType == UnitType.Catapult) + catapultyWorkshops;
+            int catapultsQueued = SiegeWorkshop.AllWorkshops.Where(s => s.faction == aiFaction).Sum(s => s.CountQueued(UnitType.Catapult));
+            int catapultsOwnedOrQueued     = mine.Count(u => u.unitType == UnitType.Catapult) + catapultsQueued;
 
             SiegeWorkshop liveSiege = SiegeWorkshop.AllWorkshops.FirstOrDefault(s => s.faction == aiFaction && s.IsComplete);
             bool catapultWanted = liveSiege != null
                                   && liveSiege.Queue.Count == 0
-                                  && catapultyUnits < catapultShare * fighters;
+                                  && catapultsOwnedOrQueued < catapultShare * fighters;
 
             // Main halls sort last, so the Stable, the Siege Workshop and other Barracks enqueue
             // before the main hall's reserve rules come into play.
@@ -419,14 +419,14 @@ namespace TAKSuccessor.RTS
                         : (Random.value < 0.55f ? UnitType.Horseman : UnitType.Catapult);
 
                 int  ownedCrystals = ManaExtractor.All.Count(e => e.faction == aiFaction);
-                bool goingForMain  = SacredStone.FindNearestFree(homePosition, expansionRadius) != null;
+                bool freeStoneInReach  = SacredStone.FindNearestFree(homePosition, expansionRadius) != null;
                 // Mana is held back for extractors only while fewer than reserveUntilExtractors
                 // are owned and a free stone lies within expansionRadius.
-                bool reserving     = ownedCrystals < reserveUntilExtractors && goingForMain;
+                bool reserving     = ownedCrystals < reserveUntilExtractors && freeStoneInReach;
                 bool wantStableNow = home.IsMainHall
                                       && stableAfterExtractors > 0
                                       && (ManaExtractor.All.Count(e => e.faction == aiFaction && e.IsComplete) >= stableAfterExtractors
-                                          || !goingForMain)
+                                          || !freeStoneInReach)
                                       && !Stable.AllStables.Any(s => s.faction == aiFaction);
                 // The reserve is picked in priority order: extractor cost while expanding, then
                 // Stable cost, then (main hall only) a Horseman, then half a Catapult. With none

@@ -124,10 +124,10 @@ namespace TAKSuccessor.RTS
             }
 
             // 増減の数値は球の左右に。
-            float reg = rateStyle.fontSize;
-            float yMid = r.center.y - reg * 0.9f;
-            var incomeR = new Rect(r.x - baseH, yMid, baseH - 4f, reg * 1.8f);
-            var drainR = new Rect(r.xMax + 4f, yMid, baseH - 4f, reg * 1.8f);
+            float rateFontSize = rateStyle.fontSize;
+            float yMid = r.center.y - rateFontSize * 0.9f;
+            var incomeR = new Rect(r.x - baseH, yMid, baseH - 4f, rateFontSize * 1.8f);
+            var drainR = new Rect(r.xMax + 4f, yMid, baseH - 4f, rateFontSize * 1.8f);
             rateStyle.alignment = TextAnchor.MiddleRight;
             Shadowed(incomeR, $"<b>+{pool.Income:0.0}</b>", rateStyle, IncomeColor);
             rateStyle.alignment = TextAnchor.MiddleLeft;

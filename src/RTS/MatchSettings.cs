@@ -289,7 +289,7 @@ namespace TAKSuccessor.RTS
         {
             int race = (int)Players.Slot(f).race;
             UnitCatalog cat = UnitCatalog.Instance;
-            Unit fallback = null, trained = null;
+            Unit fallback = null, sameRace = null;
             if (cat != null)
                 foreach (UnitCatalog.Entry e in cat.units)
                 {
@@ -303,11 +303,11 @@ namespace TAKSuccessor.RTS
                         // are not looked at.
                         if (!string.IsNullOrEmpty(e.trainedAt) || !string.IsNullOrEmpty(e.trainedAt2)
                             || !string.IsNullOrEmpty(e.trainedAt3)) return e.Prefab(f);
-                        if (trained == null) trained = e.Prefab(f);
+                        if (sameRace == null) sameRace = e.Prefab(f);
                     }
                     else if (fallback == null || e.race < 0) fallback = e.Prefab(f);
                 }
-            if (trained != null) return trained;
+            if (sameRace != null) return sameRace;
             if (fallback != null) return fallback;
             return BuildingRegistry.Instance ? BuildingRegistry.Instance.UnitPrefab(f, UnitType.Monarch) : null;
         }
@@ -343,14 +343,14 @@ namespace TAKSuccessor.RTS
             for (int f = 0; f < 8; f++)
             {
                 if (Players.Active(f)) continue;
-                int before = 0;
-                foreach (Unit u in Unit.All.ToArray()) if (u != null && u.faction == f) { Destroy(u.gameObject); before++; }
-                foreach (Building b in Building.AllBuildings.ToArray()) if (b != null && b.faction == f) { Destroy(b.gameObject); before++; }
+                int removed = 0;
+                foreach (Unit u in Unit.All.ToArray()) if (u != null && u.faction == f) { Destroy(u.gameObject); removed++; }
+                foreach (Building b in Building.AllBuildings.ToArray()) if (b != null && b.faction == f) { Destroy(b.gameObject); removed++; }
                 // Brains for closed seats are disabled, not destroyed, so the objects are left in
                 // the scene.
                 foreach (EnemyAI ai in FindObjectsByType<EnemyAI>(FindObjectsSortMode.None))
                     if (ai.aiFaction == f) ai.enabled = false;
-                if (before > 0) Debug.Log("[Match] " + Players.NameOf(f) + " is closed: removed " + before + " units/buildings.");
+                if (removed > 0) Debug.Log("[Match] " + Players.NameOf(f) + " is closed: removed " + removed + " units/buildings.");
             }
             // A brain whose seat is now played by a human is switched off, so it never steers that
             // human's units.
@@ -1893,10 +1893,10 @@ namespace TAKSuccessor.RTS
                     }
                     // Teams: allies on the same team.
                     bool teamEdit = can && (hasStart || s.Human);
-                    string make = !teamEdit ? "Team" : !hasStart ? "Click to play (takes a free start, if there is one)" :
+                    string teamTip = !teamEdit ? "Team" : !hasStart ? "Click to play (takes a free start, if there is one)" :
                         s.Human ? "Click to choose a team, or Watching to just watch the battle"
                                 : "Click to create teams";
-                    step = TakScreens.TextButton(322, y, 56, 20, watching ? "Watching" : "Team " + s.team, make, teamEdit,
+                    step = TakScreens.TextButton(322, y, 56, 20, watching ? "Watching" : "Team " + s.team, teamTip, teamEdit,
                                                  TextAnchor.MiddleLeft, false);
                     if (step != 0) Edit(seat, mine, "team", step);
                 }
@@ -2156,7 +2156,7 @@ namespace TAKSuccessor.RTS
             Tab(WarTab.Battles, "BattlesButton", 518, "Battles", live);
             TakScreens.Button("bywarconsole", "FinderButton", 564, 93, 42, 40, "Locator: find a player (coming later)", false, 0, 1, 99);
             // The list panel
-            List<(string id, string letter, Texture2D ball, Color color, string tip)> rows = new List<(string, string, Texture2D, Color, string)>();
+            List<(string id, string label, Texture2D ball, Color color, string tip)> rows = new List<(string, string, Texture2D, Color, string)>();
             string join = "";
             string ball = "ActionBattle";
             switch (warTab)
@@ -2212,7 +2212,7 @@ namespace TAKSuccessor.RTS
                 if (i == bySel)
                     TakScreens.Fill(432, y, 142, 15, new Color(0.85f, 0.65f, 0.25f, 0.28f));
                 if (row.ball != null) GUI.DrawTexture(TakScreens.R(434, y + 1.5f, 12, 12), row.ball);
-                TakScreens.Text(449, y, 124, 15, row.letter, row.color, TextAnchor.MiddleLeft, false, false, 1f);
+                TakScreens.Text(449, y, 124, 15, row.label, row.color, TextAnchor.MiddleLeft, false, false, 1f);
                 if (live && !string.IsNullOrEmpty(row.id) && TakScreens.Over(432, y, 142, 15))
                 {
                     TakScreens.Help(row.tip);
@@ -2272,7 +2272,7 @@ namespace TAKSuccessor.RTS
         }
 
         /// <summary>The list's action button: open a room / page a player / open a battle.</summary>
-        void Act(List<(string id, string letter, Texture2D ball, Color color, string tip)> rows)
+        void Act(List<(string id, string label, Texture2D ball, Color color, string tip)> rows)
         {
             switch (warTab)
             {
@@ -2281,7 +2281,7 @@ namespace TAKSuccessor.RTS
                     break;
                 case WarTab.People:
                     if (bySel >= 0 && !string.IsNullOrEmpty(rows[bySel].id))
-                    { pageTo = (rows[bySel].id, rows[bySel].letter); byPageText = ""; warDialog = WarDialog.PageOut; }
+                    { pageTo = (rows[bySel].id, rows[bySel].label); byPageText = ""; warDialog = WarDialog.PageOut; }
                     break;
                 case WarTab.Battles:
                     var b = bySel >= 0 ? Online.Battles.Find(x => x.id == bySelId) : null;
@@ -2418,9 +2418,9 @@ namespace TAKSuccessor.RTS
             TakScreens.DrawHelp(161, 237, 235, 33);
             if (cancel) { warDialog = WarDialog.None; return; }
             // The name is captured because joinBattle can change before the callback runs.
-            if (ok) { warDialog = WarDialog.None; var id = b.name;
-                Online.JoinBattle(b, byJoinPassword, ok2 => { if (ok2) { joinTarget = id; joinSince = Time.unscaledTime; takPage = TakPage.Room; }
-                    else Online.Log("Couldn't join '" + id + "': " + NetSession.LastError); }); }
+            if (ok) { warDialog = WarDialog.None; var battleName = b.name;
+                Online.JoinBattle(b, byJoinPassword, ok2 => { if (ok2) { joinTarget = battleName; joinSince = Time.unscaledTime; takPage = TakPage.Room; }
+                    else Online.Log("Couldn't join '" + battleName + "': " + NetSession.LastError); }); }
         }
 
         /// <summary>The status box: the last few status lines, with dots while busy.</summary>

@@ -137,9 +137,9 @@ namespace TAKSuccessor.RTS
                 {
                     // Stepping back along the full forward also raises the camera; the step is
                     // refused if it would leave the height band.
-                    Vector3 near = transform.position - transform.forward * zoomStep;  // back along the full forward
-                    if (near.y - groundY >= minHeight && near.y - groundY <= maxHeight)
-                        transform.position = near;
+                    Vector3 zoomOut = transform.position - transform.forward * zoomStep;  // back along the full forward
+                    if (zoomOut.y - groundY >= minHeight && zoomOut.y - groundY <= maxHeight)
+                        transform.position = zoomOut;
                 }
             }
 
@@ -213,10 +213,10 @@ namespace TAKSuccessor.RTS
             Vector3 fwd = transform.forward;
             if (cam != null && cam.pixelRect.Contains(screenPos))
             {
-                Vector3 third = cam.ScreenPointToRay(screenPos).direction;
+                Vector3 pointerDir = cam.ScreenPointToRay(screenPos).direction;
                 // A pointer ray that does not point clearly downward is not used.
-                if (third.y < -0.05f)
-                    fwd = third;
+                if (pointerDir.y < -0.05f)
+                    fwd = pointerDir;
             }
 
             if (fwd.y > -0.05f)

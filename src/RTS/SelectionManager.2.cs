@@ -482,8 +482,8 @@ namespace TAKSuccessor.RTS
             // holding Ctrl with no skill armed: preview the first skill attacker's Attack skill
             if (s == null && !castArmed && placing == PlaceKind.None && CtrlHeld)
             {
-                var ovs = SkillAttackers();
-                if (ovs.Count > 0) { hoverCaster = ovs[0]; s = hoverCaster.AttackSkill; }
+                var attackers = SkillAttackers();
+                if (attackers.Count > 0) { hoverCaster = attackers[0]; s = hoverCaster.AttackSkill; }
             }
             if (s == null)
             {

@@ -59,7 +59,7 @@ namespace TAKSuccessor.RTS
             foreach (var u in own) if (u.HasSpecialAttacks) { withOwn = u; break; }
             // The shared text style's alignment is changed for the socket numbers and put back
             // after the loop, so other labels drawn with it keep their own alignment.
-            var ts = TakHud.Text; var tcap = ts.alignment; ts.alignment = TextAnchor.MiddleCenter; // The sheet's centred labels
+            var ts = TakHud.Text; var savedAlignment = ts.alignment; ts.alignment = TextAnchor.MiddleCenter; // The sheet's centred labels
             for (int i = 0; i < 3; i++)
             {
                 var r = TakHud.P(16f + 35f * i, 179f, 32f, 32f);
@@ -74,14 +74,14 @@ namespace TAKSuccessor.RTS
                 }
                 // Socket 1 is usable even when no attack is set, and then stands for the unit's
                 // own attack values.
-                var atk = withOwn.Attacks[i]; bool has3 = atk.IsSet || i == 0;
+                var atk = withOwn.Attacks[i]; bool usable = atk.IsSet || i == 0;
                 // Only the other sockets have to be paid for; an attack that can't be paid for
                 // stays drawn, in grey, and can't be clicked.
-                bool on = withOwn.ActiveAttack == i; bool affordable = has3 && (i == 0 || withOwn.CanPayFor(atk, out _));
-                bool hover = has3 && r.Contains(m);
-                var tex = TakHud.Button(TakWeapon[i], !has3 ? TakHud.ButtonState.Disabled : hover ? TakHud.ButtonState.Selected : TakHud.ButtonState.Normal);
+                bool on = withOwn.ActiveAttack == i; bool affordable = usable && (i == 0 || withOwn.CanPayFor(atk, out _));
+                bool hover = usable && r.Contains(m);
+                var tex = TakHud.Button(TakWeapon[i], !usable ? TakHud.ButtonState.Disabled : hover ? TakHud.ButtonState.Selected : TakHud.ButtonState.Normal);
                 if (tex != null) GUI.DrawTexture(r, tex);
-                if (has3)
+                if (usable)
                 {
                     var c = atk.IsSkill ? atk.skill.tint : atk.IsWeapon ? atk.weapon.tint : new Color(0.98f, 0.90f, 0.62f); c.a = 1f;
                     TakHud.Label(r, (i + 1).ToString(), ts, affordable ? Color.Lerp(c, Color.white, 0.35f) : new Color(0.5f, 0.5f, 0.5f));
@@ -109,14 +109,14 @@ namespace TAKSuccessor.RTS
                     if (click && affordable && r.Contains(m)) { PickAttack(i); e.Use(); }
                 }
             }
-            ts.alignment = tcap;
+            ts.alignment = savedAlignment;
 
             // The stance click is handled before the drawing, so the buttons drawn in this pass
             // already show the new stance.
             if (click && has && ClickStanceButton(m)) e.Use();
             for (int k = 0; k < 3; k++)
             {
-                var sr = StanceRect(k); var (stance, sName, sDrawn, sTint) = Stances[k]; // The stance's backdrop is its drawn button; a mixed selection shows a bar
+                var sr = StanceRect(k); var (stance, sName, sHelp, sTint) = Stances[k]; // The stance's backdrop is its drawn button; a mixed selection shows a bar
                 int with = 0; foreach (var u in own) if (u.stance == stance) with++;
                 // Active means every selected unit holds this stance; mixed means some do but not
                 // all, and that shows as a short bar.
@@ -126,7 +126,7 @@ namespace TAKSuccessor.RTS
                 var stex = TakHud.Button(TakStance[k], !has ? TakHud.ButtonState.Disabled : active ? TakHud.ButtonState.Normal : TakHud.ButtonState.Selected);
                 if (stex != null) GUI.DrawTexture(sr, stex);
                 if (mixed) { GUI.color = new Color(1f, 0.8f, 0.3f); GUI.DrawTexture(new Rect(sr.x + 3, sr.yMax - 3 * TakHud.S, (sr.width - 6) * 0.5f, 1.5f * TakHud.S), Texture2D.whiteTexture); GUI.color = Color.white; }
-                if (has && sr.Contains(m)) ManaGlobe.ShowInfo(mixed ? $"{sName} ({with} of {own.Count})" : sName, sDrawn);
+                if (has && sr.Contains(m)) ManaGlobe.ShowInfo(mixed ? $"{sName} ({with} of {own.Count})" : sName, sHelp);
             }
         }
         void TakSlot(float x, float y, string entry, bool enabled, bool on, string title, string info, System.Action act, bool click, Vector2 m)
@@ -346,13 +346,13 @@ namespace TAKSuccessor.RTS
 
             // At least one slot is always passed, so the panel keeps its place even with nothing
             // to build.
-            int first = Mathf.Max(1, shown.Count + towers);
-            int y = ButtonPanel(first);
+            int slotCount = Mathf.Max(1, shown.Count + towers);
+            int cols = ButtonPanel(slotCount);
             var mp = Event.current.mousePosition;
             int col = 0;
             foreach (var s in shown)
             {
-                var r = SlotRect(col++, y);
+                var r = SlotRect(col++, cols);
                 GUI.enabled = SelectedCanBuild(s.proto) > 0;
                 bool on = s.kind == PlaceKind.Custom ? (placing == PlaceKind.Custom && placingBuilding == s.id) : placing == s.kind;
                 if (IconButton(r, BuildPics.Picture(s.proto), s.key, "", gold: on)) BeginPlacing(s.kind, s.id);
@@ -362,7 +362,7 @@ namespace TAKSuccessor.RTS
             for (int i = 0; i < towers; i++)
             {
                 string id = builder[i].id;
-                var r = SlotRect(col++, y);
+                var r = SlotRect(col++, cols);
                 if (RightClicked(r)) CancelBuilderUnit(id);
                 bool training = false;
                 // A plan and the site it has become can both be seen from several constructors and

@@ -291,11 +291,11 @@ namespace TAKSuccessor.RTS
             if (kb != null)
             {
                 // A key the skill bar has claimed this frame is not handed to the command hotkeys.
-                HashSet<Key> skillKeys = new HashSet<Key>();
+                HashSet<Key> claimedKeys = new HashSet<Key>();
                 // Only keys the skill bar or the rotate handler have claimed earlier in this frame
                 // are blocked, so the order of the blocks below matters: anything that claims a
                 // key must run before the hotkeys that read it.
-                bool Pressed(KeyControl key) => key.wasPressedThisFrame && !skillKeys.Contains(key.keyCode);
+                bool Pressed(KeyControl key) => key.wasPressedThisFrame && !claimedKeys.Contains(key.keyCode);
 
                 // R turns the plan being placed by 90 degrees; Shift+R turns it back.
                 if (placing != PlaceKind.None && !PlacingOnWell && kb.rKey.wasPressedThisFrame &&
@@ -303,7 +303,7 @@ namespace TAKSuccessor.RTS
                 {
                     // Claiming R here stops the same press from also reaching ArmCast further
                     // down.
-                    skillKeys.Add(Key.R);
+                    claimedKeys.Add(Key.R);
                     // Mathf.Repeat keeps the turn in [0, 360): a Shift+R at 0 gives 270, not -90.
                     placeTurn = Mathf.Repeat(placeTurn + (kb.shiftKey.isPressed ? -90f : 90f), 360f);
                     placeRotation = BasePlaceRotation() * Quaternion.Euler(0f, placeTurn, 0f);
@@ -314,8 +314,8 @@ namespace TAKSuccessor.RTS
                     foreach (var group in SelectedSkillGroups())
                     {
                         Key k = KeyOf(group.Item1.hotkey);
-                        if (k != Key.None && !skillKeys.Contains(k) && kb[k].wasPressedThisFrame)
-                        { skillKeys.Add(k); ArmSkill(group.Item1); }
+                        if (k != Key.None && !claimedKeys.Contains(k) && kb[k].wasPressedThisFrame)
+                        { claimedKeys.Add(k); ArmSkill(group.Item1); }
                     }
 
                 if (Pressed(kb.fKey) && selected.Count > 0) ArmAttackMove();
@@ -358,7 +358,7 @@ namespace TAKSuccessor.RTS
                 {
                     // Z is claimed so that, with a barracks among the buildings, the same press is
                     // not also read as a train key below.
-                    skillKeys.Add(Key.Z);
+                    claimedKeys.Add(Key.Z);
                     SelectSameKind();
                 }
 

@@ -485,13 +485,13 @@ namespace TAKSuccessor.RTS
 
             // The five columns along the gold line, and across the names.
             Color gold = TakScreens.Gold;
-            Color win = TakScreens.Pale;
+            Color otherInk = TakScreens.Pale;
             TakScreens.Text(78f, 40f, 158f, 20f, "Player", gold, TextAnchor.MiddleLeft, true, false);
             string[] heads = { "Units", "Kills", "Losses", "Time", "Score" };
-            float[] heady = { 239f, 314f, 376f, 438f, 500f };
+            float[] columnX = { 239f, 314f, 376f, 438f, 500f };
             float[] width = {  73f,  60f,   60f,   60f,   60f };
             for (int c = 0; c < 5; c++)
-                TakScreens.Text(heady[c], 40f, width[c], 20f, heads[c],
+                TakScreens.Text(columnX[c], 40f, width[c], 20f, heads[c],
                     gold, TextAnchor.MiddleCenter, true, false);
 
             int rows = 0;
@@ -506,7 +506,7 @@ namespace TAKSuccessor.RTS
                 TakScreens.Fill(82f, y + 3f, 15f, 15f, Players.ColorOf(f));
                 // In a team game everyone with a winner's side shares it.
                 bool sideWon = go.WinnerTeam > 0 && Players.TeamOf(f) == go.WinnerTeam;
-                var ink = sideWon ? Color.white : win;
+                var ink = sideWon ? Color.white : otherInk;
                 TakScreens.Text(106f, y, 131f, 20f, Name(f) + (sideWon ? "  *" : ""),
                     ink, TextAnchor.MiddleLeft, false, false);
                 // A player still in at the end, with no recorded time of leaving, is shown the
@@ -520,7 +520,7 @@ namespace TAKSuccessor.RTS
                     MatchStats.Score(f).ToString()
                 };
                 for (int c = 0; c < 5; c++)
-                    TakScreens.Text(heady[c], y, width[c], 20f, cells[c],
+                    TakScreens.Text(columnX[c], y, width[c], 20f, cells[c],
                         ink, TextAnchor.MiddleCenter, false, false);
             }
 

@@ -261,10 +261,10 @@ namespace TAKSuccessor.RTS
             {
                 // The shared Small style is changed only for this label and then restored, so
                 // other labels keep their alignment.
-                var centred = small.alignment;
+                var savedAlignment = small.alignment;
                 small.alignment = TextAnchor.MiddleCenter;
                 TakHud.Label(TakHud.B(216, 455, 26, 16), unit.Kills.ToString(), small, new Color(1f, 0.75f, 0.5f));
-                small.alignment = centred;
+                small.alignment = savedAlignment;
             }
             string extra;
             if (unit.providesMana)
@@ -445,8 +445,8 @@ namespace TAKSuccessor.RTS
         {
             var white = Texture2D.whiteTexture;
             // The square portrait fills the strip less 4 px of margin above and below.
-            float pad = Height - 8;
-            var r = new Rect(panel.x + 4, panel.y + 4, pad, pad);
+            float side = Height - 8;
+            var r = new Rect(panel.x + 4, panel.y + 4, side, side);
 
             GUI.color = TeamColor(faction);
             GUI.DrawTexture(new Rect(r.x - 1, r.y - 1, r.width + 2, r.height + 2), white); // the frame
@@ -596,13 +596,13 @@ namespace TAKSuccessor.RTS
                     // The texture is 860 x 84, twice the 430 x 42 classic strip, so halving gives
                     // panel coordinates. This lets panel constants such as DividerX, Width and
                     // ClassicHeight be used directly.
-                    float texel = x / 2f;                     // the art is drawn at half scale
-                    float gTex = v / 2f;
+                    float panelX = x / 2f;                     // the art is drawn at half scale
+                    float panelY = v / 2f;
                     float depth = dEdge / 2f;
                     // This is the position along whichever edge is nearest. The rim widens where
                     // it is within 18 units of an end, from 2.8 to 4.6 units.
-                    float along = dEdge == v ? Mathf.Min(texel, Width - texel)
-                        : (dEdge == legL || dEdge == legR ? gTex : 0f);
+                    float along = dEdge == v ? Mathf.Min(panelX, Width - panelX)
+                        : (dEdge == legL || dEdge == legR ? panelY : 0f);
                     // The rim is 2.8 units wide for most of its length. Where 'along' drops below
                     // 13 it reaches the full 4.6 units, and it blends between the two over the 13
                     // to 18 range.
@@ -624,76 +624,76 @@ namespace TAKSuccessor.RTS
                         outc = box;                           // inner dark line
                     else
                     {
-                        float jit = Mathf.PerlinNoise(texel * 0.070f + 11f, gTex * 0.25f) * 0.55f
-                                  + Mathf.PerlinNoise(texel * 0.400f, gTex * 0.40f + 5f) * 0.20f
-                                  + Mathf.PerlinNoise(texel * 0.015f + 3f, gTex * 1.60f) * 0.25f;
+                        float jit = Mathf.PerlinNoise(panelX * 0.070f + 11f, panelY * 0.25f) * 0.55f
+                                  + Mathf.PerlinNoise(panelX * 0.400f, panelY * 0.40f + 5f) * 0.20f
+                                  + Mathf.PerlinNoise(panelX * 0.015f + 3f, panelY * 1.60f) * 0.25f;
                         outc = Color.Lerp(new Color(0.055f, 0.045f, 0.04f), new Color(0.19f, 0.135f, 0.09f), jit);
                         // These two diagonal families repeat every 12 units. Their thin lines are
                         // darkened and the lines beside them lightened, which gives the
                         // cross-hatch.
-                        float dg = Mathf.Repeat(texel + gTex, 12f), db = Mathf.Repeat(texel - gTex, 12f);
+                        float dg = Mathf.Repeat(panelX + panelY, 12f), db = Mathf.Repeat(panelX - panelY, 12f);
                         if (dg < 0.70f || db < 0.70f) outc *= 0.72f;
                         else if (dg < 1.30f || db < 1.30f) outc *= 1.12f;
                         // The field darkens toward the rim, fading in over 7 units after the first
                         // 3.4 units of depth.
                         outc *= Mathf.Lerp(0.55f, 1.00f, Mathf.Clamp01((depth - 3.4f) / 7f));
-                        outc *= Mathf.Lerp(0.80f, 1.00f, Mathf.Clamp01((ClassicHeight - gTex) / 8f));
+                        outc *= Mathf.Lerp(0.80f, 1.00f, Mathf.Clamp01((ClassicHeight - panelY) / 8f));
                         if (depth < rim + 1.3f && dEdge == v)
                             outc = Color.Lerp(outc, gold, 0.18f);   // glint along the bottom rim
                         // The two-column divider: a rail with shade on its left.
-                        float dPan = texel - DividerX;
+                        float dPan = panelX - DividerX;
                         // The rail is only drawn above 9 units of height, which leaves the gem at
                         // the bottom of the divider uncovered.
-                        if (Mathf.Abs(dPan) < 1.3f && gTex > 9f)
+                        if (Mathf.Abs(dPan) < 1.3f && panelY > 9f)
                         {
                             // The rail fades in over 4 units above 9 and fades out between 35 and
                             // 40.
-                            float railT = Mathf.Clamp01((gTex - 9f) / 4f) * Mathf.Clamp01((40f - gTex) / 5f);
+                            float railT = Mathf.Clamp01((panelY - 9f) / 4f) * Mathf.Clamp01((40f - panelY) / 5f);
                             Color behind = dPan < -0.4f ? outc * 0.45f : (dPan < 0.5f ? outc * 0.25f : Color.Lerp(outc, gold, 0.35f));
                             outc = Color.Lerp(outc, behind, railT);
                         }
-                        outc = Emboss(outc, gold, texel, gTex, false);   // the shield
-                        outc = Emboss(outc, gold, texel, gTex, true);    // the cross on it
+                        outc = Emboss(outc, gold, panelX, panelY, false);   // the shield
+                        outc = Emboss(outc, gold, panelX, panelY, true);    // the cross on it
                     }
                     // Alpha is forced back to 1 because scaling a colour multiplies its alpha
                     // along with its RGB.
                     outc.a = 1f;
-                    Knob(ref outc, gold, box, texel, gTex, 19f, 2.4f);
-                    Knob(ref outc, gold, box, texel, gTex, 411f, 2.4f);
-                    Knob(ref outc, gold, box, texel, gTex, 2.4f, 19f);
-                    Knob(ref outc, gold, box, texel, gTex, 427.6f, 19f);
+                    Knob(ref outc, gold, box, panelX, panelY, 19f, 2.4f);
+                    Knob(ref outc, gold, box, panelX, panelY, 411f, 2.4f);
+                    Knob(ref outc, gold, box, panelX, panelY, 2.4f, 19f);
+                    Knob(ref outc, gold, box, panelX, panelY, 427.6f, 19f);
                     // A row of studs along the bottom edge, every 36 px, clear of the divider.
-                    if (gTex < 4f)
+                    if (panelY < 4f)
                     {
                         // This rounds to the nearest stud centre on a 36 unit grid offset by 8,
                         // which puts studs at 8, 44, 80 and so on. The check below drops the ones
                         // at the ends or within 20 units of the divider.
-                        float cx = Mathf.Round((texel - 8f) / 36f) * 36f + 8f;
+                        float cx = Mathf.Round((panelX - 8f) / 36f) * 36f + 8f;
                         if (cx > 30f && cx < 400f && Mathf.Abs(cx - DividerX) > 20f)
                         {
-                            float rr = Mathf.Sqrt((texel - cx) * (texel - cx) + (gTex - 1.7f) * (gTex - 1.7f));
+                            float rr = Mathf.Sqrt((panelX - cx) * (panelX - cx) + (panelY - 1.7f) * (panelY - 1.7f));
                             if (rr < 1.3f)
                                 outc = rr < 0.9f ? gold * (1.4f - 0.4f * rr) : box;
                         }
                     }
                     // Tapering gold wings either side of the divider's gem.
-                    float fromDivider = Mathf.Abs(texel - DividerX);
+                    float fromDivider = Mathf.Abs(panelX - DividerX);
                     if (fromDivider > 5f && fromDivider < 13f)
                     {
                         float half = 1.6f * (1f - (fromDivider - 5f) / 8f);
-                        float dv = Mathf.Abs(gTex - 3f);
+                        float dv = Mathf.Abs(panelY - 3f);
                         if (dv < half + 0.5f)
                             outc = dv < half ? gold * (1.15f - 0.15f * dv) : box;
                     }
                     // The gem at the foot of the divider, in the race's accent colour.
-                    float diamond = fromDivider + Mathf.Abs(gTex - 3.5f) * 1.1f;
+                    float diamond = fromDivider + Mathf.Abs(panelY - 3.5f) * 1.1f;
                     if (diamond < 6.2f)
                     {
                         if (diamond > 5.5f) outc = box;
-                        else if (diamond > 4.1f) outc = gold * (1.20f - 0.1f * (gTex - 3.5f));
+                        else if (diamond > 4.1f) outc = gold * (1.20f - 0.1f * (panelY - 3.5f));
                         else
                         {
-                            float ex = texel - DividerX + 1.2f, ey = gTex - 2.3f;
+                            float ex = panelX - DividerX + 1.2f, ey = panelY - 2.3f;
                             // pr is a small radial highlight offset down and left of the gem's
                             // centre. It is strongest at the offset point and fades to zero at a
                             // radius of 1.5.

@@ -228,11 +228,11 @@ namespace TAKSuccessor.RTS
             // drawn renderer, b stays a zero box at the copy's position.
             float height = Mathf.Max(0.5f, b.size.y);
             // A model longer or wider than it is tall is framed as a whole.
-            bool long0 = b.size.z > height * 0.9f || b.size.x > height * 0.9f;
+            bool elongated = b.size.z > height * 0.9f || b.size.x > height * 0.9f;
             // Example: height 2 and depth 3 gives a long model with radius 3 × 0.85 = 2.55; a 2m
             // tall, slim character gets 2 × 0.62 = 1.24 aimed at 1.44m above its feet.
-            float radius = long0 ? Mathf.Max(height, b.size.z) * 0.85f : height * 0.62f;
-            Vector3 target = long0 ? b.center + Vector3.up * height * 0.12f
+            float radius = elongated ? Mathf.Max(height, b.size.z) * 0.85f : height * 0.62f;
+            Vector3 target = elongated ? b.center + Vector3.up * height * 0.12f
                                    : new Vector3(b.center.x, b.min.y + height * 0.72f, b.center.z);
             // Shoulder-height three-quarter view.
             Vector3 camDir = new Vector3(0.45f, 0.18f, 1f);
