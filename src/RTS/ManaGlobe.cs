@@ -93,8 +93,7 @@ namespace TAKSuccessor.RTS
             GUI.DrawTexture(r, frontTex);
             GUI.color = Color.white;
 
-            int fs = 13;                              // 球の数値文字
-            amountStyle.fontSize = fs;
+            amountStyle.fontSize = 13;                // 球の数値文字
             rateStyle.fontSize = 12;
             warnStyle.fontSize = 11;
             var amountR = new Rect(r.x - baseH, r.y - margin - 2f, rim + 2 * baseH, margin);

@@ -135,9 +135,8 @@ namespace TAKSuccessor.RTS
         /// <summary>A race's display name: Aramon, Taros, Veruna, Zhon, Creon.</summary>
         public static string DisplayName(Race r)
         {
-            int index = (int)r;
             // Unlike Mana, no clamp here: an out-of-range race throws.
-            return displayNames[index];
+            return displayNames[(int)r];
         }
 
         /// <summary>
@@ -155,9 +154,8 @@ namespace TAKSuccessor.RTS
         /// <summary>A race's UI accent colour.</summary>
         public static Color Accent(Race r)
         {
-            int index = (int)r;
             // Not clamped, so an out-of-range race throws.
-            return accents[index];
+            return accents[(int)r];
         }
 
         /// <summary>The race of a faction, as the match settings record it.</summary>

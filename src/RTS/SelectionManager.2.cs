@@ -466,8 +466,7 @@ namespace TAKSuccessor.RTS
             // no unit: a building under the cursor can be the target
             var b = u == null ? hit.collider.GetComponentInParent<Building>() : null;
             if (b != null && b.faction != localFaction && !b.IsShown) b = null;
-            IDamageable target = u != null ? u : (IDamageable)b;
-            on = target;
+            on = u != null ? u : (IDamageable)b;
             p = u != null ? u.transform.position : hit.point;
             return true;
         }

@@ -205,7 +205,6 @@ namespace TAKSuccessor.RTS
 
         void Train(Barracks b, string t, int count)
         {
-            var config = BuildingRegistry.Instance;
             int ordered = 0;
             for (int i = 0; i < count; i++)
             {

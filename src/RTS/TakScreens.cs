@@ -420,8 +420,7 @@ namespace TAKSuccessor.RTS
             {
                 // Bold falls back to the regular font folder; if both are absent it stays null and
                 // is retried on the next call.
-                var bf = bold ?? (bold = Load("font_tnrb") ?? Load("font_tnr"));
-                return bf;
+                return bold ?? (bold = Load("font_tnrb") ?? Load("font_tnr"));
             }
             return regular ?? (regular = Load("font_tnr"));
         }
