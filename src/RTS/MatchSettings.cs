@@ -30,7 +30,7 @@ namespace TAKSuccessor.RTS
             public int color;
             public Race race;
             public PlayerSlot Clone() { return (PlayerSlot)MemberwiseClone(); }
-            [Range(1, 8)] public int team = 1;
+            [Range(1, Players.MaxTeams)] public int team = 1;
         }
 
         [Tooltip("Expendable: losing the Monarch removes his mana and he can be revived " +
@@ -56,7 +56,7 @@ namespace TAKSuccessor.RTS
             return new PlayerSlot
             {
                 type  = f == 0 ? SlotType.Human : f == 1 ? SlotType.AI : SlotType.Closed,
-                team  = Mathf.Clamp(f + 1, 1, 8),
+                team  = Mathf.Clamp(f + 1, 1, Players.MaxTeams),
                 color = Mathf.Clamp(f, 0, Players.Palette.Length - 1),
                 race  = Race.Race1,
             };
@@ -87,7 +87,7 @@ namespace TAKSuccessor.RTS
         }
 
         /// <summary>Players in this match. The slider is clamped to this.</summary>
-        public static int SlotCount { get { return Mathf.Clamp(MapLoader.MaxPlayers, 2, 8); } }
+        public static int SlotCount { get { return Mathf.Clamp(MapLoader.MaxPlayers, 2, Players.MaxPlayers); } }
 
         void OnDestroy()
         {
@@ -120,7 +120,7 @@ namespace TAKSuccessor.RTS
         void LoadSlots()
         {
             PlayerSlot[] old = slots;
-            slots = new PlayerSlot[8];
+            slots = new PlayerSlot[Players.MaxPlayers];
             for (int i = 0; i < slots.Length; i++)
             {
                 // Each slot starts from the Inspector's copy when there is one, else from the
@@ -160,7 +160,7 @@ namespace TAKSuccessor.RTS
                 if (i >= count || !MapLoader.HasStart(i)) s.type = SlotType.Closed;
                 // The team is clamped to 1..8 and the colour to the palette's range before the
                 // duplicate check, so a stale saved value can never index outside Players.Palette.
-                s.team  = Mathf.Clamp(s.team, 1, 8);
+                s.team  = Mathf.Clamp(s.team, 1, Players.MaxTeams);
                 s.color = Mathf.Clamp(s.color, 0, Players.Palette.Length - 1);
                 if (s.type != SlotType.Closed)
                 {
@@ -212,7 +212,7 @@ namespace TAKSuccessor.RTS
             // The first EnemyAI found is only a settings template. Its serialized fields are
             // copied into each new brain.
             EnemyAI aiTemplate = FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).FirstOrDefault();
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (!Players.Active(f)) continue;
                 if (ManaPool.For(f) == null && sample != null)
@@ -340,7 +340,7 @@ namespace TAKSuccessor.RTS
         /// <summary>Closed seats keep no units, buildings or AI - the player there has nothing.</summary>
         void RemoveClosedPlayers()
         {
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (Players.Active(f)) continue;
                 int removed = 0;
@@ -704,7 +704,7 @@ namespace TAKSuccessor.RTS
         string PlayersSummary()
         {
             List<string> parts = new List<string>();
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (!Players.Active(f)) continue;
                 PlayerSlot s = Players.Slot(f);
@@ -757,7 +757,7 @@ namespace TAKSuccessor.RTS
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? "Team " + s.team : "-", active);
                 // Teams wrap within 1..8, and the added 8 keeps the modulo positive. Team 8 with
                 // +1 gives 1, and team 1 with -1 gives 8.
-                if (step != 0) s.team = ((s.team - 1 + step + 8) % 8) + 1;
+                if (step != 0) s.team = ((s.team - 1 + step + Players.MaxTeams) % Players.MaxTeams) + 1;
                 cx += colW + gap;
 
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? Players.Palette[s.color].name : "-", active,
@@ -767,7 +767,7 @@ namespace TAKSuccessor.RTS
 
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? Races.DisplayName(s.race) : "-", active);
                 // The five races wrap, so race 0 with -1 gives race 4.
-                if (step != 0) s.race = (Race)(((int)s.race + step + 5) % 5);
+                if (step != 0) s.race = (Race)(((int)s.race + step + Races.Count) % Races.Count);
                 GUI.enabled = true;
                 y += RowH;
             }
@@ -1457,7 +1457,7 @@ namespace TAKSuccessor.RTS
             // The host picks who is in the match. A seat with no start on this map
             // can't play.
             int count = SlotCount;
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 float y = 61 + f * 22;
                 // Stops early if there are fewer than 8 slots.
@@ -1485,7 +1485,7 @@ namespace TAKSuccessor.RTS
                                                  true, TextAnchor.MiddleLeft, false);
                     // Right click gives a step of -1, as the tip says, and races wrap within the
                     // five.
-                    if (step != 0) s.race = (Race)(((int)s.race + step + 5) % 5);
+                    if (step != 0) s.race = (Race)(((int)s.race + step + Races.Count) % Races.Count);
                     Rect logo = TakScreens.R(286, y + 1, 17, 17);
                     Texture2D tex = TakHud.Tex("colorlogos2", TeamLogo(s.race), Players.TakFrame(s.color));
                     if (tex != null) GUI.DrawTexture(logo, tex);
@@ -1503,7 +1503,7 @@ namespace TAKSuccessor.RTS
                     // Players on a team are allies.
                     step = TakScreens.TextButton(317, y, 50, 20, "Team " + s.team, "Click to create teams (same team = allies)",
                                                  true, TextAnchor.MiddleLeft, false);
-                    if (step != 0) s.team = ((s.team - 1 + step + 8) % 8) + 1;
+                    if (step != 0) s.team = ((s.team - 1 + step + Players.MaxTeams) % Players.MaxTeams) + 1;
                 }
             }
             TakScreens.Text(403, 30, 178, 20, "Game Information", gold, TextAnchor.MiddleCenter, true, false, 1f);
@@ -1609,7 +1609,7 @@ namespace TAKSuccessor.RTS
         string MapView()
         {
             int play = 0;
-            for (int f = 0; f < 8; f++) if (MapLoader.HasStart(f)) play++;
+            for (int f = 0; f < Players.MaxPlayers; f++) if (MapLoader.HasStart(f)) play++;
             return MapLoader.Current != null
                 ? MapLoader.Current.name + "\n\n" + play + " starts"
                 : "Test battlefield\n\n" + play + " starts";
@@ -1841,7 +1841,7 @@ namespace TAKSuccessor.RTS
             TakScreens.Text(325, 30, 53, 20, "Team", gold, TextAnchor.MiddleLeft, true, false, 1f);
             TakScreens.Text(402, 30, 178, 20, NetLobby.GameName, gold, TextAnchor.MiddleCenter, true, false, 1f); // the game's name, over the options
             int me = NetLobby.MySeat;
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 int seat = f;
                 // The two backgrounds place their rows 1 px apart.
@@ -1932,7 +1932,7 @@ namespace TAKSuccessor.RTS
                 TakScreens.Text(412, 241, 168, 25, "People in this battle", gold, TextAnchor.MiddleLeft, true, false, 1f);
                 // At most 7 people are listed, in seat order. Seats that aren't human are skipped
                 // without using a row.
-                for (int f = 0, row = 0; f < 8 && row < 7; f++)
+                for (int f = 0, row = 0; f < Players.MaxPlayers && row < 7; f++)
                 {
                     NetLobby.Seat q = NetLobby.Seats[f];
                     if (!q.Human) continue;

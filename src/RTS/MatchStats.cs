@@ -9,10 +9,10 @@ namespace TAKSuccessor.RTS
     // Barracks.AnyUnitTrained / UnitSite.AnyUnitBuilt events.
     public static class MatchStats
     {
-        public static readonly int[] Built = new int[8];   // units this faction produced/built
-        public static readonly int[] Kills = new int[8];   // opposing units + buildings destroyed by this faction
-        public static readonly int[] Losses = new int[8];  // this faction's units + buildings lost
-        public static readonly float[] OutAt = new float[8]; // match-elapsed seconds at elimination (0 = still in)
+        public static readonly int[] Built = new int[Players.MaxPlayers];   // units this faction produced/built
+        public static readonly int[] Kills = new int[Players.MaxPlayers];   // opposing units + buildings destroyed by this faction
+        public static readonly int[] Losses = new int[Players.MaxPlayers];  // this faction's units + buildings lost
+        public static readonly float[] OutAt = new float[Players.MaxPlayers]; // match-elapsed seconds at elimination (0 = still in)
 
         public static int Score(int f)
         {
@@ -26,7 +26,7 @@ namespace TAKSuccessor.RTS
         /// Every counter array holds 8 slots, so any faction outside 0..7 is ignored instead of
         /// throwing.
         /// </summary>
-        static bool Ok(int f) { return f >= 0 && f < 8; }
+        static bool Ok(int f) { return f >= 0 && f < Players.MaxPlayers; }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void Hook()

@@ -320,7 +320,7 @@ namespace TAKSuccessor.RTS
             var reg = BuildingRegistry.Instance;
             if (reg == null) return;
             var builder = BuilderUnits();
-            int towers = Mathf.Min(builder.Count, 8);
+            int towers = Mathf.Min(builder.Count, MaxBuilderUnitIcons);
             var custom = CustomBuildings();
             // The constructors currently selected: a building's slot order is the lowest any of them gives it
             var cons = SelectedConstructors();

@@ -45,15 +45,15 @@ namespace TAKSuccessor.RTS
         {
             Vector2 size = ButtonSize;
             slots = Mathf.Max(1, slots);
-            float maxWidth = Mathf.Max(size.x + 8f, Screen.width * 0.6f);
+            float maxWidth = Mathf.Max(size.x + 2 * ButtonPad, Screen.width * 0.6f);
             // Columns fit in 60% of the screen width but at least one button wide, with 4 pixels
             // padding each side and a 3-pixel gap between buttons. Clamping to the slot count
             // keeps a short panel from being wider than its buttons.
-            int cols = Mathf.Clamp(Mathf.FloorToInt((maxWidth - 8f + 3f) / (size.x + 3f)), 1, slots);
+            int cols = Mathf.Clamp(Mathf.FloorToInt((maxWidth - 2 * ButtonPad + ButtonGap) / (size.x + ButtonGap)), 1, slots);
             // Ceiling division: 9 slots in 4 columns gives 3 rows.
             int rows = (slots + cols - 1) / cols;
-            float width = 8f + cols * size.x + (cols - 1) * 3f;
-            float height = 8f + rows * size.y + (rows - 1) * 3f;
+            float width = 2 * ButtonPad + cols * size.x + (cols - 1) * ButtonGap;
+            float height = 2 * ButtonPad + rows * size.y + (rows - 1) * ButtonGap;
             // The panel sits flush left, its bottom on top of the unit info panel, so more rows
             // push it upward. SlotRect reads this rectangle, so ButtonPanel must run before any
             // SlotRect call in the same panel.
@@ -71,8 +71,8 @@ namespace TAKSuccessor.RTS
             Vector2 size = ButtonSize;
             // Slots fill left to right, then wrap to the next row; the 4-pixel offset is half the
             // 8 pixels of padding ButtonPanel added.
-            return new Rect(panelRect.x + 4f + (i % cols) * (size.x + 3f),
-                            panelRect.y + 4f + (i / cols) * (size.y + 3f), size.x, size.y);
+            return new Rect(panelRect.x + ButtonPad + (i % cols) * (size.x + ButtonGap),
+                            panelRect.y + ButtonPad + (i / cols) * (size.y + ButtonGap), size.x, size.y);
         }
 
         /// A button showing a unit prefab's picture, with a hotkey corner and a counter corner.
@@ -138,7 +138,7 @@ namespace TAKSuccessor.RTS
             string[] trainable = b.Trainable;
             // At most 8 training slots are shown; more trainable entries are left out of the
             // panel.
-            int trainSlots = Mathf.Min(trainable.Length, 8);
+            int trainSlots = Mathf.Min(trainable.Length, MaxTrainIcons);
             // The extra slots are the revive button when shown, and the cancel button, which is
             // always there.
             int cols = ButtonPanel(trainSlots + (showMonarch ? 1 : 0) + 1);   // + Monarch + cancel

@@ -133,7 +133,7 @@ namespace TAKSuccessor.RTS
         {
             int i = (int)race;
             // Five slots, one per race value. A race cast past 4 would index out of range.
-            if (images == null) images = new Texture2D[5];
+            if (images == null) images = new Texture2D[Races.Count];
             if (images[i] == null)
                 images[i] = Races.LoadImage(ResourcePath, race) ?? Resources.Load<Texture2D>(ResourcePath) ?? ProceduralPanel(race);
             return images[i];

@@ -302,7 +302,7 @@ namespace TAKSuccessor.RTS
 
             string who = "";
             // Eight player slots, checked in order; inactive slots are skipped.
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (!Players.Active(f)) continue;
                 var slot = Players.Slot(f);
@@ -497,7 +497,7 @@ namespace TAKSuccessor.RTS
             int rows = 0;
             // Eight rows at most fit under the headings, 22 units apart from y 70: the last row
             // sits at 224.
-            for (int f = 0; f < 8 && rows < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers && rows < 8; f++)
             {
                 if (!Players.Active(f)) continue;
                 float y = 70f + 22f * rows++;

@@ -40,7 +40,7 @@ namespace TAKSuccessor.RTS {
         // visuals exist simply marks nothing, and a later call once they do will.
         public static void Apply(GameObject go, int faction) {
             // Factions outside 0 to 7 are ignored without painting or touching the marker.
-            if (go == null || faction < 0 || faction >= 8) return;
+            if (go == null || faction < 0 || faction >= Players.MaxPlayers) return;
             Unit unit = go.GetComponent<Unit>();
             Building building = unit == null ? go.GetComponent<Building>() : null;
             // A thin per-prefab declaration, like `parts`: which objects are the real
@@ -68,7 +68,7 @@ namespace TAKSuccessor.RTS {
         // Retint `go`'s team parts for `faction`; true when such a part was present.
         // Accepts Unit, Building, or a prefab + an explicit part list (the portraits).
         public static bool Paint(GameObject go, int faction, string[] parts) {
-            if (go == null || faction < 0 || faction >= 8) return false;
+            if (go == null || faction < 0 || faction >= Players.MaxPlayers) return false;
             // A stored colour outside the palette is clamped to its nearest end instead of
             // indexing past it.
             int color = Mathf.Clamp(Players.Slot(faction).color,

@@ -67,7 +67,7 @@ namespace TAKSuccessor.RTS
         {
             // The cache holds five races and is indexed by the race's numeric value.
             int i = (int)race;
-            if (banners == null) banners = new Texture2D[5];
+            if (banners == null) banners = new Texture2D[Races.Count];
             // If every source fails, ProceduralBanner always produces a texture, so a slot that
             // has been filled is never loaded again until ReloadBanners is called.
             if (banners[i] == null)
@@ -280,7 +280,7 @@ namespace TAKSuccessor.RTS
                     ? $" (next rank at {vets.Next.kills})" : "";
                 string lvl = unit.VeteranLevel > 0 ? $"Veteran level {unit.VeteranLevel} · " : "";
                 // Experience still needed for the next level, when there is one.
-                if (!unit.noVeteran && unit.experiencePoints > 0 && unit.VeteranLevel < 10 && (unit.Kills > 0 || unit.Experience > 0))
+                if (!unit.noVeteran && unit.experiencePoints > 0 && unit.VeteranLevel < Unit.MaxVeteranLevel && (unit.Kills > 0 || unit.Experience > 0))
                     next += $" · {unit.ExperienceToNext} xp to level {unit.VeteranLevel + 1}";
                 extra = unit.ranks.Length > 0 || unit.Kills > 0 || unit.Experience > 0
                     ? $"{lvl}{badge}{unit.Kills} kill{(unit.Kills == 1 ? "" : "s")}{next}"

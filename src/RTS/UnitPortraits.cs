@@ -252,8 +252,8 @@ namespace TAKSuccessor.RTS
             var camGo = new GameObject("PortraitCamera") { hideFlags = HideFlags.HideAndDontSave };
             var cam = camGo.AddComponent<Camera>();
             cam.enabled = false;
-            // int.MinValue is the bit for layer 31 alone, matching Layer.
-            cam.cullingMask = int.MinValue;
+            // 1 << Layer (int.MinValue) is the bit for layer 31 alone.
+            cam.cullingMask = 1 << Layer;
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = new Color(0.10f, 0.12f, 0.16f, 1f);
             cam.fieldOfView = 28f;
