@@ -284,7 +284,7 @@ namespace TAKSuccessor.RTS
             {
                 // A Monarch trained at "Builders" is open to any builder; otherwise one selected
                 // Constructor must list her.
-                bool any = monarch.TrainedAt("Builders");
+                bool any = monarch.TrainedAt(UnitCatalog.Builders);
                 foreach (var u in selected)
                     if (u && u.GetComponent<Constructor>() && monarch.TrainedAt(u.Id)) any = true;
                 if (any) list.Add(monarch);
