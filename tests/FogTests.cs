@@ -1,4 +1,5 @@
 using System.Linq;
+using TAKSuccessor.Buildings;
 using TAKSuccessor.RTS;
 using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
@@ -8,7 +9,7 @@ using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>Issue 6: the fog of war, in the start's scene (the armies face each other 20 m apart).</summary>
+    /// <summary>The fog of war, in the start's scene (the armies face each other 20 m apart).</summary>
     public class FogTests
     {
         /// <summary>The swordsman of this side nearest to the middle of the field.</summary>
@@ -39,6 +40,13 @@ namespace TAKSuccessor.Tests
             Play.Frames(120);
             Assert.False(fog.IsVisible(0, there));
             Assert.True(fog.IsExplored(there));
+
+            // A building that burns down out of sight shows no fire light.
+            var barracks = Barracks.All.First(b => b.faction == 1);
+            Assert.False(fog.IsVisible(0, barracks.transform.position));
+            barracks.TakeDamage(100000);
+            Play.Frames(5);
+            Assert.False(barracks.GetComponentInChildren<Light>(true).enabled);
         }
 
         [Fact]

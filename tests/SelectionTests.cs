@@ -7,12 +7,13 @@ using TAKSuccessor.RTS;
 using TAKSuccessor.Skills;
 using TAKSuccessor.Units;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 using static TAKSuccessor.Tests.Play;
 
 namespace TAKSuccessor.Tests
 {
-    /// <summary>The player's controls (issue 8), played through the start's input on a match
+    /// <summary>The player's controls, played through the start's input on a match
     /// with a starting army: faction 0 has a Barracks, 6 swordsmen, 5 archers, 2 builders and
     /// the Monarch.</summary>
     public class SelectionTests
@@ -23,7 +24,7 @@ namespace TAKSuccessor.Tests
         static Vector2 Socket(float x, float y) => TakHud.P(x, y, 29f, 29f).center;
 
         /// <summary>What the unit's Animator was given, as the stand-in keeps it.</summary>
-        static T Animated<T>(Unit u, string values) => (T)typeof(Animator).GetField(values, BindingFlags.NonPublic | BindingFlags.Instance)
+        static T Animated<T>(Unit u, string field) => (T)typeof(Animator).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)
                                                                 .GetValue(u.GetComponentInChildren<Animator>());
 
         static void Army()
@@ -100,6 +101,11 @@ namespace TAKSuccessor.Tests
             var archer = Mine(UnitType.Archer)[0];
             Driver.Click(At(archer));
             Driver.Key("A");
+            Driver.Key("S");                                                     // Stop disarms Attack Ground: the click moves
+            Driver.Click(At(new Vector3(3f, 0f, -6f), 0f));
+            Assert.True(archer.TryGetCurrentGoal(out _, out kind));
+            Assert.Equal(UnitOrder.Kind.Move, kind);
+            Driver.Key("A");
             Driver.Click(At(new Vector3(3f, 0f, -6f), 0f));
             Assert.IsType<GroundTarget>(archer.Target);
         }
@@ -175,6 +181,7 @@ namespace TAKSuccessor.Tests
                 Assert.True(Landed("WarCry", sword));
                 Play.Frames(1);
                 Assert.True(sword.attackSpeedMul > 1f);
+                Assert.True(sword.GetComponent<NavMeshAgent>().speed > guard.GetComponent<NavMeshAgent>().speed);   // and it moves faster
                 Unit archer = Own("Archer", -26f, -16f);
                 Unit far = Foe("Swordsman", -38f, -16f);                         // out of sight, 12 m off
                 Cast(archer, "V", far);                                          // Hailstorm
@@ -269,6 +276,11 @@ namespace TAKSuccessor.Tests
             Driver.Key("T");                                                     // a Watch Tower
             Driver.Click(At(new Vector3(-14f, 0f, -10f), 0f));
             Assert.Equal("WatchTower", c.Plan.unitId);
+            Driver.Key("M");                                                     // a Stable needs its own footprint clear of the well
+            Driver.Click(At(new Vector3(7f, 0f, -19.75f), 0f));                  // room for a Barracks, not for a Stable
+            Assert.Equal("WatchTower", c.Plan.unitId);
+            Driver.Click(At(new Vector3(7f, 0f, -19.4f), 0f));
+            Assert.IsType<Stable>(c.Plan.prefab);
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace TAKSuccessor.Maps
         {
             // A faction counts only in the range 0–7; on a loaded map it also needs a start
             // defined for it.
-            return faction >= 0 && faction < 8
+            return faction >= 0 && faction < RTS.Players.MaxPlayers
                 && (Current != null ? Current.StartOf(faction) != null : faction < TestStarts.Length);
         }
 
@@ -38,7 +38,7 @@ namespace TAKSuccessor.Maps
         {
             // This is the highest faction index with a start plus one, not a count. Starts for 0
             // and 2 alone still give 3.
-            get { int n = 0; for (int f = 0; f < 8; f++) if (HasStart(f)) n = f + 1; return n; }
+            get { int n = 0; for (int f = 0; f < RTS.Players.MaxPlayers; f++) if (HasStart(f)) n = f + 1; return n; }
         }
 
         public static Vector3 StartPosition(int faction)
@@ -107,8 +107,8 @@ namespace TAKSuccessor.Maps
             {
                 if (stone == null)
                 {
-                    Buildings.SacredStone cc = staticEnv.GetComponentInChildren<Buildings.SacredStone>(true);
-                    if (cc != null) stone = cc.gameObject;
+                    Buildings.SacredStone sacredStone = staticEnv.GetComponentInChildren<Buildings.SacredStone>(true);
+                    if (sacredStone != null) stone = sacredStone.gameObject;
                 }
                 // The built-in test scenery is hidden so it does not overlap the loaded map. Any
                 // SacredStone reused as a template stays as a disabled source object.
@@ -192,11 +192,13 @@ namespace TAKSuccessor.Maps
         static void PlaceUnits(MapData m, Units.Unit[] units)
         {
             Dictionary<int, Vector3> monarch = new Dictionary<int, Vector3>();
+            Dictionary<int, Quaternion> monarchRot = new Dictionary<int, Quaternion>();
             foreach (Units.Unit u in units)
             {
                 if (u.GetComponent<Units.Monarch>() != null && !monarch.ContainsKey(u.faction))
                 {
                     monarch[u.faction] = u.transform.position;
+                    monarchRot[u.faction] = u.transform.rotation;
                 }
             }
             foreach (Units.Unit u in units)
@@ -213,11 +215,11 @@ namespace TAKSuccessor.Maps
                 // ground instead.
                 Vector3 off = u.transform.position - oldHome;
                 off.y = 0;
-                // The offset is first undone by the unit's own rotation and then turned by the
+                // The offset is first undone by the Monarch's rotation and then turned by the
                 // start rotation. A unit 3 m behind a Monarch facing 0° ends up 3 m behind it when
                 // the start faces 180°, which is 3 m toward +z.
                 Vector3 pos = MapGround.Snap(new Vector3(s.x, 0, s.z)
-                    + rot * (Quaternion.Inverse(u.transform.rotation) * off));
+                    + rot * (Quaternion.Inverse(monarchRot.TryGetValue(u.faction, out Quaternion hr) ? hr : Quaternion.identity) * off));
 
                 u.transform.SetPositionAndRotation(pos, rot);
             }
@@ -239,7 +241,7 @@ namespace TAKSuccessor.Maps
             float b = m.HalfSize + 1f, c = m.HalfLength + 1f;  // safely beyond the world for the outer wall
             // In playArea, x and z are the west and east edges and y and w are the south and north
             // edges; the four boxes together frame that rectangle.
-            float L = m.playArea.x, R = m.playArea.z, T = m.playArea.y, Bo = m.playArea.w;
+            float west = m.playArea.x, east = m.playArea.z, south = m.playArea.y, north = m.playArea.w;
             float bottom = -m.groundLevel - 2f, top = m.maxHeight - m.groundLevel + 2f;
 
             void Box(string name, float x0, float z0, float x1, float z1)
@@ -259,10 +261,10 @@ namespace TAKSuccessor.Maps
                 v.area = notWalkable;
             }
 
-            Box("West", -b, -c, L, c);
-            Box("East", R, -c, b, c);
-            Box("South", L, -c, R, T);
-            Box("North", L, Bo, R, c);
+            Box("West", -b, -c, west, c);
+            Box("East", east, -c, b, c);
+            Box("South", west, -c, east, south);
+            Box("North", west, north, east, c);
         }
 
         static void AddWaterBlockers(MapData m, Transform root)
@@ -286,7 +288,7 @@ namespace TAKSuccessor.Maps
                     float wz = -m.HalfLength + (cz + 0.5f) * step;
                     // A cell counts as deep only when the ground sits more than 0.6 m below the
                     // water surface, so shallow shore stays walkable.
-                    deep[cz, cx] = MapBuilder.HeightAt(m, wx, wz) < m.waterLevel - 0.6f;
+                    deep[cz, cx] = MapBuilder.HeightAt(m, wx, wz) < m.waterLevel - MapGround.WadeDepth;
                     any |= deep[cz, cx];
                 }
             }

@@ -136,9 +136,10 @@ namespace TAKSuccessor.Networking
                 Say("Connecting to the Boneyards...");
                 await InitServices();
                 var auth = AuthenticationService.Instance;
-                // Signs out any previous player first; the credentials are cleared only when the
-                // next sign in is by name and password.
-                if (auth.IsSignedIn) auth.SignOut(!guest);
+                // Signs out any previous player first and clears the cached credentials, so a guest
+                // never resumes an earlier player.
+                if (auth.IsSignedIn) auth.SignOut(true);
+                if (guest && auth.SessionTokenExists) auth.ClearSessionToken();
                 if (guest) await auth.SignInAnonymouslyAsync();
                 else await auth.SignInWithUsernamePasswordAsync(user, password ?? "");
                 await SignedInAs(user, guest);
@@ -262,7 +263,8 @@ namespace TAKSuccessor.Networking
                     v.ParticipantRemovedFromChannel += (p) => { if (!p.IsSelf && p.ChannelName == Channel(Room)) Log(p.DisplayName + " has left the room."); };
                     v.ConnectionFailedToRecover += () => { ChatReady = false; ChatProblem = "The chat connection was lost."; Log(ChatProblem); };
                 }
-                if (!v.IsLoggedIn) await v.LoginAsync(new LoginOptions { DisplayName = ChatName(Name) });
+                if (v.IsLoggedIn) { ChatReady = false; await v.LogoutAsync(); Room = ""; }
+                await v.LoginAsync(new LoginOptions { DisplayName = ChatName(Name) });
                 ChatReady = true;
                 // Every sign in lands in the first room.
                 await JoinRoomAsync(Rooms[0]);
@@ -419,7 +421,7 @@ namespace TAKSuccessor.Networking
                 if (Net.Active) NetSession.Instance.Leave();
                 // Clamped to 2 to 8; the relay allocation counts connections besides the host, so
                 // 8 players asks for 7.
-                maxPlayers = Mathf.Clamp(maxPlayers, 2, 8);
+                maxPlayers = Mathf.Clamp(maxPlayers, 2, Players.MaxPlayers);
                 Say("Reserving a relay for the battle...");
 
                 // Relay first: the join code has to exist before the listing mentions it.
@@ -530,7 +532,7 @@ namespace TAKSuccessor.Networking
             var sb = new StringBuilder();
             // A battle that ran 125 s with two players gives "125|Ann~3~4~1|Computer~5~0~2".
             sb.Append((long)(DateTime.UtcNow - battleStart).TotalSeconds);
-            for (int p = 0; p < 8; p++)
+            for (int p = 0; p < Players.MaxPlayers; p++)
                 if (Players.Active(p))
                 {
                     string nm = Players.IsAI(p) ? "Computer" : p < NetLobby.Seats.Length && NetLobby.Seats[p].Human ? NetLobby.Seats[p].name : Players.NameOf(p);

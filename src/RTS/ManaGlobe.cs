@@ -93,8 +93,7 @@ namespace TAKSuccessor.RTS
             GUI.DrawTexture(r, frontTex);
             GUI.color = Color.white;
 
-            int fs = 13;                              // 球の数値文字
-            amountStyle.fontSize = fs;
+            amountStyle.fontSize = 13;                // 球の数値文字
             rateStyle.fontSize = 12;
             warnStyle.fontSize = 11;
             var amountR = new Rect(r.x - baseH, r.y - margin - 2f, rim + 2 * baseH, margin);
@@ -124,10 +123,10 @@ namespace TAKSuccessor.RTS
             }
 
             // 増減の数値は球の左右に。
-            float reg = rateStyle.fontSize;
-            float yMid = r.center.y - reg * 0.9f;
-            var incomeR = new Rect(r.x - baseH, yMid, baseH - 4f, reg * 1.8f);
-            var drainR = new Rect(r.xMax + 4f, yMid, baseH - 4f, reg * 1.8f);
+            float rateFontSize = rateStyle.fontSize;
+            float yMid = r.center.y - rateFontSize * 0.9f;
+            var incomeR = new Rect(r.x - baseH, yMid, baseH - 4f, rateFontSize * 1.8f);
+            var drainR = new Rect(r.xMax + 4f, yMid, baseH - 4f, rateFontSize * 1.8f);
             rateStyle.alignment = TextAnchor.MiddleRight;
             Shadowed(incomeR, $"<b>+{pool.Income:0.0}</b>", rateStyle, IncomeColor);
             rateStyle.alignment = TextAnchor.MiddleLeft;

@@ -30,7 +30,7 @@ namespace TAKSuccessor.RTS
             public int color;
             public Race race;
             public PlayerSlot Clone() { return (PlayerSlot)MemberwiseClone(); }
-            [Range(1, 8)] public int team = 1;
+            [Range(1, Players.MaxTeams)] public int team = 1;
         }
 
         [Tooltip("Expendable: losing the Monarch removes his mana and he can be revived " +
@@ -56,7 +56,7 @@ namespace TAKSuccessor.RTS
             return new PlayerSlot
             {
                 type  = f == 0 ? SlotType.Human : f == 1 ? SlotType.AI : SlotType.Closed,
-                team  = Mathf.Clamp(f + 1, 1, 8),
+                team  = Mathf.Clamp(f + 1, 1, Players.MaxTeams),
                 color = Mathf.Clamp(f, 0, Players.Palette.Length - 1),
                 race  = Race.Race1,
             };
@@ -87,7 +87,7 @@ namespace TAKSuccessor.RTS
         }
 
         /// <summary>Players in this match. The slider is clamped to this.</summary>
-        public static int SlotCount { get { return Mathf.Clamp(MapLoader.MaxPlayers, 2, 8); } }
+        public static int SlotCount { get { return Mathf.Clamp(MapLoader.MaxPlayers, 2, Players.MaxPlayers); } }
 
         void OnDestroy()
         {
@@ -120,7 +120,7 @@ namespace TAKSuccessor.RTS
         void LoadSlots()
         {
             PlayerSlot[] old = slots;
-            slots = new PlayerSlot[8];
+            slots = new PlayerSlot[Players.MaxPlayers];
             for (int i = 0; i < slots.Length; i++)
             {
                 // Each slot starts from the Inspector's copy when there is one, else from the
@@ -160,7 +160,7 @@ namespace TAKSuccessor.RTS
                 if (i >= count || !MapLoader.HasStart(i)) s.type = SlotType.Closed;
                 // The team is clamped to 1..8 and the colour to the palette's range before the
                 // duplicate check, so a stale saved value can never index outside Players.Palette.
-                s.team  = Mathf.Clamp(s.team, 1, 8);
+                s.team  = Mathf.Clamp(s.team, 1, Players.MaxTeams);
                 s.color = Mathf.Clamp(s.color, 0, Players.Palette.Length - 1);
                 if (s.type != SlotType.Closed)
                 {
@@ -212,7 +212,7 @@ namespace TAKSuccessor.RTS
             // The first EnemyAI found is only a settings template. Its serialized fields are
             // copied into each new brain.
             EnemyAI aiTemplate = FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).FirstOrDefault();
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (!Players.Active(f)) continue;
                 if (ManaPool.For(f) == null && sample != null)
@@ -289,7 +289,7 @@ namespace TAKSuccessor.RTS
         {
             int race = (int)Players.Slot(f).race;
             UnitCatalog cat = UnitCatalog.Instance;
-            Unit fallback = null, trained = null;
+            Unit fallback = null, sameRace = null;
             if (cat != null)
                 foreach (UnitCatalog.Entry e in cat.units)
                 {
@@ -303,11 +303,11 @@ namespace TAKSuccessor.RTS
                         // are not looked at.
                         if (!string.IsNullOrEmpty(e.trainedAt) || !string.IsNullOrEmpty(e.trainedAt2)
                             || !string.IsNullOrEmpty(e.trainedAt3)) return e.Prefab(f);
-                        if (trained == null) trained = e.Prefab(f);
+                        if (sameRace == null) sameRace = e.Prefab(f);
                     }
                     else if (fallback == null || e.race < 0) fallback = e.Prefab(f);
                 }
-            if (trained != null) return trained;
+            if (sameRace != null) return sameRace;
             if (fallback != null) return fallback;
             return BuildingRegistry.Instance ? BuildingRegistry.Instance.UnitPrefab(f, UnitType.Monarch) : null;
         }
@@ -340,17 +340,17 @@ namespace TAKSuccessor.RTS
         /// <summary>Closed seats keep no units, buildings or AI - the player there has nothing.</summary>
         void RemoveClosedPlayers()
         {
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (Players.Active(f)) continue;
-                int before = 0;
-                foreach (Unit u in Unit.All.ToArray()) if (u != null && u.faction == f) { Destroy(u.gameObject); before++; }
-                foreach (Building b in Building.AllBuildings.ToArray()) if (b != null && b.faction == f) { Destroy(b.gameObject); before++; }
+                int removed = 0;
+                foreach (Unit u in Unit.All.ToArray()) if (u != null && u.faction == f) { Destroy(u.gameObject); removed++; }
+                foreach (Building b in Building.AllBuildings.ToArray()) if (b != null && b.faction == f) { Destroy(b.gameObject); removed++; }
                 // Brains for closed seats are disabled, not destroyed, so the objects are left in
                 // the scene.
                 foreach (EnemyAI ai in FindObjectsByType<EnemyAI>(FindObjectsSortMode.None))
                     if (ai.aiFaction == f) ai.enabled = false;
-                if (before > 0) Debug.Log("[Match] " + Players.NameOf(f) + " is closed: removed " + before + " units/buildings.");
+                if (removed > 0) Debug.Log("[Match] " + Players.NameOf(f) + " is closed: removed " + removed + " units/buildings.");
             }
             // A brain whose seat is now played by a human is switched off, so it never steers that
             // human's units.
@@ -704,7 +704,7 @@ namespace TAKSuccessor.RTS
         string PlayersSummary()
         {
             List<string> parts = new List<string>();
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 if (!Players.Active(f)) continue;
                 PlayerSlot s = Players.Slot(f);
@@ -757,7 +757,7 @@ namespace TAKSuccessor.RTS
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? "Team " + s.team : "-", active);
                 // Teams wrap within 1..8, and the added 8 keeps the modulo positive. Team 8 with
                 // +1 gives 1, and team 1 with -1 gives 8.
-                if (step != 0) s.team = ((s.team - 1 + step + 8) % 8) + 1;
+                if (step != 0) s.team = ((s.team - 1 + step + Players.MaxTeams) % Players.MaxTeams) + 1;
                 cx += colW + gap;
 
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? Players.Palette[s.color].name : "-", active,
@@ -767,7 +767,7 @@ namespace TAKSuccessor.RTS
 
                 step = Cycler(new Rect(cx, y, colW, CtlH), active ? Races.DisplayName(s.race) : "-", active);
                 // The five races wrap, so race 0 with -1 gives race 4.
-                if (step != 0) s.race = (Race)(((int)s.race + step + 5) % 5);
+                if (step != 0) s.race = (Race)(((int)s.race + step + Races.Count) % Races.Count);
                 GUI.enabled = true;
                 y += RowH;
             }
@@ -1457,7 +1457,7 @@ namespace TAKSuccessor.RTS
             // The host picks who is in the match. A seat with no start on this map
             // can't play.
             int count = SlotCount;
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 float y = 61 + f * 22;
                 // Stops early if there are fewer than 8 slots.
@@ -1485,7 +1485,7 @@ namespace TAKSuccessor.RTS
                                                  true, TextAnchor.MiddleLeft, false);
                     // Right click gives a step of -1, as the tip says, and races wrap within the
                     // five.
-                    if (step != 0) s.race = (Race)(((int)s.race + step + 5) % 5);
+                    if (step != 0) s.race = (Race)(((int)s.race + step + Races.Count) % Races.Count);
                     Rect logo = TakScreens.R(286, y + 1, 17, 17);
                     Texture2D tex = TakHud.Tex("colorlogos2", TeamLogo(s.race), Players.TakFrame(s.color));
                     if (tex != null) GUI.DrawTexture(logo, tex);
@@ -1503,7 +1503,7 @@ namespace TAKSuccessor.RTS
                     // Players on a team are allies.
                     step = TakScreens.TextButton(317, y, 50, 20, "Team " + s.team, "Click to create teams (same team = allies)",
                                                  true, TextAnchor.MiddleLeft, false);
-                    if (step != 0) s.team = ((s.team - 1 + step + 8) % 8) + 1;
+                    if (step != 0) s.team = ((s.team - 1 + step + Players.MaxTeams) % Players.MaxTeams) + 1;
                 }
             }
             TakScreens.Text(403, 30, 178, 20, "Game Information", gold, TextAnchor.MiddleCenter, true, false, 1f);
@@ -1609,7 +1609,7 @@ namespace TAKSuccessor.RTS
         string MapView()
         {
             int play = 0;
-            for (int f = 0; f < 8; f++) if (MapLoader.HasStart(f)) play++;
+            for (int f = 0; f < Players.MaxPlayers; f++) if (MapLoader.HasStart(f)) play++;
             return MapLoader.Current != null
                 ? MapLoader.Current.name + "\n\n" + play + " starts"
                 : "Test battlefield\n\n" + play + " starts";
@@ -1841,7 +1841,7 @@ namespace TAKSuccessor.RTS
             TakScreens.Text(325, 30, 53, 20, "Team", gold, TextAnchor.MiddleLeft, true, false, 1f);
             TakScreens.Text(402, 30, 178, 20, NetLobby.GameName, gold, TextAnchor.MiddleCenter, true, false, 1f); // the game's name, over the options
             int me = NetLobby.MySeat;
-            for (int f = 0; f < 8; f++)
+            for (int f = 0; f < Players.MaxPlayers; f++)
             {
                 int seat = f;
                 // The two backgrounds place their rows 1 px apart.
@@ -1893,10 +1893,10 @@ namespace TAKSuccessor.RTS
                     }
                     // Teams: allies on the same team.
                     bool teamEdit = can && (hasStart || s.Human);
-                    string make = !teamEdit ? "Team" : !hasStart ? "Click to play (takes a free start, if there is one)" :
+                    string teamTip = !teamEdit ? "Team" : !hasStart ? "Click to play (takes a free start, if there is one)" :
                         s.Human ? "Click to choose a team, or Watching to just watch the battle"
                                 : "Click to create teams";
-                    step = TakScreens.TextButton(322, y, 56, 20, watching ? "Watching" : "Team " + s.team, make, teamEdit,
+                    step = TakScreens.TextButton(322, y, 56, 20, watching ? "Watching" : "Team " + s.team, teamTip, teamEdit,
                                                  TextAnchor.MiddleLeft, false);
                     if (step != 0) Edit(seat, mine, "team", step);
                 }
@@ -1932,7 +1932,7 @@ namespace TAKSuccessor.RTS
                 TakScreens.Text(412, 241, 168, 25, "People in this battle", gold, TextAnchor.MiddleLeft, true, false, 1f);
                 // At most 7 people are listed, in seat order. Seats that aren't human are skipped
                 // without using a row.
-                for (int f = 0, row = 0; f < 8 && row < 7; f++)
+                for (int f = 0, row = 0; f < Players.MaxPlayers && row < 7; f++)
                 {
                     NetLobby.Seat q = NetLobby.Seats[f];
                     if (!q.Human) continue;
@@ -2156,7 +2156,7 @@ namespace TAKSuccessor.RTS
             Tab(WarTab.Battles, "BattlesButton", 518, "Battles", live);
             TakScreens.Button("bywarconsole", "FinderButton", 564, 93, 42, 40, "Locator: find a player (coming later)", false, 0, 1, 99);
             // The list panel
-            List<(string id, string letter, Texture2D ball, Color color, string tip)> rows = new List<(string, string, Texture2D, Color, string)>();
+            List<(string id, string label, Texture2D ball, Color color, string tip)> rows = new List<(string, string, Texture2D, Color, string)>();
             string join = "";
             string ball = "ActionBattle";
             switch (warTab)
@@ -2212,7 +2212,7 @@ namespace TAKSuccessor.RTS
                 if (i == bySel)
                     TakScreens.Fill(432, y, 142, 15, new Color(0.85f, 0.65f, 0.25f, 0.28f));
                 if (row.ball != null) GUI.DrawTexture(TakScreens.R(434, y + 1.5f, 12, 12), row.ball);
-                TakScreens.Text(449, y, 124, 15, row.letter, row.color, TextAnchor.MiddleLeft, false, false, 1f);
+                TakScreens.Text(449, y, 124, 15, row.label, row.color, TextAnchor.MiddleLeft, false, false, 1f);
                 if (live && !string.IsNullOrEmpty(row.id) && TakScreens.Over(432, y, 142, 15))
                 {
                     TakScreens.Help(row.tip);
@@ -2272,7 +2272,7 @@ namespace TAKSuccessor.RTS
         }
 
         /// <summary>The list's action button: open a room / page a player / open a battle.</summary>
-        void Act(List<(string id, string letter, Texture2D ball, Color color, string tip)> rows)
+        void Act(List<(string id, string label, Texture2D ball, Color color, string tip)> rows)
         {
             switch (warTab)
             {
@@ -2281,7 +2281,7 @@ namespace TAKSuccessor.RTS
                     break;
                 case WarTab.People:
                     if (bySel >= 0 && !string.IsNullOrEmpty(rows[bySel].id))
-                    { pageTo = (rows[bySel].id, rows[bySel].letter); byPageText = ""; warDialog = WarDialog.PageOut; }
+                    { pageTo = (rows[bySel].id, rows[bySel].label); byPageText = ""; warDialog = WarDialog.PageOut; }
                     break;
                 case WarTab.Battles:
                     var b = bySel >= 0 ? Online.Battles.Find(x => x.id == bySelId) : null;
@@ -2418,9 +2418,9 @@ namespace TAKSuccessor.RTS
             TakScreens.DrawHelp(161, 237, 235, 33);
             if (cancel) { warDialog = WarDialog.None; return; }
             // The name is captured because joinBattle can change before the callback runs.
-            if (ok) { warDialog = WarDialog.None; var id = b.name;
-                Online.JoinBattle(b, byJoinPassword, ok2 => { if (ok2) { joinTarget = id; joinSince = Time.unscaledTime; takPage = TakPage.Room; }
-                    else Online.Log("Couldn't join '" + id + "': " + NetSession.LastError); }); }
+            if (ok) { warDialog = WarDialog.None; var battleName = b.name;
+                Online.JoinBattle(b, byJoinPassword, ok2 => { if (ok2) { joinTarget = battleName; joinSince = Time.unscaledTime; takPage = TakPage.Room; }
+                    else Online.Log("Couldn't join '" + battleName + "': " + NetSession.LastError); }); }
         }
 
         /// <summary>The status box: the last few status lines, with dots while busy.</summary>

@@ -809,7 +809,7 @@ namespace TAKSuccessor.Skills
                 var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 Object.Destroy(go.GetComponent<Collider>()); go.name = "IceShard";
                 go.transform.SetParent(parent, true);
-                var o = onRing ? (Vector2)Random.insideUnitCircle.normalized * r : Random.insideUnitCircle * r;
+                var o = onRing ? Random.insideUnitCircle.normalized * r : Random.insideUnitCircle * r;
                 go.transform.position = c + new Vector3(o.x, 0f, o.y);
                 float h = Random.Range(0.6f, 1.5f) * size;
                 // Height is drawn again as h, and the whole cube is then scaled by max(0.5, size).
@@ -928,16 +928,16 @@ namespace TAKSuccessor.Skills
             if (soft == null)
             {
                 soft = new Texture2D(64, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, name = "SkillSoftDot" };
-                var ps = new Color[64 * 64];
+                var pixels = new Color[64 * 64];
                 for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
                     {
                         float dx = (x + 0.5f) / 64f * 2f - 1f, dy = (y + 0.5f) / 64f * 2f - 1f;
                         // The alpha falls from the centre of a radial dot to zero at the texel
                         // radius, then is raised to the power 1.5 to soften the rim.
                         float a = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy));
-                        ps[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(a, 1.5f));
+                        pixels[y * 64 + x] = new Color(1, 1, 1, Mathf.Pow(a, 1.5f));
                     }
-                soft.SetPixels(ps);
+                soft.SetPixels(pixels);
                 soft.Apply();
             }
             // The shader is tried in order from URP particles down to built-in fallbacks. The
@@ -963,7 +963,7 @@ namespace TAKSuccessor.Skills
             m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             if (additive) m.EnableKeyword("_BLENDMODE_ADD");
             // The transparent queue makes these draw after opaque geometry.
-            m.renderQueue = 3000;
+            m.renderQueue = (int)RenderQueue.Transparent;
             return m;
         }
 

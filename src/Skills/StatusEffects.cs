@@ -270,11 +270,11 @@ namespace TAKSuccessor.Skills
             // Movement speed.
             if (agent && baseSpeed > 0f)
             {
-                // Writes once more on the frame a slow ends, putting baseSpeed back, and otherwise
+                // Writes once more on the frame a slow or buff ends, putting baseSpeed back, and otherwise
                 // leaves agent.speed to other code.
-                if (slow > 0f || wasSlowed) agent.speed = baseSpeed * (1f - slow);
+                if (slow > 0f || buff > 0f || wasSlowed) agent.speed = baseSpeed * (1f - slow) * (1f + buff);
             }
-            wasSlowed = slow > 0f;
+            wasSlowed = slow > 0f || buff > 0f;
 
             // Freeze the animation/construction machinery for the duration.
             if (disabled != wasDisabled)
@@ -381,8 +381,8 @@ namespace TAKSuccessor.Skills
                     // where the shader found actually has it.
                     if (cloakMat.HasProperty("_Surface")) { cloakMat.SetFloat("_Surface", 1f); cloakMat.SetOverrideTag("RenderType", "Transparent"); }
                     if (cloakMat.HasProperty("_Blend")) cloakMat.SetFloat("_Blend", 0f);
-                    if (cloakMat.HasProperty("_SrcBlend")) cloakMat.SetInt("_SrcBlend", 5);
-                    if (cloakMat.HasProperty("_DstBlend")) cloakMat.SetInt("_DstBlend", 10);
+                    if (cloakMat.HasProperty("_SrcBlend")) cloakMat.SetInt("_SrcBlend", (int)BlendMode.SrcAlpha);
+                    if (cloakMat.HasProperty("_DstBlend")) cloakMat.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
                     if (cloakMat.HasProperty("_ZWrite")) cloakMat.SetInt("_ZWrite", 0);
                     cloakMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
                     cloakMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;

@@ -37,6 +37,7 @@ namespace TAKSuccessor.Units
         float vFlat, vUp;         // horizontal speed + launch vertical speed
         TrailRenderer trail;
         static Material trailMat;
+        Material ownMat;          // this shot's own tinted material copy, if any
 
         // The weapon that fired this shot, if any; its look and on-hit effects apply on landing.
         public WeaponDef Weapon { get; private set; }
@@ -54,7 +55,7 @@ namespace TAKSuccessor.Units
             trailMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             trailMat.SetInt("_ZWrite", 0);
             trailMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            trailMat.renderQueue = 3000;
+            trailMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             return trailMat;
         }
 
@@ -110,6 +111,7 @@ namespace TAKSuccessor.Units
                         m.SetColor("_EmissionColor", weapon.tint * 0.8f);
                     }
                     launch.rend.material = m;
+                    launch.ownMat = m;
                     SkillVfx.Trail(weapon.vfx, launch.transform, weapon.tint,
                         Mathf.Max(0.5f, weapon.size));
                 }
@@ -438,7 +440,7 @@ namespace TAKSuccessor.Units
                 dustMat = new Material(Shader.Find("Universal Render Pipeline/Particles/Unlit")
                     ?? Shader.Find("Particles/Standard Unlit"));
                 if (dustMat.HasProperty("_Surface")) { dustMat.SetFloat("_Surface", 1); dustMat.SetOverrideTag("RenderType", "Transparent"); }
-                dustMat.renderQueue = 3000;
+                dustMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
                 dustMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 dustMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                 dustMat.SetInt("_ZWrite", 0);
@@ -465,6 +467,11 @@ namespace TAKSuccessor.Units
             }
             r.sharedMaterial = dustMat;
             ps.Play();
+        }
+
+        void OnDestroy()
+        {
+            if (ownMat != null) Destroy(ownMat);
         }
 
         void UpdateVisibility()
@@ -593,7 +600,7 @@ namespace TAKSuccessor.Units
             if (g.HasProperty("_ZWrite")) g.SetInt("_ZWrite", 1);
             if (g.HasProperty("_Cull")) g.SetFloat("_Cull", 2);        // Back
             g.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            g.renderQueue = 3000;                                        // transparent, drawn like one
+            g.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;                                        // transparent, drawn like one
             ghostOf[src] = g;
             return g;
         }

@@ -161,7 +161,7 @@ namespace TAKSuccessor.Units
         /// </summary>
         private void Apply(float y, Quaternion tilt)
         {
-            float officialOff = GroundOffset();
+            float groundOff = GroundOffset();
 
             // the selection ring follows the ground, not the flight height
             if (ring == null && unit.selectionRing)
@@ -174,14 +174,14 @@ namespace TAKSuccessor.Units
             if (ring != null)
             {
                 var p = ring.localPosition;
-                p.y = ringBaseY + officialOff;
+                p.y = ringBaseY + groundOff;
                 ring.localPosition = p;
             }
 
-            y += officialOff;
+            y += groundOff;
             if (!falling)
             {
-                MeasureRest(officialOff);
+                MeasureRest(groundOff);
                 if (!onGround) restGoal = 0f;     // never carried to a next landing from a stale reading
                 rest = Mathf.MoveTowards(rest, restGoal, 1.5f * Time.deltaTime);
                 y += rest;
@@ -232,7 +232,7 @@ namespace TAKSuccessor.Units
             float a = fallTotal > 0.01f ? 1f - fallY / fallTotal : 1f;
             model.localPosition = modelBase + Vector3.up * (fallY + GroundOffset());
             // The tip peaks at 25° halfway down and returns to zero on landing.
-            model.localRotation = Quaternion.AngleAxis(25f * Mathf.Sin(a * 3.1415927f), fallAxis) * Quaternion.Slerp(fallFrom, modelRot, a);
+            model.localRotation = Quaternion.AngleAxis(25f * Mathf.Sin(a * Mathf.PI), fallAxis) * Quaternion.Slerp(fallFrom, modelRot, a);
             if (fallY <= 0f)
             {
                 landed = true;

@@ -769,7 +769,7 @@ namespace TAKSuccessor.Units
         #endregion
 
         /// <summary>The unit's current attack target, or null when idle.</summary>
-        public IDamageable Target => HasTarget ? (IDamageable)target : null;
+        public IDamageable Target => HasTarget ? target : null;
 
         /// <summary>True when the unit currently has a valid attack target.</summary>
         private bool HasTarget => Targets.Valid(target);
@@ -962,7 +962,8 @@ namespace TAKSuccessor.Units
             Cloaked = (flags & 4) != 0; Disabled = (flags & 8) != 0;
             stance = st;
             // An attack index that is out of range or names an empty slot is ignored.
-            if (attack >= 0 && attack <= 2 && (attack == 0 || attacks[attack].IsSet)) activeAttack = attack;
+            if (attack >= 0 && attack <= 2 && (attack == 0 || attacks[attack].IsSet) && attack != activeAttack)
+            { activeAttack = attack; ApplyAttackValues(); }
         }
 
         /// <summary>One blow was struck on the host: play the swing here, while health
@@ -1438,7 +1439,7 @@ namespace TAKSuccessor.Units
                 // A stationary unit can't walk after a target it lost sight of, so it just drops
                 // it.
                 if (targetWasOrdered && !stationary)
-                { Vector3 tp = target.transform.position; BeginMove(tp, true); return; }
+                { BeginMove(target.transform.position, true); return; }
                 target = null;
             }
             if (target != null && !CanHit(target)) { target = null; targetWasOrdered = false; }   // the weapon can't hit this one
@@ -1879,11 +1880,11 @@ namespace TAKSuccessor.Units
             // A flyer falls to the ground first.
             var flyer = GetComponent<FlyerMotion>();
             // A flyer's fall time delays the vanish or body removal so it lands first.
-            float stop = flyer ? flyer.Fall() : 0f;
+            float fallTime = flyer ? flyer.Fall() : 0f;
 
             if (vanish)
             {
-                DeathGlow.Vanish(this, stop);   // glow out, leave nothing
+                DeathGlow.Vanish(this, fallTime);   // glow out, leave nothing
                 return;
             }
             if (corpseTime > 0f)
@@ -1891,7 +1892,7 @@ namespace TAKSuccessor.Units
                 // Stationary: crumble downward into rubble.
                 if (stationary) StartCoroutine(Crumble());
                 // The body stays for the longer of the corpse time and the fall.
-                float wait = Mathf.Max(corpseTime, stop);   // let the body fall before it settles
+                float wait = Mathf.Max(corpseTime, fallTime);   // let the body fall before it settles
                 if (remainsTime > 0f) { Remains.ForUnit(this, wait, remainsTime); return; }
                 Destroy(gameObject, wait);
             }
@@ -1938,8 +1939,8 @@ namespace TAKSuccessor.Units
             if (!agent.enabled || !agent.isOnNavMesh) return;
             // Snap the point onto the mesh of the body's movement class (a wider search for
             // non-default agent types); a boat without such a point looks for nearby water.
-            bool walker = agent.agentTypeID != 0;
-            if (MoveClass.Sample(agent.agentTypeID, destination, walker ? 40f : 3f, out Vector3 rehomed))
+            bool nonGround = agent.agentTypeID != 0;
+            if (MoveClass.Sample(agent.agentTypeID, destination, nonGround ? 40f : 3f, out Vector3 rehomed))
                 destination = rehomed;
             else if (MoveClass.Of(this) == MoveKind.Water && MoveClass.WaterNear(destination, 150f, out Vector3 sea))
                 destination = sea;
@@ -1980,11 +1981,11 @@ namespace TAKSuccessor.Units
                 if (!autoFireOnSpotted || near != null || spotRange <= sightRange) return near;
                 return FindNearestEnemy(spotRange, requireFactionVision: true);
             }
-            var soon = FindNearestEnemy(sightRange);
+            var nearest = FindNearestEnemy(sightRange);
             // Ranged units only reach past their own sight with spotters when attack range exceeds
             // sight range.
-            if (soon != null || !autoFireOnSpotted || !IsRanged
-                || attackRange <= sightRange) return soon;
+            if (nearest != null || !autoFireOnSpotted || !IsRanged
+                || attackRange <= sightRange) return nearest;
             // Ranged units with autoFireOnSpotted also fire at enemies the side can see
             // within their attack range.
             return FindNearestEnemy(attackRange, requireFactionVision: true);

@@ -312,6 +312,7 @@ namespace TAKSuccessor.RTS
             patrolArmed = false;
             castArmed = false;
             armedSkill = null;
+            groundAttackArmed = false;
         }
 
         void TryMove(Vector2 mp, bool shift)
@@ -465,8 +466,7 @@ namespace TAKSuccessor.RTS
             // no unit: a building under the cursor can be the target
             var b = u == null ? hit.collider.GetComponentInParent<Building>() : null;
             if (b != null && b.faction != localFaction && !b.IsShown) b = null;
-            IDamageable target = u != null ? u : (IDamageable)b;
-            on = target;
+            on = u != null ? u : (IDamageable)b;
             p = u != null ? u.transform.position : hit.point;
             return true;
         }
@@ -481,8 +481,8 @@ namespace TAKSuccessor.RTS
             // holding Ctrl with no skill armed: preview the first skill attacker's Attack skill
             if (s == null && !castArmed && placing == PlaceKind.None && CtrlHeld)
             {
-                var ovs = SkillAttackers();
-                if (ovs.Count > 0) { hoverCaster = ovs[0]; s = hoverCaster.AttackSkill; }
+                var attackers = SkillAttackers();
+                if (attackers.Count > 0) { hoverCaster = attackers[0]; s = hoverCaster.AttackSkill; }
             }
             if (s == null)
             {

@@ -205,7 +205,6 @@ namespace TAKSuccessor.RTS
 
         void Train(Barracks b, string t, int count)
         {
-            var config = BuildingRegistry.Instance;
             int ordered = 0;
             for (int i = 0; i < count; i++)
             {
@@ -285,7 +284,7 @@ namespace TAKSuccessor.RTS
             {
                 // A Monarch trained at "Builders" is open to any builder; otherwise one selected
                 // Constructor must list her.
-                bool any = monarch.TrainedAt("Builders");
+                bool any = monarch.TrainedAt(UnitCatalog.Builders);
                 foreach (var u in selected)
                     if (u && u.GetComponent<Constructor>() && monarch.TrainedAt(u.Id)) any = true;
                 if (any) list.Add(monarch);
@@ -390,6 +389,7 @@ namespace TAKSuccessor.RTS
                 ghostMatState = !ghostMatState;
                 SetGhostMaterial(ghost, true, true);
             }
+            SetGhostMaterial(ghost, ghostMatState, true);
             ghost.SetActive(true);
         }
 
@@ -454,7 +454,7 @@ namespace TAKSuccessor.RTS
                 ghostValid = placing == PlaceKind.Unit
                     ? IsClearFor(placingUnit, p, radius, false)
                     : placing == PlaceKind.Custom ? IsClear(p, radius)
-                    : IsClearForBarracks(p);
+                    : IsClear(p, radius);
             }
             SetGhostMaterial(ghost, ghostValid);
         }
