@@ -391,7 +391,7 @@ namespace TAKSuccessor.RTS
                                   && horsemenOwned < horsemanShare * fighters + 1f;
 
             int catapultsQueued = SiegeWorkshop.AllWorkshops.Where(s => s.faction == aiFaction).Sum(s => s.CountQueued(UnitType.Catapult));
-            int catapultsOwnedOrQueued     = mine.Count(u => u.unitType == UnitType.Catapult) + catapultsQueued;
+            int catapultsOwnedOrQueued = mine.Count(u => u.unitType == UnitType.Catapult) + catapultsQueued;
 
             SiegeWorkshop liveSiege = SiegeWorkshop.AllWorkshops.FirstOrDefault(s => s.faction == aiFaction && s.IsComplete);
             bool catapultWanted = liveSiege != null
@@ -419,7 +419,7 @@ namespace TAKSuccessor.RTS
                         : (Random.value < 0.55f ? UnitType.Horseman : UnitType.Catapult);
 
                 int  ownedCrystals = ManaExtractor.All.Count(e => e.faction == aiFaction);
-                bool freeStoneInReach  = SacredStone.FindNearestFree(homePosition, expansionRadius) != null;
+                bool freeStoneInReach = SacredStone.FindNearestFree(homePosition, expansionRadius) != null;
                 // Mana is held back for extractors only while fewer than reserveUntilExtractors
                 // are owned and a free stone lies within expansionRadius.
                 bool reserving     = ownedCrystals < reserveUntilExtractors && freeStoneInReach;
